@@ -2,7 +2,8 @@ using System;
 
 namespace EvriTro.Plugin.Shared;
 
-/// <summary>What the bot is busy with, as bit flags.</summary>
+/// <summary>What the bot is busy with, as bit flags.
+/// Members are single bits that combine; Combat with Looting is 12.</summary>
 [Flags]
 public enum DalvizoAiActivity : uint
 {
@@ -27,6 +28,9 @@ public unsafe struct DalvizoAiActivityApiV1
 
     public uint Version;
     public uint StructSize;
+    /// <summary>
+    /// Fields stay in this order because it fixes the native table layout.
+    /// </summary>
     public delegate* unmanaged[Cdecl]<uint*, int> GetActivityFlags;
 }
 

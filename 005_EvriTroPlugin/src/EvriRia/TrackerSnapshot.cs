@@ -16,11 +16,13 @@ internal static class TrackerSnapshot
     /// Builds a view from the hub's session stats. Fields only the newer struct carries
     /// fall back to <paramref name="own"/> (or zero) when it is missing.
     /// </summary>
-    public static SessionStatsView FromDalvizoAi(SessionStatsV1 s, SessionStatsMoreV1? more, SessionStatsView own)
+    public static SessionStatsView FromDalvizoAi(SessionStatsV1 s, SessionStatsMoreV1? more, SessionStatsView? own)
     {
         // Clamped so a negative or oversized tick count from the hub can't make the DateTime
-        // constructor throw.
-        var start = new DateTime(Math.Clamp(s.StartUtcTicks, 0L, DateTime.MaxValue.Ticks), DateTimeKind.Utc);
+        // constructor throw; a hub that gives no start is taken to have started SessionSeconds ago.
+        var start = s.StartUtcTicks > 0
+            ? new DateTime(Math.Min(s.StartUtcTicks, DateTime.MaxValue.Ticks), DateTimeKind.Utc)
+            : DateTime.UtcNow.AddSeconds(-(double.IsFinite(s.SessionSeconds) ? Math.Clamp(s.SessionSeconds, 0, 1e9) : 0));
         // Without the newer struct each field falls back to own, and to zero or false when own is
         // null as well.
         long xpPerKill = more.HasValue ? more.Value.XpPerKill : own?.XpPerKill ?? 0L;
@@ -76,7 +78,7 @@ internal static class TrackerSnapshot
             + ",\"ph\":" + PerHour(v.PassUpPerHour).ToString(inv)
             + ",\"pk\":" + (v.PassUpTracked ? 1 : 0).ToString(inv)
             + ",\"kt\":" + v.Kills.ToString(inv)
-            + ",\"kh\":" + v.KillsPerHour.ToString("F1", inv)
+            + ",\"kh\":" + (double.IsFinite(v.KillsPerHour) ? v.KillsPerHour : 0.0).ToString("F1", inv)
             + ",\"xk\":" + v.XpPerKill.ToString(inv)
             + ",\"dt\":" + v.Deaths.ToString(inv)
             + ",\"rt\":" + v.Rad.ToString(inv)

@@ -114,6 +114,35 @@ public sealed unsafe class DalvizoAiSessionClient
     /// </summary>
     public bool IsLoaded(EvriTroHost host, long now) => Table(host, now) != null;
 
+    /// <summary>The hub's session stats, and the newer ones where its table has them.</summary>
+    public bool TryReadStats(EvriTroHost host, long now, out SessionStatsV1 s, out SessionStatsMoreV1? more)
+    {
+        s = default;
+        more = null;
+        var table = Table(host, now);
+        if (table == null || table->SessionStats == null)
+            return false;
+        SessionStatsV1 stats;
+        if (table->SessionStats(&stats) == 0)
+            return false;
+        s = stats;
+        SessionStatsMoreV1 m;
+        if (DalvizoAiHubApiV1.Has(table, DalvizoAiHubApiV1.SessionStatsMoreOffset)
+            && table->SessionStatsMore != null && table->SessionStatsMore(&m) != 0)
+            more = m;
+        return true;
+    }
+
+    /// <summary>Starts a fresh hub session; false when the hub isn't loaded.</summary>
+    public bool TryResetSession(EvriTroHost host, long now)
+    {
+        var table = Table(host, now);
+        if (table == null || table->SessionReset == null)
+            return false;
+        table->SessionReset();
+        return true;
+    }
+
     public void Reset()
     {
         // Clearing the deadline lets the next Table call query the host at once.

@@ -73,6 +73,98 @@ internal sealed class SessionStatsTracker
             SaveSession();
     }
 
+    /// <summary>
+    /// Once per frame (game thread): follows login and logout, applies a pending reset, polls the
+    /// player's properties, resolves corpse names, publishes the view and saves now and then.
+    /// </summary>
+    public void Tick()
+    {
+        var now = DateTime.UtcNow;
+        uint id = _host.GetPlayerId();
+        if (id == 0 || id != _playerId || !_loggedIn)
+        {
+            // Logout, or another character: the session that was live is saved first.
+            if (_active)
+                SaveSession();
+            _active = _loggedIn = false;
+            if (id == 0)
+                return;
+            _playerId = id;
+            CleanupSavedSessions();
+            if (!TryRestoreSession())
+                _stats.Reset(now);
+            _active = _loggedIn = true;
+            _pendingCorpses.Clear();
+            _corpseLogCount = 0;
+            _nextPollMs = 0;
+            _nextSaveUtc = now + SaveInterval;
+        }
+
+        if (_pendingReset)
+        {
+            _pendingReset = false;
+            _stats.Reset(now);
+            DeleteSavedSession();
+            _corpseLogCount = 0;
+        }
+
+        long nowMs = Environment.TickCount64;
+        if (nowMs >= _nextPollMs)
+        {
+            _nextPollMs = nowMs + PollIntervalMs;
+            Poll(now);
+        }
+
+        ResolveCorpses(now);
+        _view = _stats.View(now);
+
+        if (now >= _nextSaveUtc)
+        {
+            _nextSaveUtc = now + SaveInterval;
+            SaveSession();
+        }
+    }
+
+    private void Poll(DateTime now)
+    {
+        _stats.Sample(new SessionSample(Read(Int64TotalExperience), Read(Int64AvailableLuminance),
+            Read(Int64BankedLuminance), Read(Int64LuminanceBanked), Read(Int64LuminanceDrawn),
+            Read(Int64RadianceEarned)), now);
+        if (_host.TryGetObjectIntProperty(_playerId, IntNumDeaths, out int deaths))
+            _stats.OnDeathCount(deaths);
+        if (_host.TryGetPlayerVitals(out uint hp, out uint hpMax, out _, out _, out _, out _))
+            _stats.OnPlayerHealth(hp, hpMax);
+    }
+
+    private long? Read(uint key) => _host.TryGetObjectInt64Property(_playerId, key, out long v) ? v : null;
+
+    /// <summary>A named candidate is judged at once; a nameless one waits up to CorpseNameWaitSec.</summary>
+    private void ResolveCorpses(DateTime now)
+    {
+        // In arrival order, so corpses are counted in the order they appeared.
+        for (var k = 0; k < _pendingCorpses.Count;)
+        {
+            var (objectId, eventUtc) = _pendingCorpses[k];
+            if (!_host.TryGetObjectName(objectId, out var name) || string.IsNullOrEmpty(name))
+            {
+                if ((now - eventUtc).TotalSeconds > CorpseNameWaitSec)
+                    _pendingCorpses.RemoveAt(k);
+                else
+                    k++;
+                continue;
+            }
+            _pendingCorpses.RemoveAt(k);
+            if (CombatText.CorpseOwnerName(name) is not { } owner)
+                continue;
+            var result = _stats.OnCorpse(owner, eventUtc);
+            if (_corpseLogCount < MaxCorpseLogLines)
+            {
+                _corpseLogCount++;
+                _host.Log($"{_tag} {name}: {result}");
+            }
+        }
+    }
+
     /// <summary>Feeds "kill:" classifications from the chat parser (game thread).</summary>
     public void OnKillNotification(string deathMessage)
     {

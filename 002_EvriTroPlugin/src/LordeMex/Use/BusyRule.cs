@@ -27,6 +27,9 @@ internal readonly record struct BusyFacts(
 [Flags]
 internal enum BusyStale
 {
+    /// <summary>
+    /// Powers of two, so causes combine. For example, Count | Bot is 5.
+    /// </summary>
     None = 0,
     Count = 1,
     Animation = 2,

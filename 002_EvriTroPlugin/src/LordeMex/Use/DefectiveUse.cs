@@ -4,31 +4,6 @@ using EvriTro.Plugin.LordeMex.ShortcutBar;
 
 namespace EvriTro.Plugin.LordeMex.Use;
 
-/// <summary>What made a busy hold stale.</summary>
-[Flags]
-internal enum BusyStale
-{
-    /// <summary>
-    /// Powers of two, so causes combine. For example, Count | Bot is 5.
-    /// </summary>
-    None = 0,
-    Count = 1,
-    Animation = 2,
-    Bot = 4,
-}
-
-/// <summary>What is holding a use back.</summary>
-internal enum BusyHold
-{
-    /// <summary>
-    /// Not flags: one reason at a time.
-    /// </summary>
-    None,
-    Busy,
-    Animation,
-    Bot,
-}
-
 /// <summary>
 /// The game, as the use logic sees it.
 /// </summary>

@@ -1,15 +1,13 @@
-using System;
-
 namespace EvriTro.Plugin.LordeMex.Use;
 
 /// <summary>What is holding the bar back right now.</summary>
-internal enum BusyHold { None, Busy, Animation, Bot }
-
-[Flags]
-internal enum BusyStale
+internal enum BusyHold
 {
-    None = 0,
-    Count = 1 << 0,
-    Animation = 1 << 1,
-    Bot = 1 << 2,
+    /// <summary>
+    /// Not flags: one reason at a time.
+    /// </summary>
+    None,
+    Busy,
+    Animation,
+    Bot,
 }

@@ -1,0 +1,134 @@
+using System.Globalization;
+using System.Runtime.InteropServices;
+using EvriTro.Plugin.EvriRia;
+using EvriTro.PluginSdk;
+
+namespace EvriTro.Client;
+
+/// <summary>Starts the plug-ins on one host and carries out typed lines, as the game client would.</summary>
+public sealed unsafe class Client
+{
+    private readonly EvriTroHost _host;
+    private readonly Action<string> _print;
+
+    public Client(EvriTroHost host, Action<string> print)
+    {
+        _host = host;
+        _print = print;
+        host.Output += print;
+    }
+
+    public EvriTroHost Host => _host;
+
+    public void Start()
+    {
+        DalvizoAi.Hub.Start(_host);
+        EvriTro.Plugin.ElvaTo.PluginExports.Start(_host);
+        EvriTro.Plugin.LordeMex.PluginExports.Start(_host);
+        EvriTro.Plugin.BrivoVo.PluginExports.Start(_host);
+        EvriTro.Plugin.BelleRen.PluginExports.Start(_host);
+        EvriTro.Plugin.EvriRia.PluginExports.Start(_host);
+    }
+
+    public void Stop()
+    {
+        EvriTro.Plugin.EvriRia.PluginExports.Stop();
+        EvriTro.Plugin.BelleRen.PluginExports.Stop();
+        EvriTro.Plugin.BrivoVo.PluginExports.Stop();
+        EvriTro.Plugin.LordeMex.PluginExports.Stop();
+        EvriTro.Plugin.ElvaTo.PluginExports.Stop();
+        DalvizoAi.Hub.Stop(_host);
+    }
+
+    /// <summary>Carries out one typed line; false on :quit.</summary>
+    public bool Run(string line)
+    {
+        line = line.Trim();
+        if (line.Length == 0) return true;
+        if (line.StartsWith('/'))
+        {
+            if (!_host.RunCommand(line)) _print("[client] no plug-in answers " + line.Split(' ')[0]);
+            return true;
+        }
+        int space = line.IndexOf(' ');
+        string word = space < 0 ? line : line[..space];
+        string rest = space < 0 ? "" : line[(space + 1)..].Trim();
+        var world = _host.World;
+        switch (word)
+        {
+            case ":quit":
+                return false;
+            case ":tick":
+                // Paced as a client at 60 frames a second would run them.
+                for (int n = rest.Length > 0 ? int.Parse(rest) : 1; n > 0; n--)
+                {
+                    _host.RunFrame();
+                    Thread.Sleep(16);
+                }
+                break;
+            case ":chat":
+                _host.RaiseChat(rest);
+                break;
+            case ":kill":
+                _host.RaiseKillNotice(rest);
+                break;
+            case ":prop":
+            {
+                var p = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                world.Player!.Props[uint.Parse(p[0])] = long.Parse(p[1]);
+                break;
+            }
+            case ":health":
+            {
+                var p = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                world.Vitals[0] = uint.Parse(p[0]);
+                if (p.Length > 1) world.Vitals[1] = uint.Parse(p[1]);
+                break;
+            }
+            case ":object":
+            {
+                int at = rest.IndexOf(' ');
+                _host.CreateObject(Id(at < 0 ? rest : rest[..at]), at < 0 ? "" : rest[(at + 1)..].Trim());
+                break;
+            }
+            case ":delete":
+                _host.DeleteObject(Id(rest));
+                break;
+            case ":logout":
+                world.LoggedIn = false;
+                break;
+            case ":login":
+                world.LoggedIn = true;
+                break;
+            case ":stats":
+                Stats(rest);
+                break;
+            default:
+                _print("[client] unknown line " + word);
+                break;
+        }
+        return true;
+    }
+
+    private static uint Id(string text) => text.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
+        ? uint.Parse(text[2..], NumberStyles.HexNumber)
+        : uint.Parse(text);
+
+    /// <summary>Calls the "EvriRia.Stats" table as another plug-in would.</summary>
+    private void Stats(string rest)
+    {
+        var table = (EvriRiaStatsApiV1*)_host.GetPluginInterface("EvriRia", EvriRiaStatsApiV1.InterfaceName, EvriRiaStatsApiV1.InterfaceVersion);
+        if (table == null)
+        {
+            _print("[client] EvriRia.Stats is not exported");
+            return;
+        }
+        if (rest == "reset")
+        {
+            table->Reset();
+            return;
+        }
+        byte* json;
+        _print(table->GetStatsJson(&json) == 1 ? Marshal.PtrToStringUTF8((nint)json)! : "[client] no stats");
+    }
+}

@@ -1,0 +1,141 @@
+// Stand-in for the game client's plug-in SDK (EvriTro.PluginSdk): not the real client. It holds
+// only the members the plug-ins call, over the plain in-memory World: it stores, answers and
+// applies what a call asks, and raises the events the client's typed lines ask for.
+namespace EvriTro.PluginSdk;
+
+public sealed unsafe class EvriTroHost
+{
+    private readonly Dictionary<string, Action<string>> _commands = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<(string Plugin, string Name, uint Version), nint> _interfaces = new();
+
+    public EvriTroHost(World world, string dataFolder)
+    {
+        World = world;
+        DataFolder = dataFolder;
+    }
+
+    public World World { get; }
+
+    /// <summary>Where each plug-in keeps its files, one folder each.</summary>
+    public string DataFolder { get; }
+
+    /// <summary>The engine API this client offers; plug-ins refuse to start below their minimum.</summary>
+    public uint EngineApi => World.EngineApi;
+
+    public string PluginFolder(string plugin) => Directory.CreateDirectory(Path.Combine(DataFolder, plugin)).FullName;
+
+    // ------------------------------------------------------------- output
+
+    /// <summary>Every log and chat line the plug-ins write, as the client prints it.</summary>
+    public event Action<string>? Output;
+
+    public void Log(string line) => Output?.Invoke("[log] " + line);
+
+    /// <summary>Writes a line to the chat window (type 1 ok, 2 failure); true when shown.</summary>
+    public bool WriteChat(string text, int type)
+    {
+        Output?.Invoke("[chat] " + text);
+        return true;
+    }
+
+    // ------------------------------------------------------------- commands
+
+    public void RegisterCommand(string word, Action<string> handler) => _commands[word] = handler;
+
+    public void UnregisterCommand(string word) => _commands.Remove(word);
+
+    /// <summary>Runs a typed "/word rest" line as the chat box would; false when no plug-in owns the word.</summary>
+    public bool RunCommand(string line)
+    {
+        line = line.Trim();
+        if (!line.StartsWith('/')) return false;
+        int space = line.IndexOf(' ');
+        string word = space < 0 ? line[1..] : line[1..space];
+        string rest = space < 0 ? "" : line[(space + 1)..].Trim();
+        if (!_commands.TryGetValue(word, out var handler)) return false;
+        handler(rest);
+        return true;
+    }
+
+    // ------------------------------------------------------------- events
+
+    /// <summary>Once per frame, before the windows are drawn.</summary>
+    public event Action? Frame;
+
+    /// <summary>A line shown in the chat window.</summary>
+    public event Action<string>? ChatText;
+
+    /// <summary>The game's kill notification (the server's death message of a creature the player killed).</summary>
+    public event Action<string>? KillNotice;
+
+    public event Action<uint>? ObjectCreated;
+    public event Action<uint>? ObjectDeleted;
+
+    public void RunFrame() => Frame?.Invoke();
+
+    public void RaiseChat(string text) => ChatText?.Invoke(text);
+
+    public void RaiseKillNotice(string text) => KillNotice?.Invoke(text);
+
+    public void CreateObject(uint id, string name)
+    {
+        World.Objects[id] = new WorldObject { Id = id, Name = name };
+        ObjectCreated?.Invoke(id);
+    }
+
+    public void DeleteObject(uint id)
+    {
+        World.Objects.Remove(id);
+        ObjectDeleted?.Invoke(id);
+    }
+
+    // ------------------------------------------------------------- plug-in interfaces
+
+    public bool HasGetPluginInterface => true;
+
+    /// <summary>The table a plug-in exported under that name and version, or null.</summary>
+    public void* GetPluginInterface(string pluginName, string interfaceName, uint version)
+        => _interfaces.TryGetValue((pluginName, interfaceName, version), out var p) ? (void*)p : null;
+
+    /// <summary>Exports a table (null withdraws it).</summary>
+    public void SetPluginInterface(string pluginName, string interfaceName, uint version, void* table)
+    {
+        if (table == null) _interfaces.Remove((pluginName, interfaceName, version));
+        else _interfaces[(pluginName, interfaceName, version)] = (nint)table;
+    }
+
+    // ------------------------------------------------------------- world reads
+
+    public bool HasGetPlayerId => true;
+
+    /// <summary>The player's object id; 0 while no character is in the world.</summary>
+    public uint GetPlayerId() => World.LoggedIn ? World.PlayerId : 0;
+
+    public bool TryGetObjectName(uint id, out string name)
+    {
+        name = World.Objects.TryGetValue(id, out var o) ? o.Name : "";
+        return name.Length > 0;
+    }
+
+    public bool TryGetObjectIntProperty(uint id, uint key, out int value)
+    {
+        value = 0;
+        if (!World.Objects.TryGetValue(id, out var o) || !o.Props.TryGetValue(key, out long v)) return false;
+        value = (int)v;
+        return true;
+    }
+
+    public bool TryGetObjectInt64Property(uint id, uint key, out long value)
+    {
+        value = 0;
+        return World.Objects.TryGetValue(id, out var o) && o.Props.TryGetValue(key, out value);
+    }
+
+    /// <summary>The player's health, stamina and mana, current and maximum.</summary>
+    public bool TryGetPlayerVitals(out uint hp, out uint hpMax, out uint st, out uint stMax, out uint mp, out uint mpMax)
+    {
+        var v = World.Vitals;
+        (hp, hpMax, st, stMax, mp, mpMax) = (v[0], v[1], v[2], v[3], v[4], v[5]);
+        return GetPlayerId() != 0;
+    }
+}
