@@ -10,6 +10,8 @@ public sealed unsafe class Client
 {
     private readonly EvriTroHost _host;
     private readonly Action<string> _print;
+    private readonly Screen _screen = new();
+    private System.Numerics.Vector2 _mouse = new(-1, -1);
 
     public Client(EvriTroHost host, Action<string> print)
     {
@@ -62,9 +64,29 @@ public sealed unsafe class Client
                 // Paced as a client at 60 frames a second would run them.
                 for (int n = rest.Length > 0 ? int.Parse(rest) : 1; n > 0; n--)
                 {
-                    _host.RunFrame();
+                    Frame();
                     Thread.Sleep(16);
                 }
+                break;
+            case ":draw":
+                Frame();
+                foreach (var (window, rows) in _screen.Drawn)
+                {
+                    _print("[" + window + "]");
+                    foreach (var row in rows) _print("  " + row.Text);
+                }
+                break;
+            case ":click":
+            case ":rclick":
+                if (_screen.Drawn.Count == 0) Frame();
+                if (_screen.Find(rest) is not { } spot)
+                {
+                    _print("[client] nothing drawn reads " + rest);
+                    break;
+                }
+                _mouse = spot;
+                Frame(word == ":click" ? 0 : 1);
+                Frame();
                 break;
             case ":chat":
                 _host.RaiseChat(rest);
@@ -108,6 +130,13 @@ public sealed unsafe class Client
                 break;
         }
         return true;
+    }
+
+    /// <summary>One frame: the plug-ins tick, then their windows draw.</summary>
+    private void Frame(int downButton = -1)
+    {
+        _host.RunFrame();
+        _screen.Frame(_host.DrawWindows, _mouse, downButton);
     }
 
     private static uint Id(string text) => text.StartsWith("0x", StringComparison.OrdinalIgnoreCase)

@@ -73,6 +73,20 @@ public sealed unsafe class EvriTroHost
 
     public void RunFrame() => Frame?.Invoke();
 
+    private readonly Dictionary<string, Action> _windows = new();
+
+    /// <summary>A window's draw callback, called inside the client's ImGui frame after the tick.</summary>
+    public void AddWindow(string name, Action draw) => _windows[name] = draw;
+
+    public void RemoveWindow(string name) => _windows.Remove(name);
+
+    public bool HasWindow(string name) => _windows.ContainsKey(name);
+
+    public void DrawWindows()
+    {
+        foreach (var draw in _windows.Values.ToList()) draw();
+    }
+
     public void RaiseChat(string text) => ChatText?.Invoke(text);
 
     public void RaiseKillNotice(string text) => KillNotice?.Invoke(text);
@@ -105,6 +119,19 @@ public sealed unsafe class EvriTroHost
     }
 
     // ------------------------------------------------------------- world reads
+
+    /// <summary>The game clock's address in the client's memory.</summary>
+    public const uint ClockAddress = 0x8379A8;
+
+    /// <summary>Reads a double from the client's memory: here only the game clock, which runs one
+    /// tick a second from the world file's "clock" value.</summary>
+    public bool TryReadDouble(uint address, out double value)
+    {
+        value = address == ClockAddress && World.Clock is { } clock
+            ? clock + (DateTime.UtcNow - World.LoadedUtc).TotalSeconds
+            : 0;
+        return value != 0;
+    }
 
     public bool HasGetPlayerId => true;
 

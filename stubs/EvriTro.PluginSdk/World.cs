@@ -24,6 +24,9 @@ public sealed class World
     public JsonObject? Bot;
     /// <summary>The world file's "server" section (the server profile), or null.</summary>
     public JsonObject? Server;
+    /// <summary>The game clock's raw value when the world was loaded, or null (not readable).</summary>
+    public double? Clock;
+    public readonly DateTime LoadedUtc = DateTime.UtcNow;
 
     public WorldObject? Player => Objects.GetValueOrDefault(PlayerId);
 
@@ -43,6 +46,7 @@ public sealed class World
             LoggedIn = (bool?)root["loggedIn"] ?? true,
             Bot = root["bot"]?.AsObject(),
             Server = root["server"]?.AsObject(),
+            Clock = (double?)root["clock"],
         };
         if (root["player"] is JsonObject p)
         {

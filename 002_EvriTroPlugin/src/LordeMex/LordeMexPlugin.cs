@@ -1,18 +1,73 @@
+using EvriTro.Plugin.LordeMex.Clock;
+using EvriTro.Plugin.LordeMex.Model;
+using EvriTro.Plugin.Shared;
 using EvriTro.PluginSdk;
 
 namespace EvriTro.Plugin.LordeMex;
 
-/// <summary>The running plug-in: what it registers with the host at start, and takes back at stop.</summary>
+/// <summary>The running plug-in: the /rdef command, and the windows it shows.</summary>
 internal sealed class LordeMexPlugin
 {
     private readonly EvriTroHost _host;
+    private readonly CommandReply _reply;
+    private readonly DayNightWindow _dayNight;
+    private DayNightView _clock = DayNightView.NotReady;
 
     public LordeMexPlugin(EvriTroHost host)
     {
         _host = host;
+        _reply = new CommandReply("[LordeMex]", host.WriteChat, host.Log);
+        _dayNight = new DayNightWindow(host);
+        host.RegisterCommand(DefCommandParser.Root, OnCommand);
+        host.Frame += OnFrame;
     }
 
     public void Stop()
     {
+        _host.UnregisterCommand(DefCommandParser.Root);
+        _host.Frame -= OnFrame;
+        _host.RemoveWindow(DayNightWindow.Title);
+    }
+
+    private void OnFrame()
+    {
+        long nowMs = Environment.TickCount64;
+        _clock = _host.GetPlayerId() != 0 && _host.TryReadDouble(DerethClock.ClockAddress, out double raw) && DerethClock.IsUsable(raw)
+            ? new DayNightView(true, DerethClock.At(raw), nowMs)
+            : DayNightView.NotReady;
+        _reply.Flush();
+    }
+
+    private void OnCommand(string rest)
+    {
+        var c = DefCommandParser.Parse(rest);
+        switch (c.Verb)
+        {
+            case DefVerb.DayNight:
+                _reply.Ok(Toggle(DayNightWindow.Title, () =>
+                {
+                    if (!_dayNight.Draw(_clock, Environment.TickCount64)) _host.RemoveWindow(DayNightWindow.Title);
+                }) ? "Day/Night shown." : "Day/Night hidden.");
+                break;
+            case DefVerb.Help:
+                _reply.Ok("/rdef words:\n" + string.Join("\n", DefCommandParser.Words.Select(w => w.Usage)));
+                break;
+            default:
+                _reply.Fail(c.Error);
+                break;
+        }
+        _reply.Flush();
+    }
+
+    /// <summary>Shows the window if hidden, else hides it; true when now shown.</summary>
+    private bool Toggle(string title, Action draw)
+    {
+        if (_host.HasWindow(title))
+        {
+            _host.RemoveWindow(title);
+            return false;
+        }
+        _host.AddWindow(title, draw);
+        return true;
     }
 }

@@ -59,6 +59,45 @@ internal sealed class DayNightWindow
         return _label;
     }
 
+    /// <summary>The chip: sun or moon, the label, the tip on hover. False once right-clicked (hide).</summary>
+    public bool Draw(DayNightView v, long nowMs)
+    {
+        double left = v.Ready ? v.SecondsLeft(nowMs) : 0d;
+        string label = Label(v, left);
+        ImGui.SetNextWindowPos(new Vector2(Px(20f), Px(20f)), ImGuiCond.FirstUseEver);
+        ImGui.PushStyleVar(ImGuiStyleVar.WindowPadding, new Vector2(Px(Pad), Px(Pad)));
+        ImGui.PushStyleVar(ImGuiStyleVar.WindowRounding, Px(Radius));
+        ImFontPtr f = Font(DalvizoUiFont.Label);
+        float h = Px(RowH), size = Fs(f), x = Px(Mark) + Px(Gap);
+        float w = x + f.CalcTextSizeA(size, float.MaxValue, 0f, label).X;
+        ImGui.SetNextWindowSize(new Vector2(w, h) + new Vector2(Px(Pad), Px(Pad)) * 2f);
+        ImGui.Begin(Title, ImGuiWindowFlags.NoTitleBar | ImGuiWindowFlags.NoResize
+            | ImGuiWindowFlags.NoScrollbar | ImGuiWindowFlags.NoFocusOnAppearing);
+        var dl = ImGui.GetWindowDrawList();
+        Vector2 at = ImGui.GetCursorScreenPos();
+        bool day = v.Ready && v.Now.IsDay;
+        uint color = day ? SunColor : MoonColor;
+        string glyph = day ? "\u2600" : "\u263E";
+        Vector2 c = at + new Vector2(Px(Mark) * 0.5f, h * 0.5f);
+        if (HasGlyph(glyph))
+            dl.AddText(f, size, at + new Vector2(0f, (h - size) * 0.5f), color, glyph);
+        else if (day)
+            dl.AddCircleFilled(c, Px(Mark) * 0.4f, color);
+        else
+        {
+            // A crescent: the moon, with the sky's colour cut out of one side.
+            dl.AddCircleFilled(c, Px(Mark) * 0.4f, color);
+            dl.AddCircleFilled(c + new Vector2(Px(3f), -Px(2f)), Px(Mark) * 0.36f, ImGui.GetColorU32(ImGuiCol.WindowBg));
+        }
+        dl.AddText(f, size, at + new Vector2(x, (h - size) * 0.5f), A(ImGui.GetColorU32(ImGuiCol.Text), v.Ready ? 1f : .6f), label);
+        ImGui.InvisibleButton("##daynight", new Vector2(w, h));
+        SafeImGui.SetItemTooltip(Tip(v, left));
+        bool keep = !ImGui.IsItemClicked(ImGuiMouseButton.Right);
+        ImGui.End();
+        ImGui.PopStyleVar(2);
+        return keep;
+    }
+
     /// <summary>hover text: day or night, when it changes, and the real time until then.</summary>
     internal static string Tip(DayNightView v, double left)
     {

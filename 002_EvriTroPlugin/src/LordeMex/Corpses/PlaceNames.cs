@@ -1,94 +1,93 @@
+using EvriTro.Install;
+using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace EvriTro.Plugin.LordeMex.Corpses;
 
-/// <summary>
-/// NavData/locations.json for landblock lookups: which landblocks the file's located rows cover, and the
-/// named dungeon of a landblock. Loaded once, off the calling thread.
-/// </summary>
+/// <summary>Where a landblock is, in words. Read from <c>NavData/locations.json</c> in the core
+/// directory: the blocks the chart maps, and the blocks it lists as dungeons.</summary>
 internal static class PlaceNames
 {
-    // 1 once loading has started (hit or miss); Interlocked so only one caller starts the load task.
+    /// <summary>One parsed sight of the file: which blocks the chart maps, and the dungeons by block.</summary>
+    private sealed record Data(HashSet<uint> MapLandblocks, Dictionary<uint, Dungeon> Dungeons);
+
+    /// <param name="HasEntrance">whether the chart records coordinates for it.</param>
+    internal sealed record Dungeon(string Name, double Ns, double Ew, bool HasEntrance);
+
+    // Swapped whole rather than edited in place: readers on the game's thread see either the old
+    // or the new data, never a half-built one.
+    private static volatile Data _data = new(new HashSet<uint>(), new Dictionary<uint, Dungeon>());
+
+    // Once per process.
     private static int _started;
 
+    /// <summary>Kicks the one parse off, off the game's thread. Until the file lands,
+    /// <see cref="DungeonAt"/> is null and <see cref="IsMapLandblock"/> is false.</summary>
     public static void EnsureLoading()
     {
-        // Exchange returns the old value, so only the first caller sees 0 and starts the task.
         if (Interlocked.Exchange(ref _started, 1) != 0) return;
-        string path = Path.Combine(EvriTro.Install.DalvizoInstallPaths.CoreDir, "NavData", "locations.json");
-        // Until the task finishes, lookups see the empty _data. A missing or unparsable file
-        // leaves it empty.
-        _ = Task.Run(() =>
+        string path = Path.Combine(DalvizoInstallPaths.CoreDir, "NavData", "locations.json");
+        Task.Run(() =>
         {
-            try
-            {
-                // _data is replaced whole, so a reader never sees a half-built set.
-                if (File.Exists(path))
-                    _data = Parse(File.ReadAllText(path));
-            }
-            catch { } // the file is optional
+            try { if (File.Exists(path)) _data = Parse(File.ReadAllText(path)); }
+            catch { /* no file, or an unreadable one — the name just never shows */ }
         });
     }
 
-    /// <summary>Whether any located row of the file lies in this landblock.</summary>
+    /// <summary>Whether the chart covers <paramref name="landblock"/>'s block.</summary>
     public static bool IsMapLandblock(uint landblock) => _data.MapLandblocks.Contains(landblock & 0xFFFFu);
 
-    /// <summary>The named dungeon of a landblock, or null.</summary>
+    /// <summary>The dungeon at <paramref name="landblock"/>, or null when the chart lists none there —
+    /// and null again until the background read has finished.</summary>
     public static Dungeon? DungeonAt(uint landblock) =>
-        _data.Dungeons.TryGetValue(landblock & 0xFFFFu, out var dungeon) ? dungeon : null;
+        _data.Dungeons.TryGetValue(landblock & 0xFFFFu, out Dungeon? d) ? d : null;
 
-    /// <summary>Test seam: load a fixture instead of the installed file.</summary>
+    /// <summary>For tests: install a parsed file synchronously, before anything could race the
+    /// background read.</summary>
     internal static void LoadForTests(string json)
     {
         _data = Parse(json);
-        _started = 1; // else EnsureLoading would read the install's file over the fixture
+        _started = 1;
     }
 
-    static Data Parse(string json)
+    private static Data Parse(string json)
     {
-        HashSet<uint> map = new();
-        Dictionary<uint, Dungeon> dungeons = new();
+        var map = new HashSet<uint>();
+        var dungeons = new Dictionary<uint, Dungeon>();
         using JsonDocument doc = JsonDocument.Parse(json);
-        if (doc.RootElement.TryGetProperty("locations", out JsonElement rows) && rows.ValueKind == JsonValueKind.Array)
-            foreach (JsonElement row in rows.EnumerateArray())
-            {
-                if (row.ValueKind != JsonValueKind.Object) continue;
-                // Str gives "" for a missing or non-string property, so later checks test Length
-                // rather than null.
-                string cell = Str(row, "cell"), type = Str(row, "type"), name = Str(row, "name"), lb = Str(row, "lb");
-                // A single & runs both calls, so ew is always assigned. hasC is true only when
-                // both numbers are present.
-                bool hasC = TryNum(row, "ns", out double ns) & TryNum(row, "ew", out double ew);
-                // Only the first four hex digits of an 8-digit cell count, so "12340005" gives
-                // 0x1234. Lookups mask to 16 bits to match.
-                if (hasC && cell.Length == 8 && uint.TryParse(cell.AsSpan(0, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint landblock))
-                    map.Add(landblock);
-                // only named Dungeon rows name a landblock; the first one wins.
-                if (type == "Dungeon" && name.Length > 0
-                    && uint.TryParse(lb, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint dungeonBlock))
-                    dungeons.TryAdd(dungeonBlock, new Dungeon(name, ns, ew, hasC));
-            }
+        if (!doc.RootElement.TryGetProperty("locations", out JsonElement arr) || arr.ValueKind != JsonValueKind.Array)
+            return new Data(map, dungeons);
+
+        foreach (JsonElement e in arr.EnumerateArray())
+        {
+            if (e.ValueKind != JsonValueKind.Object) continue;
+            string cell = Str(e, "cell");
+            string type = Str(e, "type");
+            string name = Str(e, "name");
+            string lb = Str(e, "lb");
+
+            bool hasEntrance = TryNum(e, "ns", out double ns) & TryNum(e, "ew", out double ew);
+            if (hasEntrance && cell.Length == 8 && uint.TryParse(cell.AsSpan(0, 4), NumberStyles.HexNumber, null, out uint block))
+                map.Add(block);
+
+            if (type == "Dungeon" && name.Length > 0 && uint.TryParse(lb, NumberStyles.HexNumber, null, out uint db))
+                dungeons.TryAdd(db, new Dungeon(name, ns, ew, hasEntrance));
+        }
         return new Data(map, dungeons);
     }
 
-    static string Str(JsonElement e, string name) =>
+    private static string Str(JsonElement e, string name) =>
         e.TryGetProperty(name, out JsonElement v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 
-    static bool TryNum(JsonElement e, string name, out double value)
+    private static bool TryNum(JsonElement e, string name, out double value)
     {
-        bool ok = e.TryGetProperty(name, out JsonElement v) && v.ValueKind == JsonValueKind.Number;
-        value = ok ? v.GetDouble() : 0;
-        return ok;
+        bool has = e.TryGetProperty(name, out JsonElement v) && v.ValueKind == JsonValueKind.Number;
+        value = has ? v.GetDouble() : 0;
+        return has;
     }
-
-    /// <summary>
-    /// volatile, so readers see the task's assignment. It starts empty, so early lookups give false
-    /// or null.
-    /// </summary>
-    static volatile Data _data = new(new HashSet<uint>(), new Dictionary<uint, Dungeon>());
-    private sealed record Data(HashSet<uint> MapLandblocks, Dictionary<uint, Dungeon> Dungeons);
-
-    /// <summary>A dungeon's name and, when the row had them, its coordinates.</summary>
-    internal sealed record Dungeon(string Name, double Ns, double Ew, bool HasEntrance);
 }
