@@ -113,6 +113,13 @@ public sealed unsafe class Client
                 _host.CreateObject(Id(at < 0 ? rest : rest[..at]), at < 0 ? "" : rest[(at + 1)..].Trim());
                 break;
             }
+            case ":die":
+                world.Vitals[0] = 0;
+                _host.RaisePlayerDied();
+                break;
+            case ":open":
+                _host.RaiseContainerOpened(Id(rest));
+                break;
             case ":delete":
                 _host.DeleteObject(Id(rest));
                 break;

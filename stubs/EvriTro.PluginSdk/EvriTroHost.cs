@@ -68,6 +68,12 @@ public sealed unsafe class EvriTroHost
     /// <summary>The game's kill notification (the server's death message of a creature the player killed).</summary>
     public event Action<string>? KillNotice;
 
+    /// <summary>The player died (health reached 0 by a killing blow).</summary>
+    public event Action? PlayerDied;
+
+    /// <summary>The player opened a container (a corpse, a chest).</summary>
+    public event Action<uint>? ContainerOpened;
+
     public event Action<uint>? ObjectCreated;
     public event Action<uint>? ObjectDeleted;
 
@@ -91,9 +97,15 @@ public sealed unsafe class EvriTroHost
 
     public void RaiseKillNotice(string text) => KillNotice?.Invoke(text);
 
+    public void RaisePlayerDied() => PlayerDied?.Invoke();
+
+    public void RaiseContainerOpened(uint id) => ContainerOpened?.Invoke(id);
+
+    /// <summary>An object appears where the player stands.</summary>
     public void CreateObject(uint id, string name)
     {
-        World.Objects[id] = new WorldObject { Id = id, Name = name };
+        var p = World.Player;
+        World.Objects[id] = new WorldObject { Id = id, Name = name, Cell = p?.Cell ?? 0, X = p?.X ?? 0, Y = p?.Y ?? 0, Z = p?.Z ?? 0 };
         ObjectCreated?.Invoke(id);
     }
 
@@ -156,6 +168,27 @@ public sealed unsafe class EvriTroHost
     {
         value = 0;
         return World.Objects.TryGetValue(id, out var o) && o.Props.TryGetValue(key, out value);
+    }
+
+    public bool TryGetPosition(uint id, out uint cell, out float x, out float y, out float z)
+    {
+        var found = World.Objects.TryGetValue(id, out var o);
+        (cell, x, y, z) = found ? (o!.Cell, o.X, o.Y, o.Z) : (0u, 0f, 0f, 0f);
+        return found;
+    }
+
+    /// <summary>The player's heading, compass degrees (0 = north).</summary>
+    public bool TryGetHeading(out float degrees)
+    {
+        degrees = World.Player?.Heading ?? 0;
+        return GetPlayerId() != 0;
+    }
+
+    /// <summary>Selects an object in the game, as a click on it would.</summary>
+    public void SelectObject(uint id)
+    {
+        World.SelectedId = id;
+        Output?.Invoke($"[selected] 0x{id:X8} {World.Objects.GetValueOrDefault(id)?.Name}");
     }
 
     /// <summary>The player's health, stamina and mana, current and maximum.</summary>

@@ -10,6 +10,11 @@ public sealed class WorldObject
     public string Name = "";
     /// <summary>Int and 64-bit properties by key.</summary>
     public Dictionary<uint, long> Props = new();
+    /// <summary>Where it stands: a full cell (landblock in the top 16 bits) and local coordinates.</summary>
+    public uint Cell;
+    public float X, Y, Z;
+    /// <summary>Compass degrees, 0 = north.</summary>
+    public float Heading;
 }
 
 public sealed class World
@@ -21,6 +26,7 @@ public sealed class World
     /// <summary>Health, max health, stamina, max stamina, mana, max mana.</summary>
     public uint[] Vitals = new uint[6];
     /// <summary>The world file's "bot" section (the DalvizoAi bot's state), or null.</summary>
+    public uint SelectedId;
     public JsonObject? Bot;
     /// <summary>The world file's "server" section (the server profile), or null.</summary>
     public JsonObject? Server;
@@ -67,7 +73,13 @@ public sealed class World
 
     private static WorldObject Read(JsonObject o)
     {
-        var obj = new WorldObject { Id = (uint)o["id"]!, Name = (string?)o["name"] ?? "" };
+        var obj = new WorldObject
+        {
+            Id = (uint)o["id"]!, Name = (string?)o["name"] ?? "",
+            Cell = Convert.ToUInt32((string?)o["cell"] ?? "0", 16),
+            X = (float?)o["x"] ?? 0, Y = (float?)o["y"] ?? 0, Z = (float?)o["z"] ?? 0,
+            Heading = (float?)o["heading"] ?? 0,
+        };
         if (o["props"] is JsonObject props)
             foreach (var (key, value) in props)
                 obj.Props[uint.Parse(key)] = (long)value!;

@@ -28,6 +28,31 @@ public class LordeMexTests
         Assert.Contains("[chat] [LordeMex] unknown word 'nonsense' — /rdef help", s.Type("/rdef nonsense"));
     }
 
+    [Fact]
+    public void CorpseRowShowsPlaceAndDistanceSelectsAndIsKept()
+    {
+        const string world = """{"player":{"id":1342177281,"name":"Aldric","props":{"25":50},"cell":"A9B40031","x":100,"y":80}}""";
+        using var s = new Session(world);
+        s.Type("/rdef corpses", ":die", ":chat Your corpse is located at (12.5S, 40.1E).",
+            ":object 0x80001111 Corpse of Aldric", ":tick");
+        s.Host.World.Player!.X = 130;   // 30 m east of the corpse
+        var drawn = s.Type(":draw");
+        Assert.Contains("  12.5S, 40.1E", drawn.Select(l => l.Replace("? ", "")));
+        Assert.Contains("  30 m away, died 0 min ago", drawn);
+        Assert.Contains("[selected] 0x80001111 Corpse of Aldric", s.Type(":click 12.5S"));
+
+        // The record is kept in the plug-in's folder and read at the next start.
+        s.Client.Stop();
+        var lines = new List<string>();
+        var again = new Client.Client(new PluginSdk.EvriTroHost(PluginSdk.World.Parse(world), s.Folder), lines.Add);
+        again.Start();
+        again.Run("/rdef corpses");
+        again.Run(":draw");
+        again.Stop();
+        s.Client.Start();
+        Assert.Contains("  0 m away, died 0 min ago", lines);
+    }
+
     [Theory]
     [InlineData("bars", "unknown word 'bars' — /rdef help")]
     [InlineData("daynight now", "'daynight' takes nothing more; usage: /rdef daynight — show or hide the Day/Night chip")]

@@ -1,4 +1,5 @@
 using EvriTro.Plugin.LordeMex.Clock;
+using EvriTro.Plugin.LordeMex.Corpses;
 using EvriTro.Plugin.LordeMex.Model;
 using EvriTro.Plugin.Shared;
 using EvriTro.PluginSdk;
@@ -12,21 +13,39 @@ internal sealed class LordeMexPlugin
     private readonly CommandReply _reply;
     private readonly DayNightWindow _dayNight;
     private DayNightView _clock = DayNightView.NotReady;
+    private readonly CorpseWatch _corpses;
+    private readonly CorpsesWindow _corpsesWindow;
 
     public LordeMexPlugin(EvriTroHost host)
     {
         _host = host;
         _reply = new CommandReply("[LordeMex]", host.WriteChat, host.Log);
         _dayNight = new DayNightWindow(host);
+        _corpses = new CorpseWatch(host, host.PluginFolder("LordeMex"));
+        _corpsesWindow = new CorpsesWindow(host, row => host.SelectObject(row.ObjectId), row =>
+        {
+            if (row.Record != null) _corpses.Book.Forget(row.Record);
+        });
         host.RegisterCommand(DefCommandParser.Root, OnCommand);
         host.Frame += OnFrame;
+        host.ChatText += _corpses.OnChat;
+        host.PlayerDied += _corpses.OnDied;
+        host.ObjectCreated += _corpses.OnCreated;
+        host.ObjectDeleted += _corpses.OnDeleted;
+        host.ContainerOpened += _corpses.OnOpened;
     }
 
     public void Stop()
     {
         _host.UnregisterCommand(DefCommandParser.Root);
         _host.Frame -= OnFrame;
+        _host.ChatText -= _corpses.OnChat;
+        _host.PlayerDied -= _corpses.OnDied;
+        _host.ObjectCreated -= _corpses.OnCreated;
+        _host.ObjectDeleted -= _corpses.OnDeleted;
+        _host.ContainerOpened -= _corpses.OnOpened;
         _host.RemoveWindow(DayNightWindow.Title);
+        _host.RemoveWindow(CorpsesWindow.Title);
     }
 
     private void OnFrame()
@@ -35,6 +54,7 @@ internal sealed class LordeMexPlugin
         _clock = _host.GetPlayerId() != 0 && _host.TryReadDouble(DerethClock.ClockAddress, out double raw) && DerethClock.IsUsable(raw)
             ? new DayNightView(true, DerethClock.At(raw), nowMs)
             : DayNightView.NotReady;
+        _corpses.Tick();
         _reply.Flush();
     }
 
@@ -48,6 +68,10 @@ internal sealed class LordeMexPlugin
                 {
                     if (!_dayNight.Draw(_clock, Environment.TickCount64)) _host.RemoveWindow(DayNightWindow.Title);
                 }) ? "Day/Night shown." : "Day/Night hidden.");
+                break;
+            case DefVerb.Corpses:
+                _reply.Ok(Toggle(CorpsesWindow.Title, () => _corpsesWindow.Draw(_corpses.View()))
+                    ? "Corpses shown." : "Corpses hidden.");
                 break;
             case DefVerb.Help:
                 _reply.Ok("/rdef words:\n" + string.Join("\n", DefCommandParser.Words.Select(w => w.Usage)));
