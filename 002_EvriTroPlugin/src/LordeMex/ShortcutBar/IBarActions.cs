@@ -2,17 +2,6 @@ using EvriTro.PluginSdk;
 
 namespace EvriTro.Plugin.LordeMex.ShortcutBar;
 
-/// <summary>How a slot's count is coloured.</summary>
-internal enum CountTone
-{
-    /// <summary>
-    /// Plain is the zero value and so the default tone.
-    /// </summary>
-    Plain,
-    InHand,
-    Missing,
-}
-
 /// <summary>What the shortcut bar asks of the plugin.</summary>
 internal interface IBarActions
 {
@@ -25,7 +14,7 @@ internal interface IBarActions
     void ChangeSlotCount(int delta);
     void SetSpell(int number, uint spellId);
     void DropItem(int number, uint objectId);
-    void KeysChanged();
+    void KeysChanged(); // keep the host binds in step with the configured keys
     void ShowWeapons();
     void ShowSettings();
     void Hide();
@@ -39,10 +28,3 @@ internal interface IBarActions
     bool UnbindKey(BarSlot slot, string key, out string message);
 }
 
-/// <summary>What a quantity click does.</summary>
-internal enum QtyClick
-{
-    Split,
-    Give,
-    Buy,
-}
