@@ -1,6 +1,5 @@
 // The example client: a console stand-in for the game client. It loads a world file, starts the
 // DalvizoAi stand-in and the five plug-ins on one host, and takes typed lines (README lists them).
-using System.Runtime.InteropServices;
 using EvriTro.Client;
 using EvriTro.PluginSdk;
 
