@@ -22,7 +22,10 @@ internal sealed class LordeMexPlugin
         _reply = new CommandReply("[LordeMex]", host.WriteChat, host.Log);
         _dayNight = new DayNightWindow(host);
         _corpses = new CorpseWatch(host, host.PluginFolder("LordeMex"));
-        _corpsesWindow = new CorpsesWindow(host, row => host.SelectObject(row.ObjectId), row =>
+        _corpsesWindow = new CorpsesWindow(host, row =>
+        {
+            if (row.ObjectId != 0) host.SelectObject(row.ObjectId);
+        }, row =>
         {
             if (row.Record != null) _corpses.Book.Forget(row.Record);
         });

@@ -8,11 +8,9 @@ internal static class DalvizoInstallPaths
 
     private static string? _coreDir;
 
-    public static string CoreDir => _coreDir ??= From(SystemInstallSettings.Instance);
-
-    internal static string From(IInstallSettingSource settings)
-        => settings.EnvironmentVariable(CoreDirSetting) is { Length: > 0 } env ? env
-            : settings.CurrentUser("CoreDir") is { Length: > 0 } user ? user
-            : settings.LocalMachine("CoreDir") is { Length: > 0 } machine ? machine
-            : AppContext.BaseDirectory;
+    public static string CoreDir => _coreDir ??=
+        SystemInstallSettings.Instance.EnvironmentVariable(CoreDirSetting) is { Length: > 0 } env ? env
+        : SystemInstallSettings.Instance.CurrentUser("CoreDir") is { Length: > 0 } user ? user
+        : SystemInstallSettings.Instance.LocalMachine("CoreDir") is { Length: > 0 } machine ? machine
+        : AppContext.BaseDirectory;
 }

@@ -87,9 +87,9 @@ internal sealed class DayNightWindow
         {
             // A crescent: the moon, with the sky's colour cut out of one side.
             dl.AddCircleFilled(c, Px(Mark) * 0.4f, color);
-            dl.AddCircleFilled(c + new Vector2(Px(3f), -Px(2f)), Px(Mark) * 0.36f, ImGui.GetColorU32(ImGuiCol.WindowBg));
+            dl.AddCircleFilled(c + new Vector2(Px(3f), -Px(2f)), Px(Mark) * 0.36f, Background);
         }
-        dl.AddText(f, size, at + new Vector2(x, (h - size) * 0.5f), A(ImGui.GetColorU32(ImGuiCol.Text), v.Ready ? 1f : .6f), label);
+        dl.AddText(f, size, at + new Vector2(x, (h - size) * 0.5f), A(Text, v.Ready ? 1f : .6f), label);
         ImGui.InvisibleButton("##daynight", new Vector2(w, h));
         SafeImGui.SetItemTooltip(Tip(v, left));
         bool keep = !ImGui.IsItemClicked(ImGuiMouseButton.Right);
