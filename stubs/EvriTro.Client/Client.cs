@@ -25,6 +25,7 @@ public sealed unsafe class Client
     public void Start()
     {
         DalvizoAi.Hub.Start(_host);
+        DalvizoAi.Profile.Start(_host);
         EvriTro.Plugin.ElvaTo.PluginExports.Start(_host);
         EvriTro.Plugin.LordeMex.PluginExports.Start(_host);
         EvriTro.Plugin.BrivoVo.PluginExports.Start(_host);
@@ -40,6 +41,7 @@ public sealed unsafe class Client
         EvriTro.Plugin.LordeMex.PluginExports.Stop();
         EvriTro.Plugin.ElvaTo.PluginExports.Stop();
         DalvizoAi.Hub.Stop(_host);
+        DalvizoAi.Profile.Stop(_host);
     }
 
     /// <summary>Carries out one typed line; false on :quit.</summary>
@@ -122,6 +124,13 @@ public sealed unsafe class Client
                 break;
             case ":delete":
                 _host.DeleteObject(Id(rest));
+                break;
+            case ":select":
+                world.PreviousSelectedId = world.SelectedId;
+                world.SelectedId = rest.Length == 0 ? 0 : Id(rest);
+                break;
+            case ":key":
+                if (!_host.PressKey(rest)) _print("[client] nothing is bound to " + rest);
                 break;
             case ":logout":
                 world.LoggedIn = false;

@@ -3,7 +3,7 @@
 // applies what a call asks, and raises the events the client's typed lines ask for.
 namespace EvriTro.PluginSdk;
 
-public sealed unsafe class EvriTroHost
+public sealed unsafe partial class EvriTroHost
 {
     private readonly Dictionary<string, Action<string>> _commands = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<(string Plugin, string Name, uint Version), nint> _interfaces = new();

@@ -15,7 +15,15 @@ public sealed class WorldObject
     public float X, Y, Z;
     /// <summary>Compass degrees, 0 = north.</summary>
     public float Heading;
+    /// <summary>The container that holds it (0 none) and who wields it (0 none).</summary>
+    public uint Container, Wielder;
+    public uint Bitfield;
+    /// <summary>A creature that refuses what it is given.</summary>
+    public bool Refuses;
 }
+
+/// <summary>A spell the character knows: its name and whether it is cast on oneself.</summary>
+public sealed record WorldSpell(uint Id, string Name, bool Self);
 
 public sealed class World
 {
@@ -26,7 +34,19 @@ public sealed class World
     /// <summary>Health, max health, stamina, max stamina, mana, max mana.</summary>
     public uint[] Vitals = new uint[6];
     /// <summary>The world file's "bot" section (the DalvizoAi bot's state), or null.</summary>
-    public uint SelectedId;
+    public uint SelectedId, PreviousSelectedId;
+    /// <summary>The container (a chest) the player has open, 0 none.</summary>
+    public uint OpenContainer;
+    /// <summary>The open vendor (0 none), its currency and stock.</summary>
+    public uint VendorId;
+    public string Currency = "Pyreals";
+    public readonly List<VendorItem> VendorStock = new();
+    public readonly List<WorldSpell> Spells = new();
+    /// <summary>The client's queued heavy work, and whether the character is mid-animation.</summary>
+    public int BusyCount;
+    public bool Animating;
+    public int CombatMode = 1;
+    public long FreeBurden = 100_000;
     public JsonObject? Bot;
     /// <summary>The world file's "server" section (the server profile), or null.</summary>
     public JsonObject? Server;
@@ -53,7 +73,20 @@ public sealed class World
             Bot = root["bot"]?.AsObject(),
             Server = root["server"]?.AsObject(),
             Clock = (double?)root["clock"],
+            SelectedId = (uint?)root["selected"] ?? 0,
+            OpenContainer = (uint?)root["open"] ?? 0,
+            FreeBurden = (long?)root["freeBurden"] ?? 100_000,
         };
+        if (root["vendor"] is JsonObject vendor)
+        {
+            w.VendorId = (uint)vendor["id"]!;
+            w.Currency = (string?)vendor["currency"] ?? w.Currency;
+            foreach (var i in (vendor["items"] as JsonArray ?? new()).OfType<JsonObject>())
+                w.VendorStock.Add(new VendorItem { ObjectId = (uint)i["id"]!, Name = (string?)i["name"] ?? "",
+                    StackSize = (int?)i["stack"] ?? 1, Price = (long?)i["price"] ?? 0, Burden = (int?)i["burden"] ?? 0 });
+        }
+        foreach (var sp in (root["spells"] as JsonArray ?? new()).OfType<JsonObject>())
+            w.Spells.Add(new WorldSpell((uint)sp["id"]!, (string?)sp["name"] ?? "", (string?)sp["target"] == "self"));
         if (root["player"] is JsonObject p)
         {
             var player = Read(p);
@@ -79,6 +112,8 @@ public sealed class World
             Cell = Convert.ToUInt32((string?)o["cell"] ?? "0", 16),
             X = (float?)o["x"] ?? 0, Y = (float?)o["y"] ?? 0, Z = (float?)o["z"] ?? 0,
             Heading = (float?)o["heading"] ?? 0,
+            Container = (uint?)o["container"] ?? 0, Wielder = (uint?)o["wielder"] ?? 0,
+            Bitfield = (uint?)o["bitfield"] ?? 0, Refuses = (bool?)o["refuses"] ?? false,
         };
         if (o["props"] is JsonObject props)
             foreach (var (key, value) in props)

@@ -1,6 +1,8 @@
 using EvriTro.Plugin.LordeMex.Clock;
 using EvriTro.Plugin.LordeMex.Corpses;
 using EvriTro.Plugin.LordeMex.Model;
+using EvriTro.Plugin.LordeMex.Quantity;
+using EvriTro.Plugin.LordeMex.ShortcutBar;
 using EvriTro.Plugin.Shared;
 using EvriTro.PluginSdk;
 
@@ -15,6 +17,10 @@ internal sealed class LordeMexPlugin
     private DayNightView _clock = DayNightView.NotReady;
     private readonly CorpseWatch _corpses;
     private readonly CorpsesWindow _corpsesWindow;
+    private readonly QuantityController _qty = new();
+    private readonly HostQtyWorld _qtyWorld;
+    private readonly QuantityPanel _qtyPanel = new();
+    private uint _playerId;
 
     public LordeMexPlugin(EvriTroHost host)
     {
@@ -29,6 +35,10 @@ internal sealed class LordeMexPlugin
         {
             if (row.Record != null) _corpses.Book.Forget(row.Record);
         });
+        _qtyWorld = new HostQtyWorld(host);
+        _playerId = host.GetPlayerId();
+        _qty.Report = (ok, text) => _reply.Say(ok, text);
+        host.AddWindow(QuantityPanel.Title, DrawQuantity);
         host.RegisterCommand(DefCommandParser.Root, OnCommand);
         host.Frame += OnFrame;
         host.ChatText += _corpses.OnChat;
@@ -49,6 +59,7 @@ internal sealed class LordeMexPlugin
         _host.ContainerOpened -= _corpses.OnOpened;
         _host.RemoveWindow(DayNightWindow.Title);
         _host.RemoveWindow(CorpsesWindow.Title);
+        _host.RemoveWindow(QuantityPanel.Title);
     }
 
     private void OnFrame()
@@ -58,6 +69,12 @@ internal sealed class LordeMexPlugin
             ? new DayNightView(true, DerethClock.At(raw), nowMs)
             : DayNightView.NotReady;
         _corpses.Tick();
+        if (_host.GetPlayerId() != _playerId)
+        {
+            _playerId = _host.GetPlayerId();
+            _qty.Reset();
+        }
+        _qty.Tick(_qtyWorld);
         _reply.Flush();
     }
 
@@ -76,6 +93,18 @@ internal sealed class LordeMexPlugin
                 _reply.Ok(Toggle(CorpsesWindow.Title, () => _corpsesWindow.Draw(_corpses.View()))
                     ? "Corpses shown." : "Corpses hidden.");
                 break;
+            case DefVerb.Quantity:
+                _qty.SetBox(_qtyWorld, c.Amount);
+                break;
+            case DefVerb.Split:
+                _qty.Split(_qtyWorld, c.Amount, c.Text);
+                break;
+            case DefVerb.Give:
+                _qty.Give(_qtyWorld, c.Amount);
+                break;
+            case DefVerb.Buy:
+                _qty.Buy(_qtyWorld, c.Amount, c.Text);
+                break;
             case DefVerb.Help:
                 _reply.Ok("/rdef words:\n" + string.Join("\n", DefCommandParser.Words.Select(w => w.Usage)));
                 break;
@@ -84,6 +113,21 @@ internal sealed class LordeMexPlugin
                 break;
         }
         _reply.Flush();
+    }
+
+    /// <summary>The quantity panel, while a stack or a vendor's item is selected.</summary>
+    private void DrawQuantity()
+    {
+        if (_qty.View(_qtyWorld) is not { } view) return;
+        _qtyPanel.Draw(view, _qty.Value, _qty.StatusAt(_qtyWorld.NowMs), click =>
+        {
+            switch (click)
+            {
+                case QtyClick.Split: _qty.Split(_qtyWorld, null, view.Target?.Label ?? ""); break;
+                case QtyClick.Give: _qty.Give(_qtyWorld, null); break;
+                case QtyClick.Buy: _qty.Buy(_qtyWorld, null, null); break;
+            }
+        });
     }
 
     /// <summary>Shows the window if hidden, else hides it; true when now shown.</summary>

@@ -1,0 +1,212 @@
+// Stand-in for the game client's SDK, continued: the inventory, selection, vendor, use, spell and
+// key-bind members, applied to the in-memory World as the game would (a split makes a new stack, a
+// give takes the stack away or is refused, a buy puts the items in the main pack).
+namespace EvriTro.PluginSdk;
+
+public sealed unsafe partial class EvriTroHost
+{
+    public const uint StackSize = 12, MaxStackSize = 11, ItemsCapacity = 6, CoinValue = 20;
+
+    /// <summary>The error the game answers a give with when the target won't take it.</summary>
+    public const uint ErrorRefused = 0x2B;
+
+    private int _refusalSeq, _tradeRequest, _useDoneSeq;
+    private (uint Error, uint EventType, uint ObjectId) _lastRefusal;
+    private VendorTradeStatus? _trade;
+    private readonly Dictionary<string, string> _binds = new(StringComparer.OrdinalIgnoreCase);
+
+    // ------------------------------------------------------------- containers
+
+    public bool HasGetContainerContents => true;
+
+    /// <summary>The ids a container holds (items, wielded items and packs), up to the buffer's length.</summary>
+    public int GetContainerContents(uint container, uint[] buffer)
+    {
+        int n = 0;
+        foreach (var o in World.Objects.Values)
+            if (o.Id != container && (o.Container == container || o.Wielder == container && container != 0))
+            {
+                if (n < buffer.Length) buffer[n] = o.Id;
+                n++;
+            }
+        return n;
+    }
+
+    public bool TryGetObjectOwnershipInfo(uint id, out uint container, out uint wielder, out uint owner)
+    {
+        var found = World.Objects.TryGetValue(id, out var o);
+        container = o?.Container ?? 0;
+        wielder = o?.Wielder ?? 0;
+        owner = container != 0 && World.Objects.TryGetValue(container, out var c) && c.Container != 0 ? c.Container : container;
+        return found;
+    }
+
+    public bool TryGetObjectBitfield(uint id, out uint bitfield)
+    {
+        bitfield = World.Objects.GetValueOrDefault(id)?.Bitfield ?? 0;
+        return World.Objects.ContainsKey(id);
+    }
+
+    public bool Exists(uint id) => World.Objects.ContainsKey(id);
+
+    // ------------------------------------------------------------- selection
+
+    public uint GetSelectedId() => World.SelectedId;
+
+    public uint GetPreviousSelectedId() => World.PreviousSelectedId;
+
+    public uint OpenContainerId => World.OpenContainer;
+
+    // ------------------------------------------------------------- split, give and refusals
+
+    public int RefusalSeq => _refusalSeq;
+
+    public bool TryGetLastRefusal(out uint error, out uint eventType, out uint objectId)
+    {
+        (error, eventType, objectId) = _lastRefusal;
+        return _refusalSeq != 0;
+    }
+
+    private void Refuse(uint error, uint eventType, uint objectId)
+    {
+        _lastRefusal = (error, eventType, objectId);
+        _refusalSeq++;
+    }
+
+    /// <summary>Moves n of a stack into a container as a new stack.</summary>
+    public bool SplitStack(uint id, uint into, int n)
+    {
+        if (!World.Objects.TryGetValue(id, out var o) || !o.Props.TryGetValue(StackSize, out long stack) || n < 1 || n >= stack)
+            return false;
+        o.Props[StackSize] = stack - n;
+        uint newId = World.Objects.Keys.Max() + 1;
+        World.Objects[newId] = new WorldObject { Id = newId, Name = o.Name, Container = into, Bitfield = o.Bitfield,
+            Props = new Dictionary<uint, long>(o.Props) { [StackSize] = n } };
+        ObjectCreated?.Invoke(newId);
+        return true;
+    }
+
+    /// <summary>Gives n of a stack (0 = all of it) to a creature; one that refuses raises a refusal.</summary>
+    public bool GiveObject(uint id, uint to, int n)
+    {
+        if (!World.Objects.TryGetValue(id, out var o) || !World.Objects.TryGetValue(to, out var target)) return false;
+        if (target.Refuses)
+        {
+            Refuse(ErrorRefused, 0, id);
+            return true;
+        }
+        long stack = o.Props.GetValueOrDefault(StackSize, 1);
+        if (n == 0 || n >= stack)
+            DeleteObject(id);
+        else
+            o.Props[StackSize] = stack - n;
+        return true;
+    }
+
+    // ------------------------------------------------------------- vendor
+
+    /// <summary>How much more burden the player can carry.</summary>
+    public long FreeBurden() => World.FreeBurden;
+
+    public bool TryGetVendor(out VendorInfo info)
+    {
+        info = new VendorInfo { VendorId = World.VendorId, TradingAvailable = true, Currency = World.Currency,
+            Funds = World.Player?.Props.GetValueOrDefault(CoinValue) ?? 0 };
+        return World.VendorId != 0;
+    }
+
+    public IReadOnlyList<VendorItem> GetVendorItems() => World.VendorStock;
+
+    /// <summary>Buys n of a row: the coins go, the items arrive in the main pack; 0 when refused at once.</summary>
+    public uint BuyFromVendor(uint vendorId, uint itemId, int n)
+    {
+        var item = World.VendorStock.FirstOrDefault(i => i.ObjectId == itemId);
+        var player = World.Player;
+        uint request = (uint)++_tradeRequest;
+        if (vendorId != World.VendorId || item == null || player == null || n < 1)
+            return 0;
+        long cost = item.Price * n, funds = player.Props.GetValueOrDefault(CoinValue);
+        if (cost > funds)
+        {
+            _trade = new VendorTradeStatus { RequestId = request, State = VendorTradeState.RejectedLocally, Message = "You haven't enough coin." };
+            return 0;
+        }
+        player.Props[CoinValue] = funds - cost;
+        uint newId = World.Objects.Keys.Max() + 1;
+        World.Objects[newId] = new WorldObject { Id = newId, Name = item.Name, Container = player.Id,
+            Props = { [StackSize] = n, [MaxStackSize] = item.StackSize } };
+        ObjectCreated?.Invoke(newId);
+        _trade = new VendorTradeStatus { RequestId = request, State = VendorTradeState.Completed, Result = VendorTradeResult.Success, Estimate = cost };
+        return request;
+    }
+
+    public bool TryGetTradeStatus(out VendorTradeStatus status)
+    {
+        status = _trade ?? default;
+        return _trade.HasValue;
+    }
+
+    // ------------------------------------------------------------- using things
+
+    public int BusyCount => World.BusyCount;
+
+    public bool Animating => World.Animating;
+
+    public int CombatMode => World.CombatMode;
+
+    /// <summary>Counts the player's actions that settled; each use settles at once here.</summary>
+    public int UseDoneSeq => _useDoneSeq;
+
+    /// <summary>Uses an object: one that fits a slot is wielded, anything else is used.</summary>
+    public bool UseObject(uint id)
+    {
+        if (!World.Objects.TryGetValue(id, out var o) || World.Player is not { } player) return false;
+        if (o.Props.GetValueOrDefault(9u) != 0)   // valid locations: it is worn or wielded
+        {
+            o.Wielder = player.Id;
+            o.Container = 0;
+            Output?.Invoke($"[game] you wield the {o.Name}");
+        }
+        else
+            Output?.Invoke($"[game] you use the {o.Name}");
+        _useDoneSeq++;
+        return true;
+    }
+
+    public bool UseObjectOn(uint id, uint target)
+    {
+        if (!World.Objects.TryGetValue(id, out var o) || !World.Objects.TryGetValue(target, out var t)) return false;
+        Output?.Invoke($"[game] you use the {o.Name} on {(target == World.PlayerId ? "yourself" : t.Name)}");
+        _useDoneSeq++;
+        return true;
+    }
+
+    public bool SetCombatMode(int mode)
+    {
+        World.CombatMode = mode;
+        return true;
+    }
+
+    public IReadOnlyList<WorldSpell> KnownSpells() => World.Spells;
+
+    public bool CastSpell(uint target, uint spellId)
+    {
+        var spell = World.Spells.FirstOrDefault(s => s.Id == spellId);
+        if (spell == null || !World.Objects.TryGetValue(target, out var t)) return false;
+        Output?.Invoke($"[game] you cast {spell.Name} on {(target == World.PlayerId ? "yourself" : t.Name)}");
+        _useDoneSeq++;
+        return true;
+    }
+
+    // ------------------------------------------------------------- key binds
+
+    /// <summary>Binds a key to a command line; the client runs it when the key is pressed.</summary>
+    public void BindKey(string key, string command) => _binds[key] = command;
+
+    public bool UnbindKey(string key) => _binds.Remove(key);
+
+    public string? BoundCommand(string key) => _binds.GetValueOrDefault(key);
+
+    /// <summary>The key is pressed: its bound command runs; false when none is bound.</summary>
+    public bool PressKey(string key) => _binds.TryGetValue(key, out var command) && RunCommand(command);
+}
