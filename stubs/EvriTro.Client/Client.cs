@@ -26,6 +26,7 @@ public sealed unsafe class Client
     {
         DalvizoAi.Hub.Start(_host);
         DalvizoAi.Profile.Start(_host);
+        DalvizoAi.Activity.Start(_host);
         EvriTro.Plugin.ElvaTo.PluginExports.Start(_host);
         EvriTro.Plugin.LordeMex.PluginExports.Start(_host);
         EvriTro.Plugin.BrivoVo.PluginExports.Start(_host);
@@ -42,6 +43,7 @@ public sealed unsafe class Client
         EvriTro.Plugin.ElvaTo.PluginExports.Stop();
         DalvizoAi.Hub.Stop(_host);
         DalvizoAi.Profile.Stop(_host);
+        DalvizoAi.Activity.Stop(_host);
     }
 
     /// <summary>Carries out one typed line; false on :quit.</summary>

@@ -154,6 +154,13 @@ public sealed unsafe partial class EvriTroHost
 
     public int CombatMode => World.CombatMode;
 
+    /// <summary>Drops the client's count of queued work.</summary>
+    public bool ClearBusyCount()
+    {
+        World.BusyCount = 0;
+        return true;
+    }
+
     /// <summary>Counts the player's actions that settled; each use settles at once here.</summary>
     public int UseDoneSeq => _useDoneSeq;
 

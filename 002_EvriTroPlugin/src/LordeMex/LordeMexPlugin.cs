@@ -3,6 +3,10 @@ using EvriTro.Plugin.LordeMex.Corpses;
 using EvriTro.Plugin.LordeMex.Model;
 using EvriTro.Plugin.LordeMex.Quantity;
 using EvriTro.Plugin.LordeMex.ShortcutBar;
+using EvriTro.Plugin.LordeMex.Ui;
+using EvriTro.Plugin.LordeMex.Use;
+using EvriTro.Plugin.LordeMex.Views;
+using ImGuiNET;
 using EvriTro.Plugin.Shared;
 using EvriTro.PluginSdk;
 
@@ -21,6 +25,11 @@ internal sealed class LordeMexPlugin
     private readonly HostQtyWorld _qtyWorld;
     private readonly QuantityPanel _qtyPanel = new();
     private uint _playerId;
+    private readonly DefSession _session;
+    private readonly SlotEditor _editor;
+    private readonly SlotUse _use;
+
+    public const string SettingsTitle = "LordeMex Settings";
 
     public LordeMexPlugin(EvriTroHost host)
     {
@@ -39,6 +48,10 @@ internal sealed class LordeMexPlugin
         _playerId = host.GetPlayerId();
         _qty.Report = (ok, text) => _reply.Say(ok, text);
         host.AddWindow(QuantityPanel.Title, DrawQuantity);
+        SpellTable.Host = host;
+        _session = new DefSession(host, _reply, host.PluginFolder("LordeMex"));
+        _editor = new SlotEditor(_session);
+        _use = new SlotUse(new HostDefWorld(host), _session);
         host.RegisterCommand(DefCommandParser.Root, OnCommand);
         host.Frame += OnFrame;
         host.ChatText += _corpses.OnChat;
@@ -60,6 +73,9 @@ internal sealed class LordeMexPlugin
         _host.RemoveWindow(DayNightWindow.Title);
         _host.RemoveWindow(CorpsesWindow.Title);
         _host.RemoveWindow(QuantityPanel.Title);
+        _host.RemoveWindow(SettingsTitle);
+        foreach (var key in _session.Data.Keys.Keys) _host.UnbindKey(key);
+        SpellTable.Host = null;
     }
 
     private void OnFrame()
@@ -75,6 +91,7 @@ internal sealed class LordeMexPlugin
             _qty.Reset();
         }
         _qty.Tick(_qtyWorld);
+        _use.Observe();
         _reply.Flush();
     }
 
@@ -105,6 +122,31 @@ internal sealed class LordeMexPlugin
             case DefVerb.Buy:
                 _qty.Buy(_qtyWorld, c.Amount, c.Text);
                 break;
+            case DefVerb.Use:
+                var (ok, text) = c.Text.Length > 0 ? _use.Use(c.Text) : _use.Use(c.Slot);
+                _reply.Say(ok, text);
+                break;
+            case DefVerb.Set:
+                _reply.Ok(_session.SetFromSelected(c.Slot));
+                break;
+            case DefVerb.Clear:
+                _reply.Ok(_session.ClearSlot(c.Slot));
+                break;
+            case DefVerb.Slots:
+                _reply.Ok(_session.SetSlotCount(c.Slot));
+                break;
+            case DefVerb.Spell:
+                _reply.Ok(_session.SetSpell(c.Slot, c.Text));
+                break;
+            case DefVerb.Bind:
+                _reply.Ok(_session.BindKey(c.Slot, c.Text));
+                break;
+            case DefVerb.Unbind:
+                _reply.Ok(_session.UnbindKey(c.Slot));
+                break;
+            case DefVerb.Settings:
+                _reply.Ok(Toggle(SettingsTitle, DrawSettings) ? "Settings shown." : "Settings hidden.");
+                break;
             case DefVerb.Help:
                 _reply.Ok("/rdef words:\n" + string.Join("\n", DefCommandParser.Words.Select(w => w.Usage)));
                 break;
@@ -113,6 +155,23 @@ internal sealed class LordeMexPlugin
                 break;
         }
         _reply.Flush();
+    }
+
+    /// <summary>The settings window; its Hotkeys tab is the slot editor.</summary>
+    private void DrawSettings()
+    {
+        ImGui.SetNextWindowPos(new System.Numerics.Vector2(40f, 140f), ImGuiCond.FirstUseEver);
+        ImGui.SetNextWindowSize(new System.Numerics.Vector2(560f, 520f), ImGuiCond.FirstUseEver);
+        if (ImGui.Begin(SettingsTitle) && ImGui.BeginTabBar("##settings"))
+        {
+            if (ImGui.BeginTabItem("Hotkeys"))
+            {
+                _editor.Draw(new UiWindow(_session.IconsAvailable), _session.Items());
+                ImGui.EndTabItem();
+            }
+            ImGui.EndTabBar();
+        }
+        ImGui.End();
     }
 
     /// <summary>The quantity panel, while a stack or a vendor's item is selected.</summary>

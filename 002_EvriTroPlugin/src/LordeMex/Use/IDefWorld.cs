@@ -17,11 +17,15 @@ internal interface IDefWorld
     /// <summary>Queued plus mid-flight heavy client work.</summary>
     int BusyCount { get; }
     bool Animating { get; }
+    /// <summary>
+    /// These three are nullable, so callers must handle a third answer besides yes and no.
+    /// </summary>
     bool? BotWaitingOnServer { get; }   // null = unknown
     bool? BotMacroRunning { get; }
     bool? BotPaced { get; }
     bool HoldBot(uint ms);
     void ReleaseBot();             // drop our hold now
+    bool ClearBusyCount();
 
     /// <summary>The generation of the latest own action to settle, and (against a seq taken before
     /// the action) the code it settled to: 0 means it took effect.</summary>
