@@ -92,6 +92,23 @@ public sealed unsafe class Client
                 Frame(word == ":click" ? 0 : 1);
                 Frame();
                 break;
+            case ":type":
+            {
+                // ":type <label>: <text>" clicks the input field that label names, types, and presses Enter.
+                int colon = rest.IndexOf(": ", StringComparison.Ordinal);
+                if (colon < 0 || (_screen.Drawn.Count == 0 ? null : _screen.Find(rest[..colon])) is not { } label)
+                {
+                    _print("[client] usage: :type <drawn label>: <text>");
+                    break;
+                }
+                _mouse = label - new System.Numerics.Vector2(40, 0);   // inside the field, left of its label
+                Frame(0);
+                Frame();
+                Frame(typed: rest[(colon + 2)..]);
+                Frame(enter: true);
+                Frame();
+                break;
+            }
             case ":chat":
                 _host.RaiseChat(rest);
                 break;
@@ -113,8 +130,10 @@ public sealed unsafe class Client
             }
             case ":object":
             {
+                // ":object <id>[@<container>] <name>": at the player's feet, or into a container.
                 int at = rest.IndexOf(' ');
-                _host.CreateObject(Id(at < 0 ? rest : rest[..at]), at < 0 ? "" : rest[(at + 1)..].Trim());
+                var ids = (at < 0 ? rest : rest[..at]).Split('@');
+                _host.CreateObject(Id(ids[0]), at < 0 ? "" : rest[(at + 1)..].Trim(), ids.Length > 1 ? Id(ids[1]) : 0);
                 break;
             }
             case ":die":
@@ -151,10 +170,10 @@ public sealed unsafe class Client
     }
 
     /// <summary>One frame: the plug-ins tick, then their windows draw.</summary>
-    private void Frame(int downButton = -1)
+    private void Frame(int downButton = -1, string typed = "", bool enter = false)
     {
         _host.RunFrame();
-        _screen.Frame(_host.DrawWindows, _mouse, downButton);
+        _screen.Frame(_host.DrawWindows, _mouse, downButton, typed, enter);
     }
 
     private static uint Id(string text) => text.StartsWith("0x", StringComparison.OrdinalIgnoreCase)

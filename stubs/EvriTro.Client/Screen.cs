@@ -37,12 +37,14 @@ public sealed unsafe class Screen
     }
 
     /// <summary>One frame: the mouse as given, the windows drawn, the text read back.</summary>
-    public void Frame(Action draw, Vector2 mouse, int downButton = -1)
+    public void Frame(Action draw, Vector2 mouse, int downButton = -1, string typed = "", bool enter = false)
     {
         var io = ImGui.GetIO();
         io.DeltaTime = 1f / 60f;
         io.MousePos = mouse;
         for (int b = 0; b < 3; b++) io.MouseDown[b] = b == downButton;
+        foreach (char c in typed) io.AddInputCharacter(c);
+        io.AddKeyEvent(ImGuiKey.Enter, enter);
         ImGui.NewFrame();
         draw();
         ImGui.Render();

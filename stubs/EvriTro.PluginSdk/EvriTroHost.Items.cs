@@ -23,7 +23,7 @@ public sealed unsafe partial class EvriTroHost
     public int GetContainerContents(uint container, uint[] buffer)
     {
         int n = 0;
-        foreach (var o in World.Objects.Values)
+        foreach (var o in World.Objects.Values.OrderBy(o => o.Place))
             if (o.Id != container && (o.Container == container || o.Wielder == container && container != 0))
             {
                 if (n < buffer.Length) buffer[n] = o.Id;
@@ -48,6 +48,81 @@ public sealed unsafe partial class EvriTroHost
     }
 
     public bool Exists(uint id) => World.Objects.ContainsKey(id);
+
+    public bool TryGetItemType(uint id, out uint type)
+    {
+        type = (uint)(World.Objects.GetValueOrDefault(id)?.Props.GetValueOrDefault(1u) ?? 0);
+        return World.Objects.ContainsKey(id);
+    }
+
+    public bool HasGetObjectOwnershipInfo => true;
+    public bool HasGetObjectWielderInfo => true;
+    public bool HasGetObjectBitfield => true;
+    public bool HasGetObjectWcid => true;
+
+    public bool TryGetObjectWielderInfo(uint id, out uint wielder, out uint slot)
+    {
+        wielder = World.Objects.GetValueOrDefault(id)?.Wielder ?? 0;
+        slot = 0;
+        return World.Objects.ContainsKey(id);
+    }
+
+    /// <summary>The kind of thing it is: here the name stands for it.</summary>
+    public bool TryGetObjectWcid(uint id, out uint wcid)
+    {
+        wcid = World.Objects.TryGetValue(id, out var o) ? (uint)o.Name.GetHashCode() & 0x7FFFFFFF : 0;
+        return wcid != 0;
+    }
+
+    public bool HasContainerOrder => World.ContainerOrder;
+
+    /// <summary>A container's slot order, or (packColumn) the player's pack column: its packs in order.</summary>
+    public bool TryGetContainerOrder(uint container, bool packColumn, ref uint[]? order, out int count)
+    {
+        count = 0;
+        if (!World.ContainerOrder || packColumn && !World.PackColumn) return false;
+        var ids = World.Objects.Values.Where(o => o.Container == container && o.Wielder == 0
+                && packColumn == o.Props.GetValueOrDefault(ItemsCapacity) > 0)
+            .OrderBy(o => o.Place).Select(o => o.Id).ToArray();
+        if (order == null || order.Length < ids.Length) order = new uint[Math.Max(ids.Length, 16)];
+        ids.CopyTo(order, 0);
+        count = ids.Length;
+        return true;
+    }
+
+    /// <summary>Moves an item into a container at a place in its slot order. An item marked to
+    /// refuse is refused once (an inventory save failure naming it).</summary>
+    public bool MoveObject(uint id, uint container, int placement)
+    {
+        if (!World.Objects.TryGetValue(id, out var o) || !World.Objects.ContainsKey(container)) return false;
+        if (o.Refuses)
+        {
+            o.Refuses = false;
+            Refuse(0, 160, id);
+            return true;
+        }
+        // Packs keep their own column: the place counts among the other items.
+        var order = World.Objects.Values.Where(x => x.Container == container && x.Id != id
+            && x.Props.GetValueOrDefault(ItemsCapacity) == 0).OrderBy(x => x.Place).ToList();
+        order.Insert(Math.Clamp(placement, 0, order.Count), o);
+        o.Container = container;
+        o.Wielder = 0;
+        for (int i = 0; i < order.Count; i++) order[i].Place = i;
+        return true;
+    }
+
+    /// <summary>Joins a stack into another of its kind, up to the most a stack holds.</summary>
+    public bool MergeStack(uint from, uint into)
+    {
+        if (!World.Objects.TryGetValue(from, out var a) || !World.Objects.TryGetValue(into, out var b) || a.Name != b.Name)
+            return false;
+        long room = Math.Max(0, b.Props.GetValueOrDefault(MaxStackSize, 1) - b.Props.GetValueOrDefault(StackSize, 1));
+        long moved = Math.Min(room, a.Props.GetValueOrDefault(StackSize, 1));
+        b.Props[StackSize] = b.Props.GetValueOrDefault(StackSize, 1) + moved;
+        if (moved >= a.Props.GetValueOrDefault(StackSize, 1)) DeleteObject(from);
+        else a.Props[StackSize] = a.Props.GetValueOrDefault(StackSize, 1) - moved;
+        return true;
+    }
 
     // ------------------------------------------------------------- selection
 

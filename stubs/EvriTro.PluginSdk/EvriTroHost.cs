@@ -101,11 +101,12 @@ public sealed unsafe partial class EvriTroHost
 
     public void RaiseContainerOpened(uint id) => ContainerOpened?.Invoke(id);
 
-    /// <summary>An object appears where the player stands.</summary>
-    public void CreateObject(uint id, string name)
+    /// <summary>An object appears where the player stands, or in a container (its last place).</summary>
+    public void CreateObject(uint id, string name, uint container = 0)
     {
         var p = World.Player;
-        World.Objects[id] = new WorldObject { Id = id, Name = name, Cell = p?.Cell ?? 0, X = p?.X ?? 0, Y = p?.Y ?? 0, Z = p?.Z ?? 0 };
+        World.Objects[id] = new WorldObject { Id = id, Name = name, Cell = p?.Cell ?? 0, X = p?.X ?? 0, Y = p?.Y ?? 0, Z = p?.Z ?? 0,
+            Container = container, Place = World.Objects.Count };
         ObjectCreated?.Invoke(id);
     }
 

@@ -18,6 +18,8 @@ public sealed class WorldObject
     /// <summary>The container that holds it (0 none) and who wields it (0 none).</summary>
     public uint Container, Wielder;
     public uint Bitfield;
+    /// <summary>Its place among its container's contents (the container's slot order).</summary>
+    public int Place;
     /// <summary>A creature that refuses what it is given.</summary>
     public bool Refuses;
 }
@@ -47,6 +49,8 @@ public sealed class World
     public bool Animating;
     public int CombatMode = 1;
     public long FreeBurden = 100_000;
+    /// <summary>Whether the client has slot orders, and the player's pack column.</summary>
+    public bool ContainerOrder = true, PackColumn = true;
     public JsonObject? Bot;
     /// <summary>The world file's "server" section (the server profile), or null.</summary>
     public JsonObject? Server;
@@ -76,6 +80,8 @@ public sealed class World
             SelectedId = (uint?)root["selected"] ?? 0,
             OpenContainer = (uint?)root["open"] ?? 0,
             FreeBurden = (long?)root["freeBurden"] ?? 100_000,
+            ContainerOrder = (bool?)root["containerOrder"] ?? true,
+            PackColumn = (bool?)root["packColumn"] ?? true,
         };
         if (root["vendor"] is JsonObject vendor)
         {
@@ -99,6 +105,7 @@ public sealed class World
             foreach (var o in objects.OfType<JsonObject>())
             {
                 var obj = Read(o);
+                obj.Place = w.Objects.Count;
                 w.Objects[obj.Id] = obj;
             }
         return w;

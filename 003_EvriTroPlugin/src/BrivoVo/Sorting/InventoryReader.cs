@@ -81,7 +81,7 @@ internal sealed class InventoryReader
     public void Reset() => _known.Clear();
 
     // Null while the player object is not in the world or its main pack reads empty.
-    public SortInventory Read(EvriTroHost host)
+    public SortInventory? Read(EvriTroHost host)
     {
         if (!host.HasGetPlayerId || !host.HasGetContainerContents)
             return null;
