@@ -76,9 +76,15 @@ internal sealed class InventoryReader
     private int _loggedPacks = -1;
 
     /// <summary>
-    /// Drops the cached names and classes, so the next read asks the host again.
+    /// Drops the cached names and classes, so the next read asks the host again, and the logged
+    /// verdict, so the next character's first read logs its own.
     /// </summary>
-    public void Reset() => _known.Clear();
+    public void Reset()
+    {
+        _known.Clear();
+        _loggedSource = null;
+        _loggedPacks = -1;
+    }
 
     // Null while the player object is not in the world or its main pack reads empty.
     public SortInventory? Read(EvriTroHost host)
