@@ -62,7 +62,10 @@ public sealed unsafe class Screen
             for (int i = 0; i + 2 < list.VtxBuffer.Size; i++)
                 if (_glyphs.TryGetValue((v[i].uv.X, v[i].uv.Y), out char c) && v[i + 2].uv != v[i].uv)
                 {
-                    quads.Add((c, v[i].pos, v[i + 2].pos.X - v[i].pos.X));
+                    // A text's shadow is the same glyph a pixel away: read once.
+                    var at = v[i].pos;
+                    if (!quads.Any(q => q.C == c && Math.Abs(q.At.X - at.X) <= 1.5f && Math.Abs(q.At.Y - at.Y) <= 1.5f))
+                        quads.Add((c, at, v[i + 2].pos.X - at.X));
                     i += 3;
                 }
             var rows = new List<(string, Vector2, float)>();

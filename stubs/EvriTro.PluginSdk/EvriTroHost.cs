@@ -88,6 +88,17 @@ public sealed unsafe partial class EvriTroHost
 
     public bool HasWindow(string name) => _windows.ContainsKey(name);
 
+    /// <summary>The window manifests plug-ins registered (JSON), by plug-in.</summary>
+    public Dictionary<string, string> Manifests { get; } = new();
+
+    public void RegisterWindowManifest(string plugin, string json) => Manifests[plugin] = json;
+
+    public bool FramelessWindows => World.FramelessWindows;
+
+    public string WorldName => World.Name;
+
+    public bool Portaling => World.Portaling;
+
     public void DrawWindows()
     {
         foreach (var draw in _windows.Values.ToList()) draw();

@@ -51,6 +51,10 @@ public sealed class World
     public long FreeBurden = 100_000;
     /// <summary>Whether the client has slot orders, and the player's pack column.</summary>
     public bool ContainerOrder = true, PackColumn = true;
+    /// <summary>The server's world name, whether the player is in portal space, and whether the
+    /// client draws plug-in windows without frames.</summary>
+    public string Name = "";
+    public bool Portaling, FramelessWindows;
     public JsonObject? Bot;
     /// <summary>The world file's "server" section (the server profile), or null.</summary>
     public JsonObject? Server;
@@ -82,6 +86,8 @@ public sealed class World
             FreeBurden = (long?)root["freeBurden"] ?? 100_000,
             ContainerOrder = (bool?)root["containerOrder"] ?? true,
             PackColumn = (bool?)root["packColumn"] ?? true,
+            Name = (string?)root["world"] ?? "",
+            FramelessWindows = (bool?)root["framelessWindows"] ?? false,
         };
         if (root["vendor"] is JsonObject vendor)
         {

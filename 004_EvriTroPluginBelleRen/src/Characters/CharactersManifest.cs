@@ -1,4 +1,5 @@
 using System.Globalization;
+using EvriTro.Plugin.Shared.DalvizoUi;
 
 namespace EvriTro.Plugin.BelleRen.Characters;
 

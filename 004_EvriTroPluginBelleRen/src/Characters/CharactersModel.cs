@@ -58,7 +58,7 @@ internal static class CharactersModel
 
     // The block, or null when it is not there to read. A malformed field falls to its neutral
     // default rather than dropping the snapshot; an element that is not an object is skipped.
-    public static NetCharSnapshot Parse(string json)
+    public static NetCharSnapshot? Parse(string json)
     {
         if (string.IsNullOrWhiteSpace(json)) return null;
         try

@@ -211,7 +211,7 @@ static class CharactersRows
         if (hasPose) sb.Append(" (LB ").Append((cell >> 16).ToString("X4", CultureInfo.InvariantCulture)).Append(')');
         sb.Append('\n');
         if (e.AgeMs >= 0) sb.Append("status ").Append((e.AgeMs / 1000.0).ToString("0.0", CultureInfo.InvariantCulture)).Append(" s old\n");
-        if (row.Id == 0) sb.Append("Its BelleRen is older than 0.1.1: no object id, so a click can't select it.");
+        if (e.HasStatus && row.Id == 0) sb.Append("Its BelleRen is older than 0.1.1: no object id, so a click can't select it.");
         else if (row.InView) sb.Append("Click to select. Right-click for commands.");
         else sb.Append("Not in view: a click can't select it. Right-click for commands.");
         return sb.ToString();

@@ -2,6 +2,7 @@ using System;
 using System.Numerics;
 using ImGuiNET;
 using EvriTro.PluginSdk;
+using EvriTro.Plugin.Shared;
 using EvriTro.Plugin.Shared.DalvizoUi;
 
 namespace EvriTro.Plugin.BelleRen.Characters
@@ -186,7 +187,7 @@ namespace EvriTro.Plugin.BelleRen.Characters
                             r.Id != 0 && r.Id == view.SelectedId, heading, haveHeading, distW, frameless);
                     }
                     // The item tooltip: the row's own words.
-                    if (hovered >= 0 && rows[hovered].Tooltip.Length > 0 && !ImGui.IsPopupOpen("##chars_menu"))
+                    if (hovered >= 0 && rows[hovered].Tooltip.Length > 0 && !ImGui.IsPopupOpen("##chars_menu", ImGuiPopupFlags.AnyPopupId))
                     {
                         ImGui.BeginTooltip();
                         ImGui.TextUnformatted(rows[hovered].Tooltip);
@@ -202,7 +203,7 @@ namespace EvriTro.Plugin.BelleRen.Characters
                             DalvizoUi.WithAlpha(DalvizoUi.Background, popHover ? 0xE0u : 0x70u),
                             true, 0, DalvizoUiFont.Small))
                         _setView(CharactersViewMode.Full);
-                    ImGui.SetItemTooltip("Edit: the full window with every column, to move or resize it (/rn view full)");
+                    SafeImGui.SetItemTooltip("Edit: the full window with every column, to move or resize it (/rn view full)");
                     ImGui.SetCursorScreenPos(origin);
                     ImGui.Dummy(new Vector2(Math.Max(1f, availW), Math.Max(1f, wantH - 1f)));
                     ImGui.PopStyleVar();
@@ -362,7 +363,7 @@ namespace EvriTro.Plugin.BelleRen.Characters
                         new Vector2(bx, p.Y), new Vector2(btn, sz), DalvizoUi.Text, DalvizoUi.ButtonFill, true, 0,
                         DalvizoUiFont.Small))
                     _setView(CharactersViewMode.Minimal);
-                ImGui.SetItemTooltip("Minimal: one line per character (/rn view minimal)");
+                SafeImGui.SetItemTooltip("Minimal: one line per character (/rn view minimal)");
                 bx += btn + Px(4);
             }
             // Everyone-follow-me: one window button (/rn followme), enabled once we know our own name.
@@ -371,7 +372,7 @@ namespace EvriTro.Plugin.BelleRen.Characters
                     new Vector2(bx, p.Y), new Vector2(btn, sz),
                     DalvizoUi.Text, DalvizoUi.ButtonFill, hasSelf, 0, DalvizoUiFont.Small))
                 _followMeAll();
-            ImGui.SetItemTooltip("Everyone follow me (/rn followme): every other client runs /ra follow <you>.");
+            SafeImGui.SetItemTooltip("Everyone follow me (/rn followme): every other client runs /ra follow <you>.");
             DalvizoUi.IconButton("##chars_help", "\uE2CE",
                 new Vector2(bx + btn + Px(4), p.Y), new Vector2(btn, sz),
                 DalvizoUi.Mute, DalvizoUi.ButtonFill, true, 0, DalvizoUiFont.Small);
@@ -428,7 +429,7 @@ namespace EvriTro.Plugin.BelleRen.Characters
             ImGui.SetCursorScreenPos(start);
             ImGui.Dummy(new Vector2(w, rows.Length * rowH));
             // The item tooltip: the row's vitals in words and its last position.
-            if (hovered >= 0 && rows[hovered].Tooltip.Length > 0 && !ImGui.IsPopupOpen("##chars_menu"))
+            if (hovered >= 0 && rows[hovered].Tooltip.Length > 0 && !ImGui.IsPopupOpen("##chars_menu", ImGuiPopupFlags.AnyPopupId))
             {
                 ImGui.BeginTooltip();
                 ImGui.TextUnformatted(rows[hovered].Tooltip);
