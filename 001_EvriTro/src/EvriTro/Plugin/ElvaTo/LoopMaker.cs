@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using EvriTro.Plugin.DalvizoAi.LegacyUi;
-using ElvaTo.Protocol;
 using ElvaTo.Routing;
 
 namespace EvriTro.Plugin.ElvaTo;
