@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Runtime.InteropServices;
 using EvriTro.Plugin.EvriRia;
+using EvriTro.Plugin.Shared;
 using EvriTro.PluginSdk;
 
 namespace EvriTro.Client;
@@ -162,6 +163,12 @@ public sealed unsafe class Client
             case ":stats":
                 Stats(rest);
                 break;
+            case ":routes":
+                Routes(rest);
+                break;
+            case ":path":
+                Path(rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(w => double.Parse(w, CultureInfo.InvariantCulture)).ToArray());
+                break;
             default:
                 _print("[client] unknown line " + word);
                 break;
@@ -179,6 +186,51 @@ public sealed unsafe class Client
     private static uint Id(string text) => text.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
         ? uint.Parse(text[2..], NumberStyles.HexNumber)
         : uint.Parse(text);
+
+    /// <summary>A request to the "ElvaTo.Routes" table, then a poll each frame until the job is over, as another plug-in would.</summary>
+    private void Routes(string json)
+    {
+        var table = (ElvaToRoutesApiV1*)_host.GetPluginInterface("ElvaTo", ElvaToRoutesApiV1.InterfaceName, ElvaToRoutesApiV1.InterfaceVersion);
+        if (table == null)
+        {
+            _print("[client] ElvaTo.Routes is not exported");
+            return;
+        }
+        byte* reply;
+        var body = Marshal.StringToCoTaskMemUTF8(json);
+        int id = table->Request((byte*)body, &reply);
+        Marshal.FreeCoTaskMem(body);
+        _print(Marshal.PtrToStringUTF8((nint)reply) ?? "");
+        for (int frame = 0; id != 0 && frame < 600; frame++)
+        {
+            Frame();
+            if (table->Poll(id, &reply) == 1) break;
+        }
+        if (id != 0) _print(Marshal.PtrToStringUTF8((nint)reply) ?? "");
+    }
+
+    /// <summary>":path sx sy sz gx gy gz [flags maxTiles]": FindPath, or FindPathEx, of "ElvaTo.Path" v3.</summary>
+    private void Path(double[] a)
+    {
+        var table = (ElvaToPathApiV1*)_host.GetPluginInterface("ElvaTo", ElvaToPathApiV1.InterfaceName, 3);
+        if (table == null || a.Length < 6)
+        {
+            _print("[client] usage: :path sx sy sz gx gy gz [flags maxTiles] (ElvaTo.Path exported)");
+            return;
+        }
+        var points = new double[64 * 3];
+        var info = new double[6];
+        int count, code;
+        fixed (double* p = points)
+        fixed (double* i = info)
+            code = a.Length >= 8
+                ? table->FindPathEx(a[0], a[1], a[2], a[3], a[4], a[5], (int)a[6], (int)a[7], p, 64, &count, i)
+                : table->FindPath(a[0], a[1], a[2], a[3], a[4], a[5], p, 64, &count);
+        var inv = CultureInfo.InvariantCulture;
+        _print($"[path] {code}: " + string.Join(" ", Enumerable.Range(0, count).Select(k =>
+            string.Format(inv, "({0:0.#},{1:0.#},{2:0.#})", points[k * 3], points[k * 3 + 1], points[k * 3 + 2]))));
+        if (a.Length >= 8) _print("[path] info: " + string.Join(" ", info.Select(v => v.ToString("0.#", inv))));
+    }
 
     /// <summary>Calls the "EvriRia.Stats" table as another plug-in would.</summary>
     private void Stats(string rest)

@@ -1,18 +1,292 @@
+using System.Text.Json;
+using DotRecast.Core.Numerics;
+using DotRecast.Detour;
+using DotRecast.Detour.Io;
+using ElvaTo.Routing;
+using EvriTro.Plugin.DalvizoAi.LegacyUi;
+using EvriTro.Plugin.Shared;
 using EvriTro.PluginSdk;
 
 namespace EvriTro.Plugin.ElvaTo;
 
-/// <summary>The running plug-in: what it registers with the host at start, and takes back at stop.</summary>
-internal sealed class ElvaToPlugin
+/// <summary>
+/// The running plug-in: /rnav, the route jobs of the "ElvaTo.Routes" table (one a frame), and the
+/// "ElvaTo.Path" table over the navmesh tiles in the plug-in's NavData folder. Routes are written to
+/// its routes folder; the arrival radius and the recent places are kept in settings.json.
+/// </summary>
+internal sealed unsafe class ElvaToPlugin
 {
+    private const int MaxRecent = 10;
+    private static readonly JsonSerializerOptions Json = new() { IncludeFields = true };
+
     private readonly EvriTroHost _host;
+    private readonly CommandReply _reply;
+    private readonly RouteJobTable _jobs = new((int)(DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond % 100000) * 100 + 1);
+    private readonly string _folder, _navDir, _routesDir;
+    private readonly Settings _settings;
+
+    private sealed class Settings
+    {
+        public double Arrive = 10;
+        public List<SavedPlace> Recent = new();
+    }
 
     public ElvaToPlugin(EvriTroHost host)
     {
         _host = host;
+        _folder = host.PluginFolder(DalvizoPluginInfo.Name);
+        _navDir = Path.Combine(_folder, "NavData");
+        _routesDir = Path.Combine(_folder, "routes");
+        _reply = new CommandReply("[ElvaTo]", host.WriteChat, host.Log);
+        try
+        {
+            var file = Path.Combine(_folder, "settings.json");
+            _settings = File.Exists(file) ? JsonSerializer.Deserialize<Settings>(File.ReadAllText(file), Json) ?? new() : new();
+        }
+        catch (Exception ex)
+        {
+            host.Log($"[ElvaTo] settings.json not read: {ex.Message}");
+            _settings = new();
+        }
+        host.RegisterCommand("rnav", OnCommand);
+        host.Frame += OnFrame;
+        RoutesInterface.Register(host);
+        PathInterface.Register(host);
     }
 
     public void Stop()
     {
+        _host.UnregisterCommand("rnav");
+        _host.Frame -= OnFrame;
+        RoutesInterface.Release(_host);
+        PathInterface.Release(_host);
+    }
+
+    private void SaveSettings()
+    {
+        try { File.WriteAllText(Path.Combine(_folder, "settings.json"), JsonSerializer.Serialize(_settings, Json)); }
+        catch (Exception ex) { _host.Log($"[ElvaTo] settings.json not saved: {ex.Message}"); }
+    }
+
+    public void LogFromExport(string line)
+    {
+        lock (_host) _host.Log(line);
+    }
+
+    // ------------------------------------------------------------- /rnav
+
+    private void OnCommand(string rest)
+    {
+        var words = rest.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+        string word = words.Length > 0 ? words[0].ToLowerInvariant() : "help";
+        string args = words.Length > 1 ? words[1].Trim() : "";
+        switch (word)
+        {
+            case "help":
+                _reply.Ok(string.Join("\n", new[] { RouteOp.MakeLoop, RouteOp.MakePath, RouteOp.Info }.Select(op => RouteRequest.Usage(op, true))
+                    .Append($"/rnav arrive <yards {NavReplies.ArriveMin:F0}-{NavReplies.ArriveMax:F0}>").Append("/rnav recent [clear]")));
+                break;
+            case "arrive":
+                if (args.Length == 0) _reply.Ok(NavReplies.Arrived(_settings.Arrive));
+                else if (NavReplies.TryArrive(args, out double yards))
+                {
+                    _settings.Arrive = yards;
+                    SaveSettings();
+                    _reply.Ok(NavReplies.Arrived(yards));
+                }
+                else _reply.Fail(NavReplies.ArriveUsage(args, _settings.Arrive));
+                break;
+            case "recent":
+                if (args.Equals("clear", StringComparison.OrdinalIgnoreCase))
+                {
+                    _settings.Recent.Clear();
+                    SaveSettings();
+                }
+                _reply.Ok(NavReplies.Recent(_settings.Recent));
+                break;
+            case "makeloop" or "makepath" or "routeinfo":
+                if (RouteRequest.FromCommand(word, args, out string error) is not { } request)
+                {
+                    _reply.Fail(error);
+                    break;
+                }
+                var (ok, lines, _) = Run(request);
+                _reply.Say(ok, string.Join("\n", lines));
+                break;
+            default:
+                _reply.Fail(NavReplies.Unknown(word));
+                break;
+        }
+        _reply.Flush();
+    }
+
+    // ------------------------------------------------------------- the routes table
+
+    public string RoutesRequest(string body, out int id)
+    {
+        id = 0;
+        if (RouteRequest.FromJson(body, out string error) is not { } request)
+            return RouteJson.Error(error, RouteRequest.UsageFor(body));
+        if (_jobs.Add(request, Environment.TickCount64, out error) is not { } job)
+            return RouteJson.Error(error, RouteRequest.UsageFor(body));
+        id = job.Id;
+        return _jobs.Accepted(job);
+    }
+
+    public string RoutesPoll(int id, out bool terminal)
+    {
+        var json = _jobs.PollJson(id, out bool known);
+        terminal = !known || _jobs.Get(id)?.Finished == true;
+        return json;
+    }
+
+    /// <summary>One queued job a frame.</summary>
+    private void OnFrame()
+    {
+        if (_jobs.Queued().FirstOrDefault() is { } job)
+        {
+            _jobs.Start(job, "working", Environment.TickCount64);
+            var (ok, lines, result) = Run(job.Request);
+            _jobs.Finish(job, ok, string.Join(" ", lines), result, Environment.TickCount64);
+        }
+        _reply.Flush();
+    }
+
+    // ------------------------------------------------------------- the ops
+
+    private WorldPt? PlayerPoint()
+    {
+        if (!_host.TryGetPosition(_host.GetPlayerId(), out uint cell, out float x, out float y, out float z) || cell >> 16 == 0) return null;
+        return new WorldPt((cell >> 24 & 0xFF) * 192d + x, (cell >> 16 & 0xFF) * 192d + y, z);
+    }
+
+    private void Remember(string name, WorldPt at)
+    {
+        _settings.Recent.RemoveAll(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+        _settings.Recent.Insert(0, new SavedPlace(name, at.Ns, at.Ew));
+        if (_settings.Recent.Count > MaxRecent) _settings.Recent.RemoveAt(MaxRecent);
+        SaveSettings();
+    }
+
+    /// <summary>A job's own finder, so no setting of one make leaks into the next.</summary>
+    private TilePathFinder Finder() => new(_navDir, NavGraph.Load(Path.Combine(_navDir, "navgraph.bin"))!, Array.Empty<PortalAvoid.Spot>());
+
+    /// <summary>Carries out a request: its reply lines and the result JSON.</summary>
+    private (bool Ok, List<string> Lines, string Result) Run(RouteRequest r)
+    {
+        switch (r.Op)
+        {
+            case RouteOp.MakeLoop:
+            {
+                var centre = r.Here ? PlayerPoint() : WorldPt.FromMap(r.AtNs, r.AtEw);
+                if (centre is null) return Failed("the player's place isn't known: give at <coords>");
+                var result = LoopMaker.Loop(Finder(), centre.Value, new LoopMaker.LoopOptions { Radius = r.Radius, Points = r.Points },
+                    BuildingOutlines.Load(Path.Combine(_navDir, "worldmap.vec")), Array.Empty<PortalAvoid.Spot>());
+                return Saved(r, result);
+            }
+            case RouteOp.MakePath:
+            {
+                var given = r.Path.Select(p => WorldPt.FromMap(p.Ns, p.Ew)).ToList();
+                var result = LoopMaker.Path(Finder(), given, r.PathType, new LoopMaker.LoopOptions().Spacing, Array.Empty<PortalAvoid.Spot>());
+                return Saved(r, result);
+            }
+            case RouteOp.Info:
+            {
+                string name = NavRouteExport.FileName(r.Name, out string error);
+                if (error.Length > 0) return Failed(error);
+                string file = Path.Combine(_routesDir, name + ".nav");
+                if (!File.Exists(file)) return Failed($"no route called {name} in {_routesDir}");
+                var me = PlayerPoint();
+                var info = RouteInfo.Describe(NavRouteParser.Load(file), name, file, null, me != null, me?.Ns ?? 0, me?.Ew ?? 0, null);
+                return (true, info.ChatLines(), RouteJson.Write(info.WriteJson));
+            }
+            default:
+                return Failed(NavReplies.Unknown(RouteRequest.OpName(r.Op)));
+        }
+    }
+
+    private static (bool, List<string>, string) Failed(string why) => (false, new List<string> { why }, "null");
+
+    /// <summary>A made route written to the routes folder, and what to say of it.</summary>
+    private (bool, List<string>, string) Saved(RouteRequest r, LoopMaker.Result made)
+    {
+        if (!made.Ok || made.Route is null) return Failed(made.Error);
+        string name = NavRouteExport.FileName(r.Name, out string error);
+        if (error.Length > 0) return Failed(error);
+        if (!NavRouteExport.Save(_routesDir, name, made.Route, r.Overwrite, out string path, out bool exists, out error))
+            return Failed(exists ? $"{name}.nav is there already: add overwrite to replace it" : error);
+        Remember(name, made.Centre);
+        var lines = new List<string> { $"{name}.nav: {made.Route.Points.Count} points, {NavCoords.FmtDistance(made.Yards)} round {NavCoords.Fmt(made.Centre.Ns, made.Centre.Ew)}" };
+        lines.AddRange(made.Notes);
+        lines.AddRange(made.DroppedPoints.Select(d => $"dropped {NavCoords.Fmt(d.Ns, d.Ew)}: {d.Why}"));
+        return (true, lines, RouteJson.Write(w =>
+        {
+            w.WriteStartObject();
+            w.WriteString("name", name);
+            w.WriteString("file", path);
+            w.WriteNumber("points", made.Route.Points.Count);
+            RouteJson.Num(w, "yards", made.Yards, 0);
+            RouteJson.Strings(w, "notes", made.Notes);
+            w.WriteEndObject();
+        }));
+    }
+
+    // ------------------------------------------------------------- the path table
+
+    /// <summary>The navmesh tiles of the landblock window round start and goal.</summary>
+    private DtNavMeshQuery? Window(double sx, double sy, double gx, double gy, int maxTiles)
+    {
+        if (!NavPathQuery.TileBox(sx, sy, gx, gy, NavPathQuery.ClampMaxTiles(maxTiles), true, out int x0, out int y0, out int x1, out int y1))
+            return null;
+        var mesh = new DtNavMesh();
+        var p = new DtNavMeshParams { tileWidth = 192f, tileHeight = 192f, maxTiles = NavPathQuery.MaxTilesCap, maxPolys = 1 << 16 };
+        mesh.Init(ref p, 6);
+        for (int x = x0; x <= x1; x++)
+            for (int y = y0; y <= y1; y++)
+            {
+                var file = Path.Combine(_navDir, $"nav_{x << 8 | y:X4}.tile");
+                if (!File.Exists(file)) continue;
+                using var br = new BinaryReader(File.OpenRead(file));
+                mesh.AddTile(new DtMeshDataReader().Read(br, 6), 0, 0, out _);
+            }
+        return new DtNavMeshQuery(mesh);
+    }
+
+    public int InterfaceFindPath(double sx, double sy, double sz, double gx, double gy, double gz, double* points, int maxPoints, int* count)
+        => InterfaceFindPathEx(sx, sy, sz, gx, gy, gz, 0, 0, points, maxPoints, count, null);
+
+    public int InterfaceFindPathEx(double sx, double sy, double sz, double gx, double gy, double gz, int flags, int maxTiles,
+        double* points, int maxPoints, int* count, double* info)
+    {
+        if (Window(sx, sy, gx, gy, maxTiles) is not { } q) return 0;
+        var r = new PathExResult();
+        int code = NavPathQuery.FindPathEx(q, sx, sy, sz, gx, gy, gz, flags, Math.Max(2, maxPoints), null, (flags & 2) != 0 ? 1.0 : 0, r);
+        int n = Math.Min(r.Corners.Count, maxPoints);
+        for (int i = 0; i < n && points != null; i++)
+        {
+            points[i * 3] = r.Corners[i].X;
+            points[i * 3 + 1] = r.Corners[i].Y;
+            points[i * 3 + 2] = r.Corners[i].Z;
+        }
+        if (count != null) *count = points == null ? 0 : n;
+        if (info != null)
+        {
+            info[0] = r.Length; info[1] = r.EndDistance; info[2] = r.Polys;
+            info[3] = r.Portals; info[4] = r.Bent; info[5] = r.Pushed;
+        }
+        return code;
+    }
+
+    /// <summary>1 when the straight line from start to goal stays on walkable ground, 0 when it leaves it, -1 no navmesh at the start.</summary>
+    public int InterfaceRaycast(double sx, double sy, double sz, double gx, double gy, double gz)
+    {
+        if (Window(sx, sy, gx, gy, 0) is not { } q) return -1;
+        var plain = new DtQueryDefaultFilter();
+        if (NavPathQuery.SnapStart(q, new RcVec3f((float)sx, (float)sz, (float)sy), plain, out var start) == 0) return -1;
+        double len = Math.Sqrt((gx - sx) * (gx - sx) + (gy - sy) * (gy - sy));
+        int steps = Math.Max(1, (int)Math.Ceiling(len));
+        for (int k = 1; k <= steps; k++)
+            if (!NavPathQuery.OnMesh(q, plain, sx + (gx - sx) * k / steps, sy + (gy - sy) * k / steps, start.Y)) return 0;
+        return 1;
     }
 }

@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using EvriTro.Plugin.Shared;
+using EvriTro.PluginSdk;
 
 namespace EvriTro.Plugin.ElvaTo;
 
@@ -16,6 +17,26 @@ internal static class PathInterface
     /// </summary>
     private static unsafe ElvaToPathApiV1* _table;
     private static long _lastErrorLogMs;
+
+    /// <summary>Fills the table and serves it to the host as "ElvaTo.Path" v1 to v3.</summary>
+    public static unsafe void Register(EvriTroHost host)
+    {
+        var table = (ElvaToPathApiV1*)NativeMemory.AllocZeroed((nuint)sizeof(ElvaToPathApiV1));
+        table->Version = 3;
+        table->StructSize = (uint)sizeof(ElvaToPathApiV1);
+        table->FindPath = &FindPath;
+        table->FindPathEx = &FindPathEx;
+        table->Raycast = &Raycast;
+        _table = table;
+        for (uint v = 1; v <= 3; v++) host.SetPluginInterface(DalvizoPluginInfo.Name, ElvaToPathApiV1.InterfaceName, v, table);
+    }
+
+    /// <summary>Takes the table back from the host, then frees it.</summary>
+    public static unsafe void Release(EvriTroHost host)
+    {
+        for (uint v = 1; v <= 3; v++) host.SetPluginInterface(DalvizoPluginInfo.Name, ElvaToPathApiV1.InterfaceName, v, null);
+        Release();
+    }
 
     public static unsafe void Release()
     {
@@ -37,7 +58,12 @@ internal static class PathInterface
             var p = PluginExports.Runtime.Plugin;
             return p == null ? -1 : p.InterfaceFindPath(sx, sy, sz, gx, gy, gz, points, maxPoints, count);
         }
-        catch { return -1; }
+        catch
+        {
+            // A failure leaves no partial count behind.
+            Clear(count, null);
+            return -1;
+        }
     }
 
     [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]

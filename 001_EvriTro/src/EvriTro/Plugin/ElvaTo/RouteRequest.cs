@@ -79,8 +79,8 @@ internal sealed class RouteRequest
         _ => "/rnav help",
     } : op switch
     {
-        RouteOp.Plan => "{\"op\":\"plan\",\"to\":\"<place>\"|{\"ns\":n,\"ew\":e},\"portals\":true|false}",
-        RouteOp.MakeRoute => "{\"op\":\"makeroute\",\"name\":\"<name>\",\"to\":\"<place>\"|{\"ns\":n,\"ew\":e},\"overwrite\":false}",
+        RouteOp.Plan => "{\"op\":\"plan\",\"to\":\"<place>\"|{\"ns\":n,\"ew\":e},\"portals\":true|false,\"show\":false}",
+        RouteOp.MakeRoute => "{\"op\":\"makeroute\",\"name\":\"<name>\",\"to\":\"<place>\"|{\"ns\":n,\"ew\":e},\"overwrite\":false,\"portals\":true|false,\"show\":false}",
         RouteOp.MakeLoop => "{\"op\":\"makeloop\",\"name\":\"<name>\",\"at\":\"here\"|{\"ns\":n,\"ew\":e},\"radius\":20-250,\"points\":3-16,\"overwrite\":false}",
         RouteOp.MakePath => "{\"op\":\"makepath\",\"name\":\"<name>\",\"type\":\"loop|line|once\",\"points\":[{\"ns\":n,\"ew\":e},...],\"overwrite\":false}",
         RouteOp.Info => "{\"op\":\"info\",\"name\":\"<name>\"}",

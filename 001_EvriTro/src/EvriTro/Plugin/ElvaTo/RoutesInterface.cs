@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using EvriTro.Plugin.DalvizoAi.LegacyUi;
 using EvriTro.Plugin.Shared;
+using EvriTro.PluginSdk;
 
 namespace EvriTro.Plugin.ElvaTo;
 
@@ -16,6 +17,25 @@ internal static unsafe class RoutesInterface
     /// is valid until the next Request, Poll or Release.
     /// </summary>
     private static nint _out;   // the last reply handed to the caller
+
+    /// <summary>Fills the table and serves it to the host as "ElvaTo.Routes" v1.</summary>
+    public static void Register(EvriTroHost host)
+    {
+        var table = (ElvaToRoutesApiV1*)NativeMemory.AllocZeroed((nuint)sizeof(ElvaToRoutesApiV1));
+        table->Version = ElvaToRoutesApiV1.InterfaceVersion;
+        table->StructSize = (uint)sizeof(ElvaToRoutesApiV1);
+        table->Request = &Request;
+        table->Poll = &Poll;
+        _table = table;
+        host.SetPluginInterface(DalvizoPluginInfo.Name, ElvaToRoutesApiV1.InterfaceName, ElvaToRoutesApiV1.InterfaceVersion, table);
+    }
+
+    /// <summary>Takes the table back from the host, then frees it.</summary>
+    public static void Release(EvriTroHost host)
+    {
+        host.SetPluginInterface(DalvizoPluginInfo.Name, ElvaToRoutesApiV1.InterfaceName, ElvaToRoutesApiV1.InterfaceVersion, null);
+        Release();
+    }
 
     public static void Release()
     {
