@@ -204,6 +204,7 @@ public sealed unsafe class Client
         for (int frame = 0; id != 0 && frame < 600; frame++)
         {
             Frame();
+            Thread.Sleep(16);
             if (table->Poll(id, &reply) == 1) break;
         }
         if (id != 0) _print(Marshal.PtrToStringUTF8((nint)reply) ?? "");

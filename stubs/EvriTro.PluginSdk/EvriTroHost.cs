@@ -77,7 +77,36 @@ public sealed unsafe partial class EvriTroHost
     public event Action<uint>? ObjectCreated;
     public event Action<uint>? ObjectDeleted;
 
-    public void RunFrame() => Frame?.Invoke();
+    /// <summary>How far the player runs in a frame, in world units.</summary>
+    public const float RunPerFrame = 1f;
+
+    private bool _running;
+
+    /// <summary>One frame: the plug-ins tick, then a running player moves along its heading.</summary>
+    public void RunFrame()
+    {
+        Frame?.Invoke();
+        if (_running && World.Player is { } p && p.Cell >> 16 != 0)
+        {
+            double gx = (p.Cell >> 24 & 0xFF) * 192d + p.X + RunPerFrame * Math.Sin(p.Heading * Math.PI / 180);
+            double gy = (p.Cell >> 16 & 0xFF) * 192d + p.Y + RunPerFrame * Math.Cos(p.Heading * Math.PI / 180);
+            uint lx = (uint)Math.Floor(gx / 192), ly = (uint)Math.Floor(gy / 192);
+            p.Cell = lx << 24 | ly << 16 | (p.Cell & 0xFFFF);
+            p.X = (float)(gx - lx * 192d);
+            p.Y = (float)(gy - ly * 192d);
+        }
+    }
+
+    /// <summary>Turns the player to a compass heading (0 = north, clockwise).</summary>
+    public void SetHeading(double degrees)
+    {
+        if (World.Player is { } p) p.Heading = (float)(((degrees % 360) + 360) % 360);
+    }
+
+    /// <summary>Runs forward, or stops.</summary>
+    public void SetRunning(bool run) => _running = run;
+
+    public bool IsRunning => _running;
 
     private readonly Dictionary<string, Action> _windows = new();
 

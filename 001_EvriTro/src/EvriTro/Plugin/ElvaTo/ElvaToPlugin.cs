@@ -24,6 +24,8 @@ internal sealed unsafe class ElvaToPlugin
     private readonly RouteJobTable _jobs = new((int)(DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond % 100000) * 100 + 1);
     private readonly string _folder, _navDir, _routesDir;
     private readonly Settings _settings;
+    private readonly GoDriver _driver = new();
+    private RouteJob? _runningJob;
 
     private sealed class Settings
     {
@@ -83,7 +85,8 @@ internal sealed unsafe class ElvaToPlugin
         switch (word)
         {
             case "help":
-                _reply.Ok(string.Join("\n", new[] { RouteOp.MakeLoop, RouteOp.MakePath, RouteOp.Info }.Select(op => RouteRequest.Usage(op, true))
+                _reply.Ok(string.Join("\n", new[] { RouteOp.MakeRoute, RouteOp.MakeLoop, RouteOp.MakePath, RouteOp.Info }.Select(op => RouteRequest.Usage(op, true))
+                    .Concat(new[] { "/rnav plan <place|coords>", "/rnav go <place|coords>", "/rnav stop", "/rnav where", "/rnav atlas <text>" })
                     .Append($"/rnav arrive <yards {NavReplies.ArriveMin:F0}-{NavReplies.ArriveMax:F0}>").Append("/rnav recent [clear]")));
                 break;
             case "arrive":
@@ -104,8 +107,11 @@ internal sealed unsafe class ElvaToPlugin
                 }
                 _reply.Ok(NavReplies.Recent(_settings.Recent));
                 break;
-            case "makeloop" or "makepath" or "routeinfo":
-                if (RouteRequest.FromCommand(word, args, out string error) is not { } request)
+            case "makeroute" or "makeloop" or "makepath" or "routeinfo" or "plan" or "go" or "stop" or "where" or "atlas":
+                var request = word is "plan" or "go" or "stop" or "where" or "atlas"
+                    ? ChatRequest(word, args, out string error)
+                    : RouteRequest.FromCommand(word, args, out error);
+                if (request is null)
                 {
                     _reply.Fail(error);
                     break;
@@ -118,6 +124,33 @@ internal sealed unsafe class ElvaToPlugin
                 break;
         }
         _reply.Flush();
+    }
+
+    /// <summary>The chat forms the route makers' parser leaves out: plan and go take a place, atlas a text, stop and where nothing.</summary>
+    private static RouteRequest? ChatRequest(string word, string args, out string error)
+    {
+        error = "";
+        var r = new RouteRequest { FromChat = true, Show = true };
+        switch (word)
+        {
+            case "plan" or "go":
+                r.Op = word == "plan" ? RouteOp.Plan : RouteOp.Go;
+                if (args.Length == 0) error = $"say where: /rnav {word} <place|coords>";
+                else if (args.Length > 200) error = "the place is too long";
+                else if (NavCoords.TryParseLoc(args, out double ns, out double ew) && (Math.Abs(ns) > 102 || Math.Abs(ew) > 102)) error = args + " is off the map";
+                r.To = args;
+                break;
+            case "atlas":
+                r.Op = RouteOp.Atlas;
+                if (args.Length == 0) error = "say what to look for: /rnav atlas <text>";
+                r.Search = args;
+                break;
+            default:
+                r.Op = word == "stop" ? RouteOp.Stop : RouteOp.Where;
+                if (args.Length > 0) error = $"'{word}' takes nothing more";
+                break;
+        }
+        return error.Length > 0 ? null : r;
     }
 
     // ------------------------------------------------------------- the routes table
@@ -140,16 +173,46 @@ internal sealed unsafe class ElvaToPlugin
         return json;
     }
 
-    /// <summary>One queued job a frame.</summary>
+    /// <summary>One queued job a frame (a go job stays working until its drive ends), and the drive.</summary>
     private void OnFrame()
     {
+        long now = Environment.TickCount64;
         if (_jobs.Queued().FirstOrDefault() is { } job)
         {
-            _jobs.Start(job, "working", Environment.TickCount64);
+            _jobs.Start(job, "working", now);
+            _runningJob = job;
             var (ok, lines, result) = Run(job.Request);
-            _jobs.Finish(job, ok, string.Join(" ", lines), result, Environment.TickCount64);
+            _runningJob = null;
+            if (ok && job.Request.Op == RouteOp.Go) _jobs.Update(job, string.Join(" ", lines));
+            else _jobs.Finish(job, ok, string.Join(" ", lines), result, now);
+        }
+        if (_driver.Active && PlayerPoint() is { } me)
+        {
+            _host.TryGetHeading(out float heading);
+            var (turn, run, done) = _driver.Tick(me, heading, _settings.Arrive, now);
+            if (done != null) EndDrive(done);
+            else
+            {
+                if (!double.IsNaN(turn)) _host.SetHeading(turn);
+                _host.SetRunning(run);
+            }
         }
         _reply.Flush();
+    }
+
+    /// <summary>A drive is over: the player stops, chat hears how, and a go job ends as GoOutcome reads it.</summary>
+    private void EndDrive(string status)
+    {
+        _host.SetRunning(false);
+        bool ok = RouteJobTable.GoOutcome(status, out string outcome);
+        _reply.Say(ok, status);
+        if (_driver.Job is { } job)
+            _jobs.Finish(job, ok, status, RouteJson.Write(w =>
+            {
+                w.WriteStartObject();
+                w.WriteString("outcome", outcome);
+                w.WriteEndObject();
+            }), Environment.TickCount64);
     }
 
     // ------------------------------------------------------------- the ops
@@ -200,9 +263,107 @@ internal sealed unsafe class ElvaToPlugin
                 var info = RouteInfo.Describe(NavRouteParser.Load(file), name, file, null, me != null, me?.Ns ?? 0, me?.Ew ?? 0, null);
                 return (true, info.ChatLines(), RouteJson.Write(info.WriteJson));
             }
+            case RouteOp.Plan or RouteOp.MakeRoute or RouteOp.Go:
+                return Trip(r);
+            case RouteOp.Atlas:
+            {
+                var found = Atlas.Load(Path.Combine(_navDir, "locations.json")).Search(r.Search, r.Max);
+                var lines = new List<string> { $"atlas: {found.Count} place(s) for '{r.Search}'" };
+                lines.AddRange(found.Select(p => $"{p.Name} ({NavCoords.Fmt(p.Ns, p.Ew)})"));
+                return (true, lines, RouteJson.Write(w =>
+                {
+                    w.WriteStartObject();
+                    w.WriteStartArray("matches");
+                    foreach (var p in found)
+                    {
+                        w.WriteStartObject();
+                        w.WriteString("name", p.Name);
+                        RouteJson.Num(w, "ns", p.Ns, 4);
+                        RouteJson.Num(w, "ew", p.Ew, 4);
+                        w.WriteEndObject();
+                    }
+                    w.WriteEndArray();
+                    w.WriteEndObject();
+                }));
+            }
+            case RouteOp.Stop:
+                if (!_driver.Active) return Failed("not going anywhere");
+                EndDrive(_driver.Stop());
+                return (true, new List<string>(), "null");
             default:
-                return Failed(NavReplies.Unknown(RouteRequest.OpName(r.Op)));
+            {
+                var me = PlayerPoint();
+                string where = me is { } at ? _driver.Where(at) : "the player's place isn't known";
+                return (true, new List<string> { where }, RouteJson.Write(w =>
+                {
+                    w.WriteStartObject();
+                    w.WriteBoolean("going", _driver.Active);
+                    w.WriteString("where", where);
+                    w.WriteEndObject();
+                }));
+            }
         }
+    }
+
+    /// <summary>plan, makeroute and go: the trip from here to the place, its walks, then what each op does with them.</summary>
+    private (bool, List<string>, string) Trip(RouteRequest r)
+    {
+        if (PlayerPoint() is not { } me || !_host.TryGetPosition(_host.GetPlayerId(), out uint cell, out _, out _, out _))
+            return Failed("the player's place isn't known");
+        if (Atlas.Load(Path.Combine(_navDir, "locations.json")).Resolve(r.To, out string why) is not { } place) return Failed(why);
+        var net = TownNet.Load(Path.Combine(_navDir, "townnet.json"));
+        var trip = TripPlanner.Plan(me, cell, place, net);
+        var path = TripPathBuilder.Build(trip, Finder().Walk, net);
+        Remember(place.Name, WorldPt.FromMap(place.Ns, place.Ew));
+        var summary = TripSummary.Of(trip, path);
+        if (r.Op == RouteOp.Plan)
+        {
+            var lines = new List<string> { $"plan to {place.Name}: {summary.Steps.Count} step(s), {NavCoords.FmtDistance(summary.Yards)}, {summary.Teleports} teleport(s), about {summary.Minutes:F1} min" };
+            lines.AddRange(summary.Steps.Select((st, i) => $"{i + 1}. {st.Kind} {st.Name}{(double.IsNaN(st.Ns) ? "" : " to " + NavCoords.Fmt(st.Ns, st.Ew))}, {NavCoords.FmtDistance(st.Yards)}"));
+            lines.AddRange(path.Notes);
+            return (true, lines, RouteJson.Write(w =>
+            {
+                w.WriteStartObject();
+                w.WriteString("goal", place.Name);
+                summary.WriteFields(w);
+                w.WriteEndObject();
+            }));
+        }
+        if (r.Op == RouteOp.MakeRoute)
+        {
+            var made = NavRouteExport.Convert(trip, path, net!);
+            string name = NavRouteExport.FileName(r.Name, out string error);
+            if (error.Length > 0) return Failed(error);
+            if (!NavRouteExport.Save(_routesDir, name, made.Route, r.Overwrite, out string file, out bool exists, out error))
+                return Failed(exists ? $"{name}.nav is there already: add overwrite to replace it" : error);
+            var lines = new List<string> { $"{name}.nav: {made.Route.Points.Count} points to {place.Name}, {NavCoords.FmtDistance(summary.Yards)}" };
+            if (made.StoppedAt >= 0) lines.Add($"it stops at step {made.StoppedAt + 1}: {made.StopReason}");
+            return (true, lines, RouteJson.Write(w =>
+            {
+                w.WriteStartObject();
+                w.WriteString("name", name);
+                w.WriteString("file", file);
+                w.WriteNumber("points", made.Route.Points.Count);
+                if (made.StoppedAt >= 0) w.WriteString("stopped", made.StopReason);
+                summary.WriteFields(w);
+                w.WriteEndObject();
+            }));
+        }
+        // go: the walks up to the first step that isn't one.
+        var points = new List<WorldPt> { me };
+        string end = "arrived at " + place.Name;
+        for (int i = 0; i < trip.Count; i++)
+        {
+            if (path.Walks[i] is { } walk) points.AddRange(walk.Skip(1));
+            if (trip.Steps[i].UsePortal || trip.Steps[i].UseRecall || trip.Steps[i].IsHub)
+            {
+                end = $"stopped at {trip.PortalName(i)}: the drive walks, it doesn't take portals or recalls";
+                break;
+            }
+        }
+        if (_driver.Active) EndDrive(_driver.Stop());
+        _driver.Start(points, place.Name, end, _runningJob, Environment.TickCount64);
+        return (true, new List<string> { $"going to {place.Name}: {NavCoords.FmtDistance(summary.Yards)}" }, "null");
     }
 
     private static (bool, List<string>, string) Failed(string why) => (false, new List<string> { why }, "null");
