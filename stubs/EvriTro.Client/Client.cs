@@ -167,7 +167,10 @@ public sealed unsafe class Client
                 Routes(rest);
                 break;
             case ":path":
-                Path(rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(w => double.Parse(w, CultureInfo.InvariantCulture)).ToArray());
+                Path(Numbers(rest));
+                break;
+            case ":ray":
+                Ray(Numbers(rest));
                 break;
             default:
                 _print("[client] unknown line " + word);
@@ -182,6 +185,9 @@ public sealed unsafe class Client
         _host.RunFrame();
         _screen.Frame(_host.DrawWindows, _mouse, downButton, typed, enter);
     }
+
+    private static double[] Numbers(string text)
+        => text.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(w => double.Parse(w, CultureInfo.InvariantCulture)).ToArray();
 
     private static uint Id(string text) => text.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
         ? uint.Parse(text[2..], NumberStyles.HexNumber)
@@ -231,6 +237,15 @@ public sealed unsafe class Client
         _print($"[path] {code}: " + string.Join(" ", Enumerable.Range(0, count).Select(k =>
             string.Format(inv, "({0:0.#},{1:0.#},{2:0.#})", points[k * 3], points[k * 3 + 1], points[k * 3 + 2]))));
         if (a.Length >= 8) _print("[path] info: " + string.Join(" ", info.Select(v => v.ToString("0.#", inv))));
+    }
+
+    /// <summary>":ray sx sy sz gx gy gz": Raycast of "ElvaTo.Path" v3.</summary>
+    private void Ray(double[] a)
+    {
+        var table = (ElvaToPathApiV1*)_host.GetPluginInterface("ElvaTo", ElvaToPathApiV1.InterfaceName, 3);
+        _print(table == null || a.Length < 6
+            ? "[client] usage: :ray sx sy sz gx gy gz (ElvaTo.Path exported)"
+            : "[ray] " + table->Raycast(a[0], a[1], a[2], a[3], a[4], a[5]));
     }
 
     /// <summary>Calls the "EvriRia.Stats" table as another plug-in would.</summary>

@@ -32,6 +32,19 @@ public sealed unsafe partial class EvriTroHost
         return n;
     }
 
+    /// <summary>The ids of the objects that stand in the world (in no container, wielded by no one), up to the buffer's length.</summary>
+    public int GetLandscapeObjects(uint[] buffer)
+    {
+        int n = 0;
+        foreach (var o in World.Objects.Values)
+            if (o.Container == 0 && o.Wielder == 0)
+            {
+                if (n < buffer.Length) buffer[n] = o.Id;
+                n++;
+            }
+        return n;
+    }
+
     public bool TryGetObjectOwnershipInfo(uint id, out uint container, out uint wielder, out uint owner)
     {
         var found = World.Objects.TryGetValue(id, out var o);
@@ -239,11 +252,19 @@ public sealed unsafe partial class EvriTroHost
     /// <summary>Counts the player's actions that settled; each use settles at once here.</summary>
     public int UseDoneSeq => _useDoneSeq;
 
-    /// <summary>Uses an object: one that fits a slot is wielded, anything else is used.</summary>
+    /// <summary>Uses an object: a portal takes the player to its destination, one that fits a slot is wielded, anything else is used.</summary>
     public bool UseObject(uint id)
     {
         if (!World.Objects.TryGetValue(id, out var o) || World.Player is not { } player) return false;
-        if (o.Props.GetValueOrDefault(9u) != 0)   // valid locations: it is worn or wielded
+        if (o.DestCell != 0)
+        {
+            _portal = o;
+            _portalFrames = PortalFrames;
+            _running = false;
+            World.Portaling = true;
+            Output?.Invoke($"[game] you go through the {o.Name}");
+        }
+        else if (o.Props.GetValueOrDefault(9u) != 0)   // valid locations: it is worn or wielded
         {
             o.Wielder = player.Id;
             o.Container = 0;

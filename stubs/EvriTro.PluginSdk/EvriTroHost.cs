@@ -80,12 +80,22 @@ public sealed unsafe partial class EvriTroHost
     /// <summary>How far the player runs in a frame, in world units.</summary>
     public const float RunPerFrame = 1f;
 
-    private bool _running;
+    /// <summary>How many frames a trip through a portal takes.</summary>
+    public const int PortalFrames = 30;
 
-    /// <summary>One frame: the plug-ins tick, then a running player moves along its heading.</summary>
+    private bool _running;
+    private int _portalFrames;
+    private WorldObject? _portal;
+
+    /// <summary>One frame: the plug-ins tick, then a running player moves along its heading, or lands from portal space.</summary>
     public void RunFrame()
     {
         Frame?.Invoke();
+        if (_portalFrames > 0 && --_portalFrames == 0 && World.Player is { } landing && _portal is { } portal)
+        {
+            (landing.Cell, landing.X, landing.Y, landing.Z) = (portal.DestCell, portal.DestX, portal.DestY, portal.DestZ);
+            World.Portaling = false;
+        }
         if (_running && World.Player is { } p && p.Cell >> 16 != 0)
         {
             double gx = (p.Cell >> 24 & 0xFF) * 192d + p.X + RunPerFrame * Math.Sin(p.Heading * Math.PI / 180);

@@ -22,6 +22,9 @@ public sealed class WorldObject
     public int Place;
     /// <summary>A creature that refuses what it is given.</summary>
     public bool Refuses;
+    /// <summary>A portal's destination: the cell and place it puts the player down at (cell 0: no portal).</summary>
+    public uint DestCell;
+    public float DestX, DestY, DestZ;
 }
 
 /// <summary>A spell the character knows: its name and whether it is cast on oneself.</summary>
@@ -128,6 +131,9 @@ public sealed class World
             Container = (uint?)o["container"] ?? 0, Wielder = (uint?)o["wielder"] ?? 0,
             Bitfield = (uint?)o["bitfield"] ?? 0, Refuses = (bool?)o["refuses"] ?? false,
         };
+        if (o["dest"] is JsonObject dest)
+            (obj.DestCell, obj.DestX, obj.DestY, obj.DestZ) = (Convert.ToUInt32((string?)dest["cell"] ?? "0", 16),
+                (float?)dest["x"] ?? 0, (float?)dest["y"] ?? 0, (float?)dest["z"] ?? 0);
         if (o["props"] is JsonObject props)
             foreach (var (key, value) in props)
                 obj.Props[uint.Parse(key)] = (long)value!;

@@ -7,15 +7,9 @@ namespace EvriTro.Tests;
 
 public class ElvaToTests
 {
-    // The player stands in the fixture's tile, at local (100, 80): 42.38N, 33.66E.
-    private const string World = """{"player":{"id":1000,"name":"Elva","cell":"A9B40031","x":100,"y":80,"z":0}}""";
-
-    private static Session Start()
-    {
-        var s = new Session(World);
-        NavFixture.Write(Path.Combine(s.Folder, "ElvaTo", "NavData"));
-        return s;
-    }
+    // The sample world's player stands in the shipped tile (landblock A9B4, open ground of 12-unit
+    // squares with a building at local 144-168 x 120-144 and a wall at 60-72 x 96-180), at local (100, 80): 42.38N, 33.66E.
+    private static Session Start() => new(Session.SampleWorld);
 
     [Fact]
     public void MakeloopWritesARouteThatRouteinfoDescribes()
@@ -34,7 +28,7 @@ public class ElvaToTests
         Assert.Contains(s.Type("/rnav makepath walk line 42.1N, 33.6E; 42.2N, 33.7E"), l => l.StartsWith("[chat] [ElvaTo] walk.nav: 3 points"));
         Assert.Contains("[chat] [ElvaTo] radius 5 is out of range (20-250 yards)", s.Type("/rnav makeloop x radius 5"));
         Assert.Contains(s.Type("/rnav makepath far line 10.0N, 10.0E; 10.1N, 10.1E"), l => l.Contains("has no walkable ground"));
-        Assert.Contains("[chat] [ElvaTo] the arrow counts you as arrived within 12 yd", s.Type("/rnav arrive 12"));
+        Assert.Contains("[chat] [ElvaTo] the arrow counts you as arrived within 2.4 yd", s.Type("/rnav arrive 2.4"));
         Assert.Contains("[chat] [ElvaTo] unknown 'nonsense' — /rnav help", s.Type("/rnav nonsense"));
     }
 
@@ -50,23 +44,30 @@ public class ElvaToTests
     }
 
     [Fact]
-    public unsafe void PathTableFindsWaysRoundTheWall()
+    public void RouteinfoNamesTheRecallSpell()
+    {
+        using var s = Start();
+        var routes = Directory.CreateDirectory(Path.Combine(s.Folder, "ElvaTo", "routes")).FullName;
+        File.WriteAllLines(Path.Combine(routes, "back.nav"), new[] { "route once", "recall 42.2 33.6 0 7", "point 42.3 33.7 0" });
+        Assert.Contains("[chat] [ElvaTo] recalls: Flame Bolt I", s.Type("/rnav routeinfo back"));
+    }
+
+    [Fact]
+    public void PathTableFindsWaysRoundTheWall()
     {
         using var s = Start();
         var lines = s.Type(":path 32548 34640 0 32600 34700 0 3 9");
         Assert.StartsWith("[path] 1: (32548,34640,0)", lines[0]);
         Assert.StartsWith("[path] info: 87.4 4 ", lines[1]);   // length, and the goal inside the building is 4 from its wall
         Assert.Equal("[path] -1: ", s.Type(":path 10 10 0 20 20 0")[0]);
-        var plugin = PluginExports.Runtime.Plugin!;
-        Assert.Equal(1, plugin.InterfaceRaycast(32548, 34640, 0, 32548, 34740, 0));
-        Assert.Equal(0, plugin.InterfaceRaycast(32498, 34680, 0, 32540, 34680, 0));   // through the wall (local x 60-72)
+        Assert.Equal("[ray] 1", s.Type(":ray 32548 34640 0 32548 34740 0")[0]);
+        Assert.Equal("[ray] 0", s.Type(":ray 32498 34680 0 32540 34680 0")[0]);   // through the wall (local x 60-72)
     }
 
     [Fact]
     public void TilePathFinderWalksRoundAndRefusesGaps()
     {
-        var dir = Directory.CreateTempSubdirectory("nav").FullName;
-        NavFixture.Write(dir);
+        var dir = Path.Combine(AppContext.BaseDirectory, "NavData");
         var finder = new TilePathFinder(dir, null!, Array.Empty<PortalAvoid.Spot>());
         var from = new WorldPt(32448 + 50, 34560 + 130, double.NaN);
         var to = new WorldPt(32448 + 90, 34560 + 130, double.NaN);
@@ -77,6 +78,5 @@ public class ElvaToTests
         finder.NoGaps = true;
         Assert.Null(finder.Leg(from, new WorldPt(1000, 1000, double.NaN), out note));
         Assert.Equal("no navmesh tiles there", note);
-        Directory.Delete(dir, true);
     }
 }

@@ -6,40 +6,23 @@ namespace EvriTro.Tests;
 
 public class ElvaToTripTests
 {
-    private const string World = """{"player":{"id":1000,"name":"Elva","cell":"A9B40031","x":100,"y":80,"z":0}}""";
-
-    // Old Well is 52 yd from the player, inside the fixture's tile; Far Fort is far off, near the
-    // Town Network exit "Fort gate" (landing in landblock 5050).
-    private const string Places = """
-        {"locations":[{"name":"Miner's Camp","ns":42.5,"ew":33.75},{"name":"Old Well","ns":42.2,"ew":33.55},
-                      {"name":"Far Fort","ns":-60.0,"ew":-60.0}]}
-        """;
-
-    private const string TownNetJson = """
-        {"exits":[{"name":"Fort gate","cell":"50500001","x":100,"y":100,"z":0}],
-         "entries":[{"name":"Town portal","ns":42.4,"ew":33.6,"arrival":0}],
-         "landblocks":["0101"],
-         "walks":[{"arrival":0,"exit":0,"points":[{"cell":"01010001","x":10,"y":10,"z":0},{"cell":"01010001","x":50,"y":10,"z":0}]}]}
-        """;
-
-    private static Session Start(bool townNet = false)
-    {
-        var s = new Session(World);
-        var nav = Path.Combine(s.Folder, "ElvaTo", "NavData");
-        NavFixture.Write(nav);
-        File.WriteAllText(Path.Combine(nav, "locations.json"), Places);
-        if (townNet) File.WriteAllText(Path.Combine(nav, "townnet.json"), TownNetJson);
-        return s;
-    }
+    // The shipped NavData: Old Well is 52 yd from the sample world's player, inside the tile; Far Fort
+    // is far off, 33 yd from where the Town Network's exit "Fort gate" puts the player down; the
+    // "Town portal" into the network stands 54 yd from the player.
+    private static Session Start() => new(Session.SampleWorld);
 
     [Fact]
     public void PlanWalksOrTakesTheTownNetwork()
     {
-        using var s = Start(townNet: true);
+        using var s = Start();
         Assert.Contains("[chat] [ElvaTo] plan to Old Well: 1 step(s), 52 yd, 0 teleport(s), about 0.1 min", s.Type("/rnav plan Old Well"));
         var far = s.Type("/rnav plan Far Fort");
         Assert.Contains(far, l => l.StartsWith("[chat] [ElvaTo] plan to Far Fort: 3 step(s)") && l.Contains("2 teleport(s)"));
         Assert.Contains(far, l => l.StartsWith("[chat] [ElvaTo] 2. town Fort gate"));
+        var walked = JsonDocument.Parse(s.Type(":routes {\"op\":\"plan\",\"to\":\"Far Fort\",\"portals\":false}")[^1]).RootElement.GetProperty("result");
+        Assert.Equal(0, walked.GetProperty("teleports").GetInt32());
+        // 13,166 yd on foot beats 12,996 yd of walks and two teleports of 360 yd.
+        Assert.Contains(s.Type("/rnav plan 1.4N, 2.8W"), l => l.StartsWith("[chat] [ElvaTo] plan to 1.4N, 2.8W: 1 step(s)"));
         var json = JsonDocument.Parse(s.Type(":routes {\"op\":\"plan\",\"to\":\"Old Well\"}")[^1]).RootElement.GetProperty("result");
         Assert.Equal(52, json.GetProperty("yards").GetInt32());
         Assert.Contains("[chat] [ElvaTo] the atlas has no place called 'Atlantis' — /rnav atlas <text> lists places", s.Type("/rnav plan Atlantis"));
@@ -65,8 +48,19 @@ public class ElvaToTripTests
         s.Type("/rnav go Miner's Camp", ":tick 5");
         Assert.Contains("[chat] [ElvaTo] stopped", s.Type("/rnav stop"));
         Assert.False(s.Host.IsRunning);
-        var job = JsonDocument.Parse(s.Type(":routes {\"op\":\"go\",\"to\":\"Old Well\"}")[^1]).RootElement;
+    }
+
+    [Fact]
+    public void GoTakesThePortalsOfTheTownNetwork()
+    {
+        using var s = Start();
+        var lines = s.Type(":routes {\"op\":\"go\",\"to\":\"Far Fort\"}").Where(l => !l.StartsWith("[log]")).ToList();
+        Assert.Equal(new[] { "[game] you go through the Town portal", "[game] you go through the Fort gate", "[chat] [ElvaTo] arrived at Far Fort" },
+            lines.Skip(1).SkipLast(1));
+        var job = JsonDocument.Parse(lines[^1]).RootElement;
         Assert.Equal(("done", "arrived"), (job.GetProperty("state").GetString(), job.GetProperty("result").GetProperty("outcome").GetString()));
+        var me = s.Host.World.Player!;
+        Assert.True(NavCoords.Distance(-37.5, -37.4, NavCoords.NsFromWorld(0x50 * 192 + me.Y), NavCoords.EwFromWorld(0x50 * 192 + me.X)) <= 10);
     }
 
     [Fact]
@@ -78,11 +72,23 @@ public class ElvaToTripTests
         Assert.Equal(1, json.GetProperty("result").GetProperty("matches").GetArrayLength());
     }
 
+    [Fact]
+    public void BadTownNetOrAtlasFilesReadAsNone()
+    {
+        var dir = Directory.CreateTempSubdirectory("nav").FullName;
+        File.WriteAllText(Path.Combine(dir, "nameless.json"), "{\"exits\":[{\"cell\":\"50500025\"}]}");
+        File.WriteAllText(Path.Combine(dir, "torn.json"), "{\"locations\":[");
+        Assert.Null(TownNet.Load(Path.Combine(dir, "nameless.json")));
+        Assert.Null(TownNet.Load(Path.Combine(dir, "torn.json")));
+        Assert.Empty(Atlas.Load(Path.Combine(dir, "torn.json")).Places);
+        Directory.Delete(dir, true);
+    }
+
     [Theory]
     [InlineData("arrived at Old Well", true, "arrived")]
     [InlineData("went through the Town portal", true, "arrived")]
     [InlineData("stopped", true, "stopped")]
-    [InlineData("stopped at Town portal: the drive walks", false, "failed")]
+    [InlineData("no Town portal within 5 yd", false, "failed")]
     public void GoOutcomeReadsTheEnd(string status, bool ok, string outcome)
     {
         Assert.Equal((ok, outcome), (RouteJobTable.GoOutcome(status, out var o), o));

@@ -17,6 +17,9 @@ public sealed class Session : IDisposable
         Client.Start();
     }
 
+    /// <summary>The example client's sample world, as the README runs it.</summary>
+    public static string SampleWorld => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/EvriTro.Client/world.json"));
+
     public EvriTroHost Host => Client.Host;
 
     /// <summary>Runs the lines and returns what they printed.</summary>

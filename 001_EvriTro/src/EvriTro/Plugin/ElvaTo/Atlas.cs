@@ -10,7 +10,14 @@ internal sealed class Atlas
 {
     public readonly List<SavedPlace> Places = new();
 
+    /// <summary>The places in that file; none when there is no file or it can't be read — never throws.</summary>
     public static Atlas Load(string path)
+    {
+        try { return Read(path); }
+        catch { return new Atlas(); }
+    }
+
+    private static Atlas Read(string path)
     {
         var atlas = new Atlas();
         if (!File.Exists(path)) return atlas;

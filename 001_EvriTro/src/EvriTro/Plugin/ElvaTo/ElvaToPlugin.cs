@@ -11,8 +11,8 @@ namespace EvriTro.Plugin.ElvaTo;
 
 /// <summary>
 /// The running plug-in: /rnav, the route jobs of the "ElvaTo.Routes" table (one a frame), and the
-/// "ElvaTo.Path" table over the navmesh tiles in the plug-in's NavData folder. Routes are written to
-/// its routes folder; the arrival radius and the recent places are kept in settings.json.
+/// "ElvaTo.Path" table over the navmesh tiles in the NavData folder that ships beside the plug-in. Routes
+/// are written to its routes folder; the arrival radius and the recent places are kept in settings.json.
 /// </summary>
 internal sealed unsafe class ElvaToPlugin
 {
@@ -37,7 +37,7 @@ internal sealed unsafe class ElvaToPlugin
     {
         _host = host;
         _folder = host.PluginFolder(DalvizoPluginInfo.Name);
-        _navDir = Path.Combine(_folder, "NavData");
+        _navDir = Path.Combine(Path.GetDirectoryName(typeof(ElvaToPlugin).Assembly.Location)!, "NavData");
         _routesDir = Path.Combine(_folder, "routes");
         _reply = new CommandReply("[ElvaTo]", host.WriteChat, host.Log);
         try
@@ -189,7 +189,7 @@ internal sealed unsafe class ElvaToPlugin
         if (_driver.Active && PlayerPoint() is { } me)
         {
             _host.TryGetHeading(out float heading);
-            var (turn, run, done) = _driver.Tick(me, heading, _settings.Arrive, now);
+            var (turn, run, done) = _driver.Tick(me, heading, _settings.Arrive, now, UsePortal, _host.Portaling);
             if (done != null) EndDrive(done);
             else
             {
@@ -221,6 +221,20 @@ internal sealed unsafe class ElvaToPlugin
     {
         if (!_host.TryGetPosition(_host.GetPlayerId(), out uint cell, out float x, out float y, out float z) || cell >> 16 == 0) return null;
         return new WorldPt((cell >> 24 & 0xFF) * 192d + x, (cell >> 16 & 0xFF) * 192d + y, z);
+    }
+
+    /// <summary>Uses the portal of that name that stands within reach of the player; false when none does.</summary>
+    private bool UsePortal(string name)
+    {
+        if (PlayerPoint() is not { } me) return false;
+        var ids = new uint[256];
+        int n = Math.Min(_host.GetLandscapeObjects(ids), ids.Length);
+        for (int i = 0; i < n; i++)
+            if (_host.TryGetObjectName(ids[i], out string seen) && seen.Equals(name, StringComparison.OrdinalIgnoreCase)
+                && _host.TryGetPosition(ids[i], out uint cell, out float x, out float y, out _)
+                && new WorldPt((cell >> 24 & 0xFF) * 192d + x, (cell >> 16 & 0xFF) * 192d + y, 0).FlatDistance(me) <= GoDriver.PortalReach)
+                return _host.UseObject(ids[i]);
+        return false;
     }
 
     private void Remember(string name, WorldPt at)
@@ -260,7 +274,9 @@ internal sealed unsafe class ElvaToPlugin
                 string file = Path.Combine(_routesDir, name + ".nav");
                 if (!File.Exists(file)) return Failed($"no route called {name} in {_routesDir}");
                 var me = PlayerPoint();
-                var info = RouteInfo.Describe(NavRouteParser.Load(file), name, file, null, me != null, me?.Ns ?? 0, me?.Ew ?? 0, null);
+                var info = RouteInfo.Describe(NavRouteParser.Load(file), name, file,
+                    lb => File.Exists(Path.Combine(_navDir, DungeonTileFile.FileName(lb))), me != null, me?.Ns ?? 0, me?.Ew ?? 0,
+                    id => _host.KnownSpells().FirstOrDefault(s => s.Id == id)?.Name ?? "");
                 return (true, info.ChatLines(), RouteJson.Write(info.WriteJson));
             }
             case RouteOp.Plan or RouteOp.MakeRoute or RouteOp.Go:
@@ -311,7 +327,7 @@ internal sealed unsafe class ElvaToPlugin
         if (PlayerPoint() is not { } me || !_host.TryGetPosition(_host.GetPlayerId(), out uint cell, out _, out _, out _))
             return Failed("the player's place isn't known");
         if (Atlas.Load(Path.Combine(_navDir, "locations.json")).Resolve(r.To, out string why) is not { } place) return Failed(why);
-        var net = TownNet.Load(Path.Combine(_navDir, "townnet.json"));
+        var net = r.Portals == false ? null : TownNet.Load(Path.Combine(_navDir, "townnet.json"));
         var trip = TripPlanner.Plan(me, cell, place, net);
         var path = TripPathBuilder.Build(trip, Finder().Walk, net);
         Remember(place.Name, WorldPt.FromMap(place.Ns, place.Ew));
@@ -349,20 +365,28 @@ internal sealed unsafe class ElvaToPlugin
                 w.WriteEndObject();
             }));
         }
-        // go: the walks up to the first step that isn't one.
+        // go: a leg a portal; a hub step walks the town's walk and leaves by its exit's portal. The drive ends at a recall.
+        var legs = new List<GoDriver.Leg>();
         var points = new List<WorldPt> { me };
         string end = "arrived at " + place.Name;
         for (int i = 0; i < trip.Count; i++)
         {
-            if (path.Walks[i] is { } walk) points.AddRange(walk.Skip(1));
-            if (trip.Steps[i].UsePortal || trip.Steps[i].UseRecall || trip.Steps[i].IsHub)
+            var step = trip.Steps[i];
+            var walk = step.IsHub ? path.Hub[i] : path.Walks[i];
+            if (step.UseRecall || walk is null)
             {
-                end = $"stopped at {trip.PortalName(i)}: the drive walks, it doesn't take portals or recalls";
+                end = $"stopped at step {i + 1}, {trip.PortalName(i)}: " + (step.UseRecall ? "the drive doesn't cast recalls" : "its walk isn't known");
                 break;
             }
+            points.AddRange(points.Count == 0 ? walk : walk.Skip(1));
+            if (!step.UsePortal && !step.IsHub) continue;
+            legs.Add(new GoDriver.Leg(points, step.IsHub ? net!.Exits[step.HubExit].Name : trip.PortalName(i)));
+            points = new List<WorldPt>();
         }
+        // The last leg walks on from the last landing; after a stop it is the place the drive ends.
+        if (points.Count > 0 || !end.StartsWith("arrived")) legs.Add(new GoDriver.Leg(points.Count > 0 ? points : new List<WorldPt> { me }, null));
         if (_driver.Active) EndDrive(_driver.Stop());
-        _driver.Start(points, place.Name, end, _runningJob, Environment.TickCount64);
+        _driver.Start(legs, place.Name, end, _runningJob, Environment.TickCount64);
         return (true, new List<string> { $"going to {place.Name}: {NavCoords.FmtDistance(summary.Yards)}" }, "null");
     }
 

@@ -21,7 +21,7 @@ internal static class NavReplies
 
     /// <summary>The confirmation, said whether the setting was just made or only asked.</summary>
     public static string Arrived(double yards)
-        => $"the arrow counts you as arrived within {yards.ToString("F0", CultureInfo.InvariantCulture)} yd";
+        => $"the arrow counts you as arrived within {yards.ToString("0.#", CultureInfo.InvariantCulture)} yd";
 
     /// <summary>What to say when the number is wrong — and what it is set to, so it never has to be asked again.</summary>
     public static string ArriveUsage(string rest, double now)

@@ -6,7 +6,7 @@ namespace EvriTro.Plugin.ElvaTo;
 /// <summary>A point of a Town Network walk: a cell and landblock-local coordinates.</summary>
 internal readonly record struct TownNetPoint(uint Cell, double X, double Y, double Z);
 
-/// <summary>One of the network's exits: where its portal stands.</summary>
+/// <summary>One of the network's exits: its portal's name and where it puts the player down.</summary>
 internal sealed record TownNetExit(string Name, uint Cell, double X, double Y, double Z);
 
 /// <summary>A portal on the map that leads into the network, and the arrival it lands at (&lt;0 none).</summary>
@@ -43,8 +43,14 @@ internal sealed class TownNet
     private static IEnumerable<JsonElement> List(JsonElement root, string key)
         => root.TryGetProperty(key, out var a) && a.ValueKind == JsonValueKind.Array ? a.EnumerateArray() : Enumerable.Empty<JsonElement>();
 
-    /// <summary>The network in that file, or null when there is none.</summary>
+    /// <summary>The network in that file, or null when there is none or it can't be read — never throws.</summary>
     public static TownNet? Load(string path)
+    {
+        try { return Read(path); }
+        catch { return null; }
+    }
+
+    private static TownNet? Read(string path)
     {
         if (!File.Exists(path)) return null;
         using var doc = JsonDocument.Parse(File.ReadAllText(path));

@@ -5,7 +5,7 @@ namespace EvriTro.Plugin.ElvaTo;
 /// <summary>
 /// Makes a <see cref="PlannedTrip"/>: the cheapest of walking straight there and, where a Town
 /// Network is loaded, walking to one of its entry portals, through the network to an exit, and on.
-/// A teleport costs 360 yards of walking. No portal or recall links have a source yet, so those
+/// Each teleport (into the network and out of it) costs 360 yards of walking, as TripSummary counts them. No portal or recall links have a source yet, so those
 /// kinds are empty.
 /// </summary>
 internal static class TripPlanner
@@ -28,7 +28,7 @@ internal static class TripPlanner
                     double walked = 0;
                     for (int i = 1; i < inside.Points.Count; i++)
                         walked += Math.Sqrt(Math.Pow(inside.Points[i].X - inside.Points[i - 1].X, 2) + Math.Pow(inside.Points[i].Y - inside.Points[i - 1].Y, 2));
-                    double cost = Yards(from.Ns, from.Ew, entry.Ns, entry.Ew) + TeleportYards + walked + Yards(exit.Ns, exit.Ew, goal.Ns, goal.Ew);
+                    double cost = Yards(from.Ns, from.Ew, entry.Ns, entry.Ew) + 2 * TeleportYards + walked + Yards(exit.Ns, exit.Ew, goal.Ns, goal.Ew);
                     if (cost >= best) continue;
                     best = cost;
                     steps = new List<RouteStep>
