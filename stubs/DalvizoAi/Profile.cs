@@ -1,5 +1,5 @@
 // Stand-in for the DalvizoAi bot plug-in's "DalvizoServer.Profile" v1 table: the server profile,
-// as JSON, from the world file's "server" section. With no such section nothing is exported.
+// as JSON, from the world's "server" section as it is at each call. With no such section nothing is exported.
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -18,14 +18,12 @@ public static unsafe class Profile
     }
 
     private static Table* _table;
-    private static byte[] _json = Array.Empty<byte>();
+    private static JsonObject? _server;
 
     public static void Start(EvriTroHost host)
     {
         if (host.World.Server is not { } server) return;
-        var profile = (JsonObject)server.DeepClone();
-        profile["schema"] ??= 1;
-        _json = Encoding.UTF8.GetBytes(profile.ToJsonString());
+        _server = server;
         _table = (Table*)NativeMemory.AllocZeroed((nuint)sizeof(Table));
         _table->Version = 1;
         _table->StructSize = (uint)sizeof(Table);
@@ -44,8 +42,9 @@ public static unsafe class Profile
     [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
     private static int GetProfileJson(byte* buffer, int capacity)
     {
-        if (buffer != null && _json.Length <= capacity)
-            _json.CopyTo(new Span<byte>(buffer, capacity));
-        return _json.Length;
+        var json = Encoding.UTF8.GetBytes(_server?.ToJsonString() ?? "{}");
+        if (buffer != null && json.Length <= capacity)
+            json.CopyTo(new Span<byte>(buffer, capacity));
+        return json.Length;
     }
 }

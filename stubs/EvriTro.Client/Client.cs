@@ -154,6 +154,10 @@ public sealed unsafe class Client
             case ":key":
                 if (!_host.PressKey(rest)) _print("[client] nothing is bound to " + rest);
                 break;
+            case ":activity":
+                if (world.Bot is { } bot) bot["activity"] = (long)Id(rest);
+                else _print("[client] the world has no bot section");
+                break;
             case ":logout":
                 world.LoggedIn = false;
                 break;

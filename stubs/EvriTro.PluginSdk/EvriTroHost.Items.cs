@@ -5,7 +5,7 @@ namespace EvriTro.PluginSdk;
 
 public sealed unsafe partial class EvriTroHost
 {
-    public const uint StackSize = 12, MaxStackSize = 11, ItemsCapacity = 6, CoinValue = 20;
+    public const uint StackSize = 12, MaxStackSize = 11, ItemsCapacity = 6, CoinValue = 20, Burden = 5;
 
     /// <summary>The error the game answers a give with when the target won't take it.</summary>
     public const uint ErrorRefused = 0x2B;
@@ -118,6 +118,7 @@ public sealed unsafe partial class EvriTroHost
         var order = World.Objects.Values.Where(x => x.Container == container && x.Id != id
             && x.Props.GetValueOrDefault(ItemsCapacity) == 0).OrderBy(x => x.Place).ToList();
         order.Insert(Math.Clamp(placement, 0, order.Count), o);
+        if (o.Container == 0 && o.Wielder == 0) World.FreeBurden -= o.Props.GetValueOrDefault(Burden);   // picked up
         o.Container = container;
         o.Wielder = 0;
         for (int i = 0; i < order.Count; i++) order[i].Place = i;
@@ -205,7 +206,8 @@ public sealed unsafe partial class EvriTroHost
 
     public IReadOnlyList<VendorItem> GetVendorItems() => World.VendorStock;
 
-    /// <summary>Buys n of a row: the coins go, the items arrive in the main pack; 0 when refused at once.</summary>
+    /// <summary>Buys n of a row: the coins go (the rest from the server's vendor bank where it is on), the items
+    /// arrive in the main pack and use free burden; 0 when refused at once.</summary>
     public uint BuyFromVendor(uint vendorId, uint itemId, int n)
     {
         var item = World.VendorStock.FirstOrDefault(i => i.ObjectId == itemId);
@@ -214,15 +216,18 @@ public sealed unsafe partial class EvriTroHost
         if (vendorId != World.VendorId || item == null || player == null || n < 1)
             return 0;
         long cost = item.Price * n, funds = player.Props.GetValueOrDefault(CoinValue);
-        if (cost > funds)
+        long bank = (bool?)World.Server?["vendorBank"] == true ? (long?)World.Server!["vendorBankPyreals"] ?? 0 : 0;
+        if (cost > funds + bank)
         {
             _trade = new VendorTradeStatus { RequestId = request, State = VendorTradeState.RejectedLocally, Message = "You haven't enough coin." };
             return 0;
         }
-        player.Props[CoinValue] = funds - cost;
+        player.Props[CoinValue] = Math.Max(0, funds - cost);
+        if (cost > funds) World.Server!["vendorBankPyreals"] = bank - (cost - funds);
+        World.FreeBurden -= (long)item.Burden * n;
         uint newId = World.Objects.Keys.Max() + 1;
         World.Objects[newId] = new WorldObject { Id = newId, Name = item.Name, Container = player.Id,
-            Props = { [StackSize] = n, [MaxStackSize] = item.StackSize } };
+            Props = { [StackSize] = n, [MaxStackSize] = item.StackSize, [Burden] = (long)item.Burden * n } };
         ObjectCreated?.Invoke(newId);
         _trade = new VendorTradeStatus { RequestId = request, State = VendorTradeState.Completed, Result = VendorTradeResult.Success, Estimate = cost };
         return request;

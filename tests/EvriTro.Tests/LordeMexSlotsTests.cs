@@ -15,6 +15,7 @@ public class LordeMexSlotsTests
           {"id":2001,"name":"Mana Scarab","container":1000,"props":{"12":100,"11":100}},
           {"id":2002,"name":"Healing Kit","container":2000,"bitfield":65536},
           {"id":2003,"name":"Silver Sword","container":1000,"props":{"9":1,"1":1}},
+          {"id":2004,"name":"Mana Stone","container":1000},
           {"id":3001,"name":"Grumpy Guard","refuses":true},
           {"id":3002,"name":"Friendly Miner"},
           {"id":3000,"name":"Tinker"}],
@@ -62,8 +63,11 @@ public class LordeMexSlotsTests
         s.Client.Stop();
         s.Client.Start();
         Assert.Contains("[game] you use the Healing Kit on yourself", s.Type(":key F1"));
-        s.Type("/rdef unbind 1");
+        s.Type("/rdef bind 1 f1", "/rdef unbind 1");
         Assert.Contains("[client] nothing is bound to F1", s.Type(":key F1"));
+        s.Client.Stop();
+        s.Client.Start();
+        Assert.Contains("[client] nothing is bound to f1", s.Type(":key f1"));
     }
 
     [Fact]
@@ -72,12 +76,47 @@ public class LordeMexSlotsTests
         using var s = new Session(World);
         s.Type(":select 2003", "/rdef set 2");
         Assert.Contains("[game] you wield the Silver Sword", s.Type("/rdef use 2"));
+        Assert.Contains("[chat] [LordeMex] The Mana Stone: used.", s.Type(":select 2004", "/rdef set 3", "/rdef use 3"));
         s.Host.World.BusyCount = 1;
         Assert.Contains("[chat] [LordeMex] Wait: the game is still busy with the last action.", s.Type("/rdef use Silver Sword"));
         s.Host.World.BusyCount = 0;
-        s.Host.World.Bot!["activity"] = 512L;   // the bot is pacing an action of its own
-        var lines = s.Type(":tick", "/rdef use 2");
+        var lines = s.Type(":activity 512", ":tick", "/rdef use 2");   // the bot is pacing an action of its own
         Assert.Contains("[log] [DalvizoAi] holding for the player for 3000 ms", lines);
+        Assert.Contains("[game] you wield the Silver Sword", s.Type(":activity 0", ":tick", "/rdef use 2"));
+    }
+
+    [Fact]
+    public void AnIgnoredBusyCountIsLoggedOnceACharacter()
+    {
+        using var s = new Session(World);
+        s.Host.World.BusyCount = 1;   // a leftover: nothing of ours or the bot's in flight
+        Assert.Contains(s.Type(":tick", "/rdef use Silver Sword"), l => l.StartsWith("[log] [LordeMex] the client's busy count reads 1 with nothing"));
+        Assert.DoesNotContain(s.Type(":tick", "/rdef use Silver Sword"), l => l.Contains("busy count"));
+        Assert.Contains(s.Type(":logout", ":tick", ":login", ":tick", "/rdef use Silver Sword"), l => l.Contains("busy count reads 1"));
+    }
+
+    [Fact]
+    public void QuantityPanelPicksThePackASplitGoesInto()
+    {
+        using var s = new Session(World);
+        s.Type(":select 2001", ":draw", ":click your main pack", ":draw");
+        Assert.Contains("  Split into pack 1", s.Type(":click your Backpack", ":draw"));
+        Assert.Contains("[chat] [LordeMex] Split 10 Mana Scarab into your Backpack.", s.Type("/rdef split 10", ":tick"));
+    }
+
+    [Fact]
+    public void BuyTakesTheRestFromTheBankAndUsesTheBurden()
+    {
+        const string world = """
+            {"player":{"id":1000,"name":"Aldric","props":{"20":100}},
+             "objects":[{"id":3000,"name":"Tinker"}],
+             "vendor":{"id":3000,"items":[{"id":4001,"name":"Ingot","stack":1,"price":100,"burden":5}]},
+             "freeBurden":20, "server":{"vendorBank":true,"vendorBankPyreals":500}}
+            """;
+        using var s = new Session(world);
+        Assert.Contains("[chat] [LordeMex] Bought 3 Ingot for 300 Pyreals.", s.Type("/rdef buy 3 Ingot", ":tick"));
+        Assert.Contains("[chat] [LordeMex] You can carry only 1 more.", s.Type("/rdef buy 2 Ingot"));
+        Assert.Equal((0L, 300L), (s.Host.World.Player!.Props[EvriTroHost.CoinValue], (long)s.Host.World.Server!["vendorBankPyreals"]!));
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using EvriTro.Plugin.LordeMex.Corpses;
 using EvriTro.Plugin.LordeMex.Model;
 using Xunit;
 
@@ -51,6 +52,26 @@ public class LordeMexTests
         again.Stop();
         s.Client.Start();
         Assert.Contains("  0 m away, died 0 min ago", lines);
+    }
+
+    [Fact]
+    public void CorpseRowsPlaceMappedIndoorsByCoordsDrawNoArrowWithoutADistanceAndForgetWhatIsGone()
+    {
+        PlaceNames.LoadForTests(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "NavData", "locations.json")));
+        const string world = """{"player":{"id":1000,"name":"Aldric","props":{"25":50},"cell":"A9B40105","x":100,"y":80}}""";
+        using var s = new Session(world);
+        var watch = new CorpseWatch(s.Host, s.Folder);
+        watch.OnDied();   // indoors, in a landblock the chart maps
+        watch.OnChat("Your corpse is located at (42.4N, 33.7E).");
+        var me = s.Host.World.Player!;
+        me.Cell = 0x50500025;   // outdoors in another landblock: no distance means anything
+        var row = watch.View().Mine[0];
+        Assert.Equal(("42.4N, 33.7E", true), (row.Place, float.IsNaN(row.Relative)));
+        // Back where it lay an hour after the death, and out of view long enough: it isn't there.
+        me.Cell = 0xA9B40105;
+        (row.Record!.DiedUtc, row.Record.AbsentSinceUtc) = (DateTime.UtcNow.AddHours(-1), DateTime.UtcNow.AddMinutes(-1));
+        watch.Tick();
+        Assert.Empty(watch.Book.Corpses);
     }
 
     [Theory]

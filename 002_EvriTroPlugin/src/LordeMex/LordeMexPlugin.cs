@@ -51,7 +51,7 @@ internal sealed class LordeMexPlugin
         SpellTable.Host = host;
         _session = new DefSession(host, _reply, host.PluginFolder("LordeMex"));
         _editor = new SlotEditor(_session);
-        _use = new SlotUse(new HostDefWorld(host), _session);
+        _use = new SlotUse(new HostDefWorld(host), _session) { Log = host.Log };
         host.RegisterCommand(DefCommandParser.Root, OnCommand);
         host.Frame += OnFrame;
         host.ChatText += _corpses.OnChat;
@@ -89,6 +89,7 @@ internal sealed class LordeMexPlugin
         {
             _playerId = _host.GetPlayerId();
             _qty.Reset();
+            _use.Reset();
         }
         _qty.Tick(_qtyWorld);
         _use.Observe();
@@ -186,7 +187,7 @@ internal sealed class LordeMexPlugin
                 case QtyClick.Give: _qty.Give(_qtyWorld, null); break;
                 case QtyClick.Buy: _qty.Buy(_qtyWorld, null, null); break;
             }
-        });
+        }, pack => _qty.Into = pack.Id);
     }
 
     /// <summary>Shows the window if hidden, else hides it; true when now shown.</summary>

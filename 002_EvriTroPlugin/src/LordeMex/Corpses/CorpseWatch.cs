@@ -72,7 +72,12 @@ internal sealed class CorpseWatch
 
     public void Tick()
     {
-        Book.Expire(DateTime.UtcNow);
+        var now = DateTime.UtcNow;
+        Book.Expire(now);
+        // Standing where a corpse was while it is out of view: after a while it isn't there any more.
+        foreach (var c in Book.Corpses.ToList())
+            if (CorpseBook.NotThere(c, DistanceTo(c), c.ObjectId != 0 && _host.Exists(c.ObjectId), now))
+                Book.Forget(c);
         if (Book.Revision == _savedRevision) return;
         _savedRevision = Book.Revision;
         try
@@ -97,14 +102,14 @@ internal sealed class CorpseWatch
         var rows = new List<CorpseRow>();
         foreach (var c in Book.Corpses)
         {
-            string place = c.Indoors
+            string place = c.Indoors && !PlaceNames.IsMapLandblock(c.Landblock)
                 ? PlaceNames.DungeonAt(c.Landblock)?.Name ?? $"a dungeon (LB {c.Landblock:X4})"
                 : c.TryCoords(out double ns, out double ew) ? Coords(ns, ew) : "somewhere unknown";
             double d = DistanceTo(c);
             string died = c.DiedUtc == DateTime.MinValue ? "found" : $"died {Ago(now - c.DiedUtc)} ago";
             string detail = double.IsFinite(d) ? $"{d:0} m away, {died}" : died;
             string rots = c.RotsUtc == DateTime.MinValue ? "Its decay time is unknown." : $"It decays in {Ago(c.RotsUtc - now)}.";
-            rows.Add(new CorpseRow(place, detail, $"Your corpse, {place}. {rots}", Bearing(c), c, c.ObjectId));
+            rows.Add(new CorpseRow(place, detail, $"Your corpse, {place}. {rots}", double.IsFinite(d) ? Bearing(c) : float.NaN, c, c.ObjectId));
         }
         return new CorpsesView(true, rows, Array.Empty<CorpseRow>());
     }

@@ -53,7 +53,7 @@ internal static class ItemKinds
 
     // The AC client's defaults, so an unwatched item keeps behaving as it always has.
     public static UseAction DefaultAction(ItemKind kind)
-        => kind == ItemKind.Ammo ? UseAction.Use : kind == ItemKind.Kit ? UseAction.UseOnSelf : UseAction.Equip;
+        => kind is ItemKind.Ammo or ItemKind.Other ? UseAction.Use : kind == ItemKind.Kit ? UseAction.UseOnSelf : UseAction.Equip;
 
     public static bool IsWeapon(ItemKind k) => k is ItemKind.Melee or ItemKind.Missile or ItemKind.WarWand or ItemKind.VoidWand;
 

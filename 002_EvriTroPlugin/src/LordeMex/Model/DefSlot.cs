@@ -1,4 +1,5 @@
 using EvriTro.Plugin.LordeMex.Items;
+using System.Text.Json.Serialization;
 
 namespace EvriTro.Plugin.LordeMex.Model;
 
@@ -28,6 +29,7 @@ internal sealed class DefSettings
 internal sealed class DefData
 {
     public List<DefSlot> Slots = ExtraBar.NewSlots();
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]   // a loaded file keeps the keys' comparer
     public Dictionary<string, string> Keys = new(StringComparer.OrdinalIgnoreCase);
 }
 

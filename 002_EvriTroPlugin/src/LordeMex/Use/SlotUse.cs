@@ -16,6 +16,9 @@ internal sealed class SlotUse
     private readonly DefSession _s;
     private readonly BusyGate _gate = new();
 
+    /// <summary>Where a reading the gate stops trusting is logged.</summary>
+    public Action<string> Log { get; set; } = _ => { };
+
     public SlotUse(IDefWorld world, DefSession session)
     {
         _w = world;
@@ -24,6 +27,9 @@ internal sealed class SlotUse
 
     /// <summary>Once a frame: what the busy gate judges from.</summary>
     public void Observe() => _gate.Observe(_w.BusyCount, _w.Animating, _w.BotWaitingOnServer, _w.BotPaced, _w.NowMs);
+
+    /// <summary>A new character: the busy gate starts over.</summary>
+    public void Reset() => _gate.Reset();
 
     /// <summary>By name: the slot that holds it, else the carried item as its kind says.</summary>
     public (bool Ok, string Text) Use(string name)
@@ -50,7 +56,9 @@ internal sealed class SlotUse
     {
         long now = _w.NowMs;
         Observe();
-        switch (_gate.Judge(now, _w.BotPaced.HasValue, out _))
+        var hold = _gate.Judge(now, _w.BotPaced.HasValue, out var newlyIgnored);
+        if (newlyIgnored != BusyStale.None) Log(_gate.Describe(newlyIgnored, now, _w.BotPaced.HasValue));
+        switch (hold)
         {
             case BusyHold.Busy: return "Wait: the game is still busy with the last action.";
             case BusyHold.Animation: return "Wait: your character is still moving.";
