@@ -89,13 +89,13 @@ public sealed unsafe partial class EvriTroHost
 
     public bool HasContainerOrder => World.ContainerOrder;
 
-    /// <summary>A container's slot order, or (packColumn) the player's pack column: its packs in order.</summary>
+    /// <summary>A container's slot order, or (packColumn) the player's pack column: its packs and foci (containers, item type 0x200) in order.</summary>
     public bool TryGetContainerOrder(uint container, bool packColumn, ref uint[]? order, out int count)
     {
         count = 0;
         if (!World.ContainerOrder || packColumn && !World.PackColumn) return false;
         var ids = World.Objects.Values.Where(o => o.Container == container && o.Wielder == 0
-                && packColumn == o.Props.GetValueOrDefault(ItemsCapacity) > 0)
+                && packColumn == (o.Props.GetValueOrDefault(ItemsCapacity) > 0 || (o.Props.GetValueOrDefault(1u) & 0x200) != 0))
             .OrderBy(o => o.Place).Select(o => o.Id).ToArray();
         if (order == null || order.Length < ids.Length) order = new uint[Math.Max(ids.Length, 16)];
         ids.CopyTo(order, 0);

@@ -5,7 +5,7 @@ namespace EvriTro.Tests;
 
 public class BrivoVoTests
 {
-    // A main pack with loose items, and two side packs.
+    // A main pack with loose items, two side packs and a focus.
     private const string World = """
         {"player":{"id":1000,"name":"Brivo","props":{"6":102}},
          "objects":[
@@ -15,7 +15,8 @@ public class BrivoVoTests
           {"id":2101,"name":"Ruby","container":1000,"props":{"1":2048},"refuses":true},
           {"id":2102,"name":"Prismatic Taper","container":1000,"props":{"1":4096,"12":20,"11":100}},
           {"id":2103,"name":"Prismatic Taper","container":2001,"props":{"1":4096,"12":30,"11":100}},
-          {"id":2104,"name":"Iron Sword","container":2001,"props":{"1":1}}],
+          {"id":2104,"name":"Iron Sword","container":2001,"props":{"1":1}},
+          {"id":2105,"name":"Foci of Strife","container":1000,"props":{"1":512}}],
          "bot":{"activity":0}}
         """;
 
@@ -38,7 +39,7 @@ public class BrivoVoTests
     {
         using var s = Start();
         var first = s.Type("/rsort", ":tick", ":draw");
-        Assert.Single(first, l => l.StartsWith("[log] [BrivoVo] pack numbers follow the pack column"));
+        Assert.Single(first, l => l.StartsWith("[log] [BrivoVo] pack numbers follow the pack column, top first (2 packs, 3 entries in the column with foci)"));
         Assert.Contains("  Pack 1: Backpack", first);
         s.Type(":click + Add rule", ":draw", ":click Add a class...", ":draw", ":click Gem", ":draw", ":type Name has: Taper", ":draw");
         var lines = s.Type(":click Sort now", ":tick 200");
@@ -73,7 +74,25 @@ public class BrivoVoTests
         Assert.Equal(50, s.Host.World.Objects[2103].Props[12]);   // the main pack's tapers joined the Sack's
         s.Type("/rsort unpack 2", ":tick 20");
         Assert.Equal(1000u, Where(s, 2103));
+        Assert.Contains("[chat] [BrivoVo] usage: /rsort unpack <n> — empty side pack n into the main pack", s.Type("/rsort unpack 3"));
         Assert.Contains("[chat] [BrivoVo] unknown word 'tidy' — /rsort alone shows the window, /rsort unpack <n> empties a pack", s.Type("/rsort tidy"));
+    }
+
+    [Fact]
+    public void SortNowMovesANewItemAtOnceIntoItsPlace()
+    {
+        using var s = Start("""{"Settings":{"SettleSec":30,"OrderKindFirst":false},"Rules":[{"Names":["Scarab"],"Pack":1}]}""");
+        s.Type(":object 2300@2000 Amber", ":object 2301@2000 Zircon", "/rsort", ":tick", ":object 2200@1000 Mana Scarab", ":draw");
+        Assert.Single(s.Type(":click Sort now", ":tick 40"), "[log] [BrivoVo] Mana Scarab: moved to the Backpack");
+        Assert.Equal(new[] { "Amber", "Mana Scarab", "Zircon" },
+            s.Host.World.Objects.Values.Where(o => o.Container == 2000).OrderBy(o => o.Place).Select(o => o.Name));
+    }
+
+    [Fact]
+    public void RulesForPacksYouDontHaveShowTheirWarnings()
+    {
+        using var s = Start("""{"Rules":[{"Classes":[11],"Pack":1},{"Classes":[11],"Pack":5}]}""");
+        Assert.Contains("  Gem: also in a rule for pack 1, which wins", s.Type("/rsort", ":tick", ":draw"));
     }
 
     [Fact]

@@ -63,7 +63,7 @@ internal sealed class BrivoVoPlugin
         }
         else if (words[0].Equals("unpack", StringComparison.OrdinalIgnoreCase))
         {
-            if (words.Length == 2 && int.TryParse(words[1], out int n) && n >= 1)
+            if (words.Length == 2 && int.TryParse(words[1], out int n) && n >= 1 && n <= (_sort.Planner.View?.Packs.Count ?? 0))
             {
                 _sort.StartUnpack(n);
                 _reply.Ok($"Emptying pack {n} into the main pack; auto-sort is off.");

@@ -143,7 +143,7 @@ internal sealed unsafe class SortController
         var s = Data.Settings;
         bool ordering = s.OrderInPacks && Abilities.ReadOrder && Abilities.PlaceMoves;
         var move = Planner.Plan(inv, Data, _job ?? SortScope.All, _unpack, ordering,
-            item => now - _firstSeen.GetValueOrDefault(item.Id, long.MinValue / 2) >= s.SettleSec * 1000L,
+            item => _job != null || now - _firstSeen.GetValueOrDefault(item.Id, long.MinValue / 2) >= s.SettleSec * 1000L,   // a job doesn't wait
             item => _blocked.TryGetValue(item.Id, out var b) && now < b.Until);
         Paused = LastBot is { } bot && (bot & DalvizoAiActivity.Combat) != 0 && !s.SortInCombat;
         bool running = _job != null || _unpack != null || s.Auto;

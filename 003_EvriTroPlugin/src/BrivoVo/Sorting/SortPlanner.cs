@@ -67,7 +67,9 @@ internal sealed class SortPlanner
         SortMove Relocate(SortItem item, SortPack dest)
         {
             var into = dest.Items.FirstOrDefault(o => o.Name == item.Name && o.Wcid == item.Wcid && o.MaxStack > 1 && o.Stack < o.MaxStack);
-            return new SortMove { Kind = MoveKind.Relocate, Item = item, Dest = dest, Placement = dest.Items.Count, MergeInto = into?.Id ?? 0 };
+            // In order where the pack's order is known, so the item needs no second, reordering move.
+            int placement = ordering && dest.OrderKnown ? PackOrder.InsertAt(dest.Items, item, s.OrderKindFirst) : dest.Items.Count;
+            return new SortMove { Kind = MoveKind.Relocate, Item = item, Dest = dest, Placement = placement, MergeInto = into?.Id ?? 0 };
         }
 
         void Consider(SortItem item, SortPack from, SortPack? dest)

@@ -182,7 +182,7 @@ internal sealed class SortPanel
         // Rules that ShownPack puts under 0 are listed apart, so a rule whose pack is gone stays
         // visible and fixable.
         if (grouped.TryGetValue(NoPack, out var inMain))
-            DrawMissing(w, view, rules, inMain);
+            DrawMissing(w, view, rules, inMain, conflicted.TryGetValue(NoPack, out var warnings) ? warnings : null);
         if (view.Packs.Count == 0)
             w.TextDisabled("No side packs: items stay in the main pack.");
 
@@ -702,7 +702,7 @@ internal sealed class SortPanel
     }
 
     /// <summary>Rules for packs you no longer have, with their remember-note, so they can be fixed.</summary>
-    private void DrawMissing(UiWindow w, SortView view, List<SortRule> rules, List<SortRule> missing)
+    private void DrawMissing(UiWindow w, SortView view, List<SortRule> rules, List<SortRule> missing, List<string>? conflicts)
     {
         w.PushStyleColor(ColText, UiColors.Amber);
         var open = w.CollapsingHeader($"Rules for packs you don't have ({missing.Count})", "missing", true);
@@ -713,6 +713,8 @@ internal sealed class SortPanel
         w.Indent(RowIndent);
         w.TextWrapped(
             "Their items stay where they are. Pick one of your packs in a rule's editor, or remove the rule.");
+        foreach (var note in conflicts ?? new List<string>())
+            w.TextColored(UiColors.Amber, note);
         var shown = new List<List<SortRule>>();
         foreach (var r in missing)
         {
