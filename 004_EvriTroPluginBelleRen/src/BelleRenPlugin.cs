@@ -26,6 +26,7 @@ internal sealed unsafe class BelleRenPlugin : ICharacterGame
     private readonly CharactersWindow _window;
     private readonly string _node = Guid.NewGuid().ToString("N")[..12];
     private readonly string _folder;
+    private readonly long _startedMs = Environment.TickCount64;
     private NetCharSnapshot? _snapshot;
     private long _nextStatusMs;
     private float _height;
@@ -99,7 +100,8 @@ internal sealed unsafe class BelleRenPlugin : ICharacterGame
                 Type = "status", NodeId = _node, Identity = new NodeIdentity { Node = _node, Char = name, World = _host.WorldName },
                 StatusJson = name.Length > 0 ? Status() : "" });
         }
-        _snapshot = CharactersModel.Parse(_peers.Block(name, _host.WorldName, now));
+        // "Waiting for BelleRen..." until the first round of the others' statuses could have arrived.
+        if (now - _startedMs >= StatusEveryMs) _snapshot = CharactersModel.Parse(_peers.Block(name, _host.WorldName, now, _net.Offline));
         _reply.Flush();
     }
 
@@ -150,6 +152,7 @@ internal sealed unsafe class BelleRenPlugin : ICharacterGame
     private void FollowMeAll()
     {
         if (_character.Length == 0) { _reply.Fail("log in first."); return; }
+        if (_net.Offline.Length > 0) { _reply.Fail("BelleRen is offline: " + _net.Offline); return; }
         Send(NetTarget.All, "", "/ra follow " + _character);
         _reply.Ok("Everyone: follow " + _character + ".");
     }

@@ -1,5 +1,9 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
 using EvriTro.Plugin.BelleRen.Characters;
+using EvriTro.Plugin.BelleRen.Transport;
 using Xunit;
 
 namespace EvriTro.Tests;
@@ -55,6 +59,52 @@ public class BelleRenTests
         Assert.Equal(2, output.Split('\n').Count(l => l.Contains("[log] [BelleRen] Aldric asks: /ra follow Aldric")));
         s.Type(":tick 360");
         Assert.Contains(s.Type(":draw"), l => l.Contains("Brienne") && l.Contains("no update"));
+    }
+
+    [Fact]
+    public void WaitsForTheFirstStatusesThenSaysOfflineWhenNoPortIsFree()
+    {
+        Environment.SetEnvironmentVariable("BELLEREN_PORT", "47460");
+        var taken = Enumerable.Range(47460, LoopbackNet.Ports).Select(p => new UdpClient(new IPEndPoint(IPAddress.Loopback, p))).ToList();
+        try
+        {
+            using var s = new Session(Aldric);
+            Assert.Contains(s.Type(":tick", "/rc characters", ":draw"), l => l.StartsWith("  Waiting for BelleRen..."));
+            const string offline = "BelleRen is offline: every port of 47460-47475 is taken (BELLEREN_PORT moves the range)";
+            Assert.Contains(s.Type("/rn view full", ":tick 70", ":draw"), l => l.StartsWith("  BelleRen is offline: every port of 47460"));
+            Assert.Contains("[chat] [BelleRen] " + offline, s.Type("/rn followme"));
+        }
+        finally
+        {
+            taken.ForEach(u => u.Dispose());
+        }
+    }
+
+    [Fact]
+    public void CommandsGoToTheClientHeardFromLastAndALoggedOutTooltipHasNoEmptyLine()
+    {
+        Environment.SetEnvironmentVariable("BELLEREN_PORT", "47480");
+        using var brienne = new UdpClient(new IPEndPoint(IPAddress.Loopback, 47480));   // her client before and after a restart
+        using var s = new Session(Aldric);   // on the next port
+        var json = new JsonSerializerOptions { IncludeFields = true };
+        void Status(string node)
+        {
+            var bytes = JsonSerializer.SerializeToUtf8Bytes(new WireMessage { Proto = 1, Type = "status", NodeId = node, StatusJson = "{\"id\":2000}",
+                Identity = new NodeIdentity { Node = node, Char = "Brienne", World = "Frostfell" } }, json);
+            brienne.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, 47481));
+        }
+        Status("before");
+        s.Type(":tick 70");
+        Status("after");
+        s.Type(":tick 5", "/rc characters", ":rclick Brienne", ":draw", ":click Follow me");
+        var sent = new List<WireMessage>();
+        var from = new IPEndPoint(IPAddress.Any, 0);
+        while (brienne.Available > 0) sent.Add(JsonSerializer.Deserialize<WireMessage>(brienne.Receive(ref from), json)!);
+        Assert.Equal(("after", "/ra follow Aldric"), sent.Where(m => m.Type == "command").Select(m => (m.Id, m.Text)).Single());
+
+        const string block = """{"online":true,"version":"0.2.0","char":"Aldric","clients":[{"node":"n","char":"Brienne","login":false,"age":10}]}""";
+        var row = CharactersRows.Build(CharactersModel.Parse(block), EvriTro.Plugin.BelleRen.PluginExports.Runtime.Plugin!).Rows.Single(r => r.LoggedOut);
+        Assert.DoesNotContain("\n\n", row.Tooltip);
     }
 
     [Fact]

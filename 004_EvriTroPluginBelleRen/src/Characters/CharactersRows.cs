@@ -204,12 +204,13 @@ static class CharactersRows
         sb.Append(row.StateText);
         if (e.HasBot && e.Action.Length > 0 && !e.Macro) sb.Append(" (last action: ").Append(e.Action).Append(')');
         sb.Append('\n');
+        int place = sb.Length;
         if (row.Measured) sb.Append(row.DistanceText).Append(' ').Append(row.Compass).Append(", ");
         else if (hasPose && row.OtherWorld.Length == 0)
             sb.Append("Elsewhere: not in the same space as you (another dungeon or landblock), so no distance.\n");
         if (row.Location.Length > 0) sb.Append(row.Location);
         if (hasPose) sb.Append(" (LB ").Append((cell >> 16).ToString("X4", CultureInfo.InvariantCulture)).Append(')');
-        sb.Append('\n');
+        if (sb.Length > place) sb.Append('\n');   // no empty line where nothing is known of the place
         if (e.AgeMs >= 0) sb.Append("status ").Append((e.AgeMs / 1000.0).ToString("0.0", CultureInfo.InvariantCulture)).Append(" s old\n");
         if (e.HasStatus && row.Id == 0) sb.Append("Its BelleRen is older than 0.1.1: no object id, so a click can't select it.");
         else if (row.InView) sb.Append("Click to select. Right-click for commands.");

@@ -35,7 +35,11 @@ internal sealed class LoopbackNet : IDisposable
                 // taken by another client: try the next
             }
         }
+        if (_udp == null) Offline = $"every port of {_first}-{_first + Ports - 1} is taken ({PortSetting} moves the range)";
     }
+
+    /// <summary>Why no port could be bound, or "" when one was.</summary>
+    public string Offline { get; } = "";
 
     /// <summary>The port this client listens on; 0 when every port of the range was taken.</summary>
     public int Port { get; }

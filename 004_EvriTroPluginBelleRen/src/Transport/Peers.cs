@@ -20,11 +20,12 @@ internal sealed class Peers
             _peers[m.NodeId] = new Peer(m.Identity, m.Pid, m.StatusJson, nowMs);
     }
 
-    /// <summary>The node a character's client runs on, or null.</summary>
+    /// <summary>The node a character's client runs on (the one heard from last, after a restart), or null.</summary>
     public string? NodeOf(string character)
-        => _peers.FirstOrDefault(p => p.Value.Who.Char.Equals(character, StringComparison.OrdinalIgnoreCase)).Key;
+        => _peers.Where(p => p.Value.Who.Char.Equals(character, StringComparison.OrdinalIgnoreCase)).MaxBy(p => p.Value.AtMs).Key;
 
-    public string Block(string myName, string myWorld, long nowMs)
+    /// <summary>The clients block; offline says why BelleRen can't reach the others ("" while it can).</summary>
+    public string Block(string myName, string myWorld, long nowMs, string offline)
     {
         var clients = new JsonArray();
         foreach (var (node, p) in _peers)
@@ -44,7 +45,8 @@ internal sealed class Peers
         }
         return new JsonObject
         {
-            ["online"] = true,
+            ["online"] = offline.Length == 0,
+            ["offline"] = offline,
             ["version"] = Version,
             ["char"] = myName,
             ["world"] = myWorld,
