@@ -39,6 +39,22 @@ public class EvriRiaTests
     }
 
     [Fact]
+    public void AHitAndItsNoticeAreOneKillAndBeingHitIsNoHit()
+    {
+        using var s = new Session(World);
+        s.Type(":tick",
+            ":chat You hit the Olthoi Noble for 50 points of damage!",
+            ":kill You killed the Olthoi Noble!",
+            ":object 0x80001001 Corpse of Olthoi Noble",
+            ":object 0x80001002 Corpse of Olthoi Noble", ":tick 60");
+        Assert.Equal(1, Stats(s).GetProperty("kt").GetInt32());
+        s.Type(":chat You hit the Mosswart for 10 points of damage!",
+            ":chat You were hit for 5 points of damage!",
+            ":object 0x80001003 Corpse of Mosswart", Poll);
+        Assert.Equal(1, Stats(s).GetProperty("kt").GetInt32());   // a lone hit counts nothing
+    }
+
+    [Fact]
     public void LogoutAndLoginResumesAndResetStartsFresh()
     {
         using var s = new Session(World);

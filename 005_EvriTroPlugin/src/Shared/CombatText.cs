@@ -21,8 +21,8 @@ internal static class CombatText
         while (p < text.Length && text[p] == ' ') p++;
         int verbStart = p;
         while (p < text.Length && char.IsLetter(text[p])) p++;
-        // A verb of letters only must follow "You", then a space.
-        if (p == verbStart || p >= text.Length || text[p] != ' ') return false;
+        // A verb of letters only must follow "You", then a space; "You were hit" is a hit on you.
+        if (p == verbStart || p >= text.Length || text[p] != ' ' || StartsWithWord(text, verbStart, "were")) return false;
 
         int ptsIdx = text.IndexOf(" points", p, StringComparison.OrdinalIgnoreCase);
         if (ptsIdx < 0) return false;

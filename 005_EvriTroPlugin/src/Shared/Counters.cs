@@ -36,10 +36,11 @@ internal sealed class KillCounter
         Prune(now);
         _notices.Add((message ?? "", now));
         JoinVolley(now);
-        // Credits the volley to one victim, so "Egg Guard" wins over "Egg".
+        // Credits the volley to one victim, so "Egg Guard" wins over "Egg"; a victim the volley's hits
+        // already claim gets no second claim, since the notice and the hit are the same kill.
         string? longest = LongestRecentHitIn(message ?? "", now);
-        if (longest != null)
-            _volley[longest] = _volley.TryGetValue(longest, out int lv) ? lv + 1 : 1;
+        if (longest != null && !_volley.ContainsKey(longest))
+            _volley[longest] = 1;
         GrantTokens(now);
     }
 
