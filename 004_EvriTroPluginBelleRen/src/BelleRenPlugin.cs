@@ -18,6 +18,7 @@ namespace EvriTro.Plugin.BelleRen;
 internal sealed unsafe class BelleRenPlugin : ICharacterGame
 {
     private const long StatusEveryMs = 1000;
+    private static readonly JsonSerializerOptions Json = new() { IncludeFields = true };
 
     private readonly EvriTroHost _host;
     private readonly CommandReply _reply;
@@ -122,11 +123,8 @@ internal sealed unsafe class BelleRenPlugin : ICharacterGame
         s["portal"] = Portaling;
         s["id"] = PlayerId;
         s["cmode"] = _host.CombatMode;
-        var table = (DalvizoAiActivityApiV1*)_host.GetPluginInterface("DalvizoAi", DalvizoAiActivityApiV1.InterfaceName, DalvizoAiActivityApiV1.InterfaceVersion);
-        uint flags;
-        if (table != null && table->GetActivityFlags(&flags) != 0)
+        if (DalvizoAiActivityReader.Read(_host) is { } bot)
         {
-            var bot = (DalvizoAiActivity)flags;
             s["bot"] = new JsonObject
             {
                 ["macro"] = (bot & DalvizoAiActivity.MacroRunning) != 0,
@@ -176,7 +174,7 @@ internal sealed unsafe class BelleRenPlugin : ICharacterGame
         try
         {
             if (character.Length > 0 && File.Exists(SettingsFile(character)))
-                _settings = JsonSerializer.Deserialize<Settings>(File.ReadAllText(SettingsFile(character)), new JsonSerializerOptions { IncludeFields = true }) ?? new();
+                _settings = JsonSerializer.Deserialize<Settings>(File.ReadAllText(SettingsFile(character)), Json) ?? new();
         }
         catch (Exception ex)
         {
@@ -189,7 +187,7 @@ internal sealed unsafe class BelleRenPlugin : ICharacterGame
         if (_character.Length == 0) return;
         try
         {
-            File.WriteAllText(SettingsFile(_character), JsonSerializer.Serialize(_settings, new JsonSerializerOptions { IncludeFields = true }));
+            File.WriteAllText(SettingsFile(_character), JsonSerializer.Serialize(_settings, Json));
         }
         catch (Exception ex)
         {

@@ -1,6 +1,6 @@
 // Stand-in for the DalvizoAi bot plug-in's "DalvizoAi.Activity" and "DalvizoAi.Yield" v1 tables:
 // the bot's activity flags from the world's bot.activity (a number), and its hold for the player,
-// which the stand-in keeps and reports. With no bot section nothing is exported.
+// which the stand-in reports in the log. With no bot section nothing is exported.
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
@@ -29,9 +29,6 @@ public static unsafe class Activity
     private static YieldTable* _yield;
     private static JsonObject? _bot;
     private static EvriTroHost? _host;
-
-    /// <summary>Until when the bot holds still for the player (UTC), or MinValue.</summary>
-    public static DateTime HeldUntil { get; private set; } = DateTime.MinValue;
 
     public static void Start(EvriTroHost host)
     {
@@ -69,15 +66,10 @@ public static unsafe class Activity
     private static int Hold(uint ms)
     {
         if (_bot == null || ms > 3000) return 0;
-        HeldUntil = DateTime.UtcNow.AddMilliseconds(ms);
         _host?.Log($"[DalvizoAi] holding for the player for {ms} ms");
         return 1;
     }
 
     [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
-    private static int Release()
-    {
-        HeldUntil = DateTime.MinValue;
-        return 1;
-    }
+    private static int Release() => 1;
 }

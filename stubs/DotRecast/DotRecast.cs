@@ -44,12 +44,12 @@ namespace DotRecast.Detour
     public sealed class DtMeshHeader
     {
         public int x, y, layer;
-        public int polyCount, vertCount, detailMeshCount, detailVertCount, detailTriCount;
+        public int polyCount, vertCount, detailTriCount;
     }
 
     public sealed class DtPoly
     {
-        public const int DT_POLYTYPE_GROUND = 0, DT_POLYTYPE_OFFMESH_CONNECTION = 1;
+        public const int DT_POLYTYPE_GROUND = 0;
 
         /// <summary>Vertex indices; edge neighbours: 0 wall, index+1 in the tile, DT_EXT_LINK|side to another tile.</summary>
         public int[] verts, neis;
@@ -98,8 +98,6 @@ namespace DotRecast.Detour
     public struct DtStraightPath
     {
         public RcVec3f pos;
-        public int flags;
-        public long refs;
     }
 
     public interface IDtQueryFilter
@@ -490,8 +488,7 @@ namespace DotRecast.Detour.Io
             var d = new DtMeshData();
             d.header.x = I(); d.header.y = I(); d.header.layer = I();
             int polys = Count(1 << 20), verts = Count(1 << 20), dms = Count(1 << 20), dvs = Count(1 << 20), dts = Count(1 << 20);
-            d.header.polyCount = polys; d.header.vertCount = verts; d.header.detailMeshCount = dms;
-            d.header.detailVertCount = dvs; d.header.detailTriCount = dts;
+            d.header.polyCount = polys; d.header.vertCount = verts; d.header.detailTriCount = dts;
             d.verts = new float[verts * 3];
             for (int i = 0; i < d.verts.Length; i++) d.verts[i] = F();
             d.polys = new DtPoly[polys];

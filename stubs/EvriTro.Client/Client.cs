@@ -1,3 +1,5 @@
+// Part of the example client (a stand-in for the game client): it starts the plug-ins on one host
+// and carries out the typed lines, raising what the game would and calling the tables as other plug-ins would.
 using System.Globalization;
 using System.Runtime.InteropServices;
 using EvriTro.Plugin.EvriRia;

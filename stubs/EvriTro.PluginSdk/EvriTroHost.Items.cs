@@ -313,8 +313,6 @@ public sealed unsafe partial class EvriTroHost
 
     public bool UnbindKey(string key) => _binds.Remove(key);
 
-    public string? BoundCommand(string key) => _binds.GetValueOrDefault(key);
-
     /// <summary>The key is pressed: its bound command runs; false when none is bound.</summary>
     public bool PressKey(string key) => _binds.TryGetValue(key, out var command) && RunCommand(command);
 }

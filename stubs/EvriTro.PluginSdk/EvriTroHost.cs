@@ -116,8 +116,6 @@ public sealed unsafe partial class EvriTroHost
     /// <summary>Runs forward, or stops.</summary>
     public void SetRunning(bool run) => _running = run;
 
-    public bool IsRunning => _running;
-
     private readonly Dictionary<string, Action> _windows = new();
 
     /// <summary>A window's draw callback, called inside the client's ImGui frame after the tick.</summary>
@@ -127,10 +125,16 @@ public sealed unsafe partial class EvriTroHost
 
     public bool HasWindow(string name) => _windows.ContainsKey(name);
 
-    /// <summary>The window manifests plug-ins registered (JSON), by plug-in.</summary>
-    public Dictionary<string, string> Manifests { get; } = new();
+    /// <summary>A plug-in's window manifest (JSON); this client lays windows out as ImGui does and keeps none.</summary>
+    public void RegisterWindowManifest(string plugin, string json)
+    {
+    }
 
-    public void RegisterWindowManifest(string plugin, string json) => Manifests[plugin] = json;
+    /// <summary>Whether the client hands plug-ins icon textures; this one draws headless and has none.</summary>
+    public bool HasIconTextures => false;
+
+    /// <summary>The ImGui texture of an icon (kind 0 an object's, 1 a spell's, 2 by its icon id); 0 when there is none.</summary>
+    public nint IconTexture(int kind, uint id) => 0;
 
     public bool FramelessWindows => World.FramelessWindows;
 

@@ -38,7 +38,6 @@ public sealed class World
     public readonly Dictionary<uint, WorldObject> Objects = new();
     /// <summary>Health, max health, stamina, max stamina, mana, max mana.</summary>
     public uint[] Vitals = new uint[6];
-    /// <summary>The world file's "bot" section (the DalvizoAi bot's state), or null.</summary>
     public uint SelectedId, PreviousSelectedId;
     /// <summary>The container (a chest) the player has open, 0 none.</summary>
     public uint OpenContainer;
@@ -58,6 +57,7 @@ public sealed class World
     /// client draws plug-in windows without frames.</summary>
     public string Name = "";
     public bool Portaling, FramelessWindows;
+    /// <summary>The world file's "bot" section (the DalvizoAi bot's state), or null.</summary>
     public JsonObject? Bot;
     /// <summary>The world file's "server" section (the server profile), or null.</summary>
     public JsonObject? Server;

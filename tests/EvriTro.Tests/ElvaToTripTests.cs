@@ -47,7 +47,7 @@ public class ElvaToTripTests
         Assert.True(NavCoords.Distance(42.2, 33.55, NavCoords.NsFromWorld(0xB4 * 192 + me.Y), NavCoords.EwFromWorld(0xA9 * 192 + me.X)) <= 10);
         s.Type("/rnav go Miner's Camp", ":tick 5");
         Assert.Contains("[chat] [ElvaTo] stopped", s.Type("/rnav stop"));
-        Assert.False(s.Host.IsRunning);
+        Assert.Contains("[chat] [ElvaTo] not going anywhere — /rnav go <place|coords>", s.Type("/rnav where"));
     }
 
     [Fact]

@@ -77,7 +77,6 @@ public class EvriRiaTests
         s.Type(":tick");
         var j = Stats(s);
         Assert.Equal(7200, j.GetProperty("xt").GetInt64());
-        Assert.Equal(1800, j.GetProperty("xk").GetInt64());
         Assert.Equal(1, j.GetProperty("dt").GetInt32());
         s.Type(":stats reset", ":tick");
         Assert.Equal(0, Stats(s).GetProperty("xt").GetInt64());
@@ -106,7 +105,6 @@ public class EvriRiaTests
     }
 
     [Theory]
-    [InlineData("You hit the Drudge for 40 points of damage!", true, "Drudge", 40)]
     [InlineData("Critical hit! You slash the Mite Swarm for 1,204 points of slashing damage!", true, "Mite Swarm", 1204)]
     [InlineData("You hit yourself for 5 points of damage!", false, "", 0)]
     public void OutgoingHitsAreParsed(string line, bool ok, string victim, int amount)

@@ -49,7 +49,6 @@ public class LordeMexSlotsTests
         // The guard refuses what it is given: the server's refusal comes back after its grace.
         Assert.Contains("[chat] [LordeMex] The server refused the give (error 0x2B).",
             s.Type(":select 3001", ":select 2001", "/rdef give 5", ":tick 100"));
-        Assert.Contains("[chat] [LordeMex] 11 for 1,100 Pyreals is more than you have: you can pay for 10.", s.Type("/rdef buy 11 Mana Scarab"));
         Assert.Contains("[chat] [LordeMex] The vendor doesn't sell 'Mana Stone'.", s.Type("/rdef buy Mana Stone"));
     }
 

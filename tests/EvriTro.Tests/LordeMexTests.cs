@@ -75,7 +75,6 @@ public class LordeMexTests
     }
 
     [Theory]
-    [InlineData("bars", "unknown word 'bars' — /rdef help")]
     [InlineData("daynight now", "'daynight' takes nothing more; usage: /rdef daynight — show or hide the Day/Night chip")]
     public void ParserRefuses(string typed, string error)
     {

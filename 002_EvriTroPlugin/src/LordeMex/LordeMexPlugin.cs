@@ -167,7 +167,7 @@ internal sealed class LordeMexPlugin
         {
             if (ImGui.BeginTabItem("Hotkeys"))
             {
-                _editor.Draw(new UiWindow(_session.IconsAvailable), _session.Items());
+                _editor.Draw(new UiWindow(_session.IconsAvailable ? (kind, id) => _host.IconTexture((int)kind, id) : null), _session.Items());
                 ImGui.EndTabItem();
             }
             ImGui.EndTabBar();

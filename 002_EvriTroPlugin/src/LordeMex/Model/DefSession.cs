@@ -47,8 +47,8 @@ internal sealed class DefSession
     public DefSettings Settings => _saved.Settings;
     public DefData Data => _saved.Data;
 
-    /// <summary>The stand-in client gives no icon textures.</summary>
-    public bool IconsAvailable => false;
+    /// <summary>Whether the client gives item and spell icons.</summary>
+    public bool IconsAvailable => _host.HasIconTextures;
 
     private void Save()
     {

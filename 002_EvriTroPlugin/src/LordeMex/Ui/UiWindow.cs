@@ -25,10 +25,10 @@ internal static class UiColors
 /// </summary>
 internal sealed class UiWindow
 {
-    /// <summary>Whether the host gives item and spell icons; without them an image keeps its place empty.</summary>
-    private readonly bool _icons;
+    /// <summary>The host's icon textures by kind and id (0 none), or null when it gives none: an image then keeps its place empty.</summary>
+    private readonly Func<UiImage, uint, nint>? _icons;
 
-    public UiWindow(bool icons) => _icons = icons;
+    public UiWindow(Func<UiImage, uint, nint>? icons) => _icons = icons;
 
     private static string L(string label, string id) => label.Replace("##", "# #") + "###" + id;
 
@@ -45,7 +45,9 @@ internal sealed class UiWindow
 
     public void Image(UiImage kind, uint id, float w, float h, uint tint = 0xFFFFFFFF)
     {
-        if (!_icons) ImGui.Dummy(new Vector2(w, h));
+        nint texture = _icons?.Invoke(kind, id) ?? 0;
+        if (texture != 0) ImGui.Image(texture, new Vector2(w, h), Vector2.Zero, Vector2.One, ImGui.ColorConvertU32ToFloat4(tint));
+        else ImGui.Dummy(new Vector2(w, h));
     }
 
     public void Selectable(string label, string id, bool selected, Action onClick, float iconWidth = 0)

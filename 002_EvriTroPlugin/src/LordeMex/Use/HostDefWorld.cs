@@ -19,16 +19,7 @@ internal sealed unsafe class HostDefWorld : IDefWorld
     public int BusyCount => _host.BusyCount;
     public bool Animating => _host.Animating;
 
-    private DalvizoAiActivity? Activity()
-    {
-        var table = (DalvizoAiActivityApiV1*)_host.GetPluginInterface("DalvizoAi",
-            DalvizoAiActivityApiV1.InterfaceName, DalvizoAiActivityApiV1.InterfaceVersion);
-        uint flags;
-        return table != null && table->GetActivityFlags != null && table->GetActivityFlags(&flags) != 0
-            ? (DalvizoAiActivity)flags : null;
-    }
-
-    private bool? Has(DalvizoAiActivity flag) => Activity() is { } a ? (a & flag) != 0 : null;
+    private bool? Has(DalvizoAiActivity flag) => DalvizoAiActivityReader.Read(_host) is { } a ? (a & flag) != 0 : null;
 
     public bool? BotWaitingOnServer => Has(DalvizoAiActivity.ServerAction);
     public bool? BotMacroRunning => Has(DalvizoAiActivity.MacroRunning);
@@ -53,7 +44,6 @@ internal sealed unsafe class HostDefWorld : IDefWorld
 
     public int UseDoneSeq => _host.UseDoneSeq;
 
-    /// <summary>The stand-in client settles each action at once, without error.</summary>
     public uint UseDoneError(int seqAtSend) => 0;
 
     public int CombatMode => _host.CombatMode;

@@ -10,7 +10,7 @@ namespace EvriTro.Plugin.BrivoVo.Sorting;
 /// flight, and pauses while DalvizoAi fights unless SortInCombat. Rules and settings are saved per
 /// character.
 /// </summary>
-internal sealed unsafe class SortController
+internal sealed class SortController
 {
     private const int MaxLog = 8;
     private const int FailuresBeforeBlock = 5;
@@ -114,15 +114,6 @@ internal sealed unsafe class SortController
         _nextMoveMs = 0;
     }
 
-    private DalvizoAiActivity? ReadBot()
-    {
-        var table = (DalvizoAiActivityApiV1*)_host.GetPluginInterface("DalvizoAi",
-            DalvizoAiActivityApiV1.InterfaceName, DalvizoAiActivityApiV1.InterfaceVersion);
-        uint flags;
-        return table != null && table->GetActivityFlags != null && table->GetActivityFlags(&flags) != 0
-            ? (DalvizoAiActivity)flags : null;
-    }
-
     public void Tick()
     {
         long now = Environment.TickCount64;
@@ -130,7 +121,7 @@ internal sealed unsafe class SortController
         string name = player != 0 && _host.TryGetObjectName(player, out var n) ? n : "";
         if (name != _character) Load(name);
         if (name.Length == 0) return;
-        LastBot = ReadBot();
+        LastBot = DalvizoAiActivityReader.Read(_host);
         if (_reader.Read(_host) is not { } inv) return;
         if (inv.OrderSource != PackOrderSource.Known) inv.Packs.Sort((a, b) => a.Id.CompareTo(b.Id));
         BindRules(inv);

@@ -31,7 +31,7 @@ internal sealed class UiWindow
     public bool CollapsingHeader(string label, string id, bool defaultOpen)
         => ImGui.CollapsingHeader(L(label, id), defaultOpen ? ImGuiTreeNodeFlags.DefaultOpen : ImGuiTreeNodeFlags.None);
 
-    /// <summary>The stand-in client has no icon textures: the image keeps its place.</summary>
+    /// <summary>An object's image: its place, kept.</summary>
     public void Image(int kind, uint objectId, float w, float h) => ImGui.Dummy(new Vector2(w, h));
 
     public void Checkbox(string label, string id, bool value, Action<bool> onChange)
