@@ -5,8 +5,8 @@ namespace EvriTro.Plugin.ElvaTo;
 /// <summary>
 /// Makes a <see cref="PlannedTrip"/>: the cheapest of walking straight there and, where a Town
 /// Network is loaded, walking to one of its entry portals, through the network to an exit, and on.
-/// Each teleport (into the network and out of it) costs 360 yards of walking, as TripSummary counts them. No portal or recall links have a source yet, so those
-/// kinds are empty.
+/// Each teleport (into the network and out of it) costs 360 yards of walking, as TripSummary counts
+/// them. No portal or recall links have a source yet, so those kinds are empty.
 /// </summary>
 internal static class TripPlanner
 {
