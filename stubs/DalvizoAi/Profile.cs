@@ -42,7 +42,7 @@ public static unsafe class Profile
     [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
     private static int GetProfileJson(byte* buffer, int capacity)
     {
-        var json = Encoding.UTF8.GetBytes(_server?.ToJsonString() ?? "{}");
+        var json = Encoding.UTF8.GetBytes(_server!.ToJsonString());
         if (buffer != null && json.Length <= capacity)
             json.CopyTo(new Span<byte>(buffer, capacity));
         return json.Length;

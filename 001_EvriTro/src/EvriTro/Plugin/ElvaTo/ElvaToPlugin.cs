@@ -369,12 +369,14 @@ internal sealed unsafe class ElvaToPlugin
         var legs = new List<GoDriver.Leg>();
         var points = new List<WorldPt> { me };
         string end = "arrived at " + place.Name;
+        bool stopped = false;
         for (int i = 0; i < trip.Count; i++)
         {
             var step = trip.Steps[i];
             var walk = step.IsHub ? path.Hub[i] : path.Walks[i];
             if (step.UseRecall || walk is null)
             {
+                stopped = true;
                 end = $"stopped at step {i + 1}, {trip.PortalName(i)}: " + (step.UseRecall ? "the drive doesn't cast recalls" : "its walk isn't known");
                 break;
             }
@@ -384,7 +386,7 @@ internal sealed unsafe class ElvaToPlugin
             points = new List<WorldPt>();
         }
         // The last leg walks on from the last landing; after a stop it is the place the drive ends.
-        if (points.Count > 0 || !end.StartsWith("arrived")) legs.Add(new GoDriver.Leg(points.Count > 0 ? points : new List<WorldPt> { me }, null));
+        if (points.Count > 0 || stopped) legs.Add(new GoDriver.Leg(points.Count > 0 ? points : new List<WorldPt> { me }, null));
         if (_driver.Active) EndDrive(_driver.Stop());
         _driver.Start(legs, place.Name, end, _runningJob, Environment.TickCount64);
         return (true, new List<string> { $"going to {place.Name}: {NavCoords.FmtDistance(summary.Yards)}" }, "null");
