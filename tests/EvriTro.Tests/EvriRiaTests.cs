@@ -8,7 +8,7 @@ namespace EvriTro.Tests;
 public class EvriRiaTests
 {
     private const string World = """
-        {"player":{"id":1342177281,"name":"Aldric","props":{"1":1000000,"6":0,"9005":20000,"43":2},
+        {"player":{"id":1342177281,"name":"Aldric","props":{"1":1000000,"6":0,"9005":20000,"9102":0,"43":2},
          "vitals":[120,120,200,200,150,150]}}
         """;
 
@@ -27,11 +27,11 @@ public class EvriRiaTests
             ":object 0x80001234 Corpse of Drudge Skulker",
             ":prop 1 1125000",
             ":chat You've banked 3,000 Luminance.",
-            ":prop 9005 23500",
+            ":prop 9005 23500", ":prop 9102 3000",
             Poll, ":health 0", ":prop 43 3", Poll);
         var j = Stats(s);
         Assert.Equal(125000, j.GetProperty("xt").GetInt64());
-        Assert.Equal(3500, j.GetProperty("lt").GetInt64());
+        Assert.Equal(3500, j.GetProperty("lt").GetInt64());  // the banked counter's rise is in the bank's
         Assert.Equal(500, j.GetProperty("pt").GetInt64());   // the bank rose 500 more than was banked
         Assert.Equal(1, j.GetProperty("kt").GetInt32());     // notice and corpse are one kill
         Assert.Equal(1, j.GetProperty("dt").GetInt32());     // health edge and death count are one death

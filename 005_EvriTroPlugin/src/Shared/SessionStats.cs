@@ -323,7 +323,7 @@ internal sealed class SessionStats
 
         if (s.AelDrawn is { } drawn) aelIn -= _drawnRise.Take(drawn);
         if (s.AelBanked is { } banked) aelIn += _bankedRise.Take(banked);
-        if (aelIn > 0) lumIn += aelIn;
+        if (aelIn > 0 && !BankTracked) lumIn += aelIn;   // else the bank's own read shows it
 
         if (lumIn > 0)
         {
