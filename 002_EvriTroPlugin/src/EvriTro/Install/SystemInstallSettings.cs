@@ -73,7 +73,7 @@ internal sealed class SystemInstallSettings : IInstallSettingSource
             subKey = Marshal.StringToHGlobalUni(@"Software\Dalvizo");
             value = Marshal.StringToHGlobalUni(valueName);
             size = Marshal.AllocHGlobal(sizeof(int));
-            var flags = RRF_RT_REG_SZ | RRF_RT_REG_EXPAND_SZ | viewFlag;
+            var flags = RRF_RT_REG_SZ | viewFlag;
 
             // First call sizes the buffer (data = null reports the byte length).
             Marshal.WriteInt32(size, 0);
