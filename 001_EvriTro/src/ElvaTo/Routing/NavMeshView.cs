@@ -337,6 +337,7 @@ internal sealed class NavMeshView
     private double _pickY = 0;
     private float  _pickUp = float.NaN;             // the height they were taken around
     private float _pickRadius;
+    private float _pickUpDown;
     private int _pickBudget;
     private bool _pickFloor;
     private bool _pickWalls;
@@ -368,7 +369,7 @@ internal sealed class NavMeshView
             || dx * dx + dy * dy > RepickMetres * RepickMetres             // walked off
             || Math.Abs(pz - _pickUp) > 2                                  // or crossed a level
             || o.Radius != _pickRadius || o.MaxTriangles != _pickBudget || o.Floor != _pickFloor || o.Walls != _pickWalls
-            || o.Layer != _pickLayer)
+            || o.Layer != _pickLayer || o.MaxUpDown != _pickUpDown)
             Repick(px, py, (float)pz, o);
 
         // Triangles are placed relative to a landblock corner: the frame
@@ -500,6 +501,7 @@ internal sealed class NavMeshView
         // The whole request is remembered so Emit can tell when any part of it changes.
         _pickX = px; _pickY = py; _pickUp = pz;
         _pickRadius = o.Radius;
+        _pickUpDown = o.MaxUpDown;
         _pickBudget = o.MaxTriangles;
         _pickFloor = o.Floor;
         _pickWalls = o.Walls;

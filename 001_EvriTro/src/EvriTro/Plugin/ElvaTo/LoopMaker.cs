@@ -293,9 +293,16 @@ internal static class LoopMaker
                 || !mesh.Snap(gi, SnapUnits, out var g, out _))
                 return r.Fail($"point {i + 1} ({At(given[i])}) has no walkable ground within {SnapUnits:F0} yd " +
                     "(no navmesh there, water, or inside a wall)");
-            int pi = NearestPortal(portals, g.X, g.Y, out var pDist);
-            // Here the nearest portal's own radius R applies, not PortalKeep.
-            if (pi >= 0 && pDist < portals[pi].R)
+            // Here each portal's own radius R applies, not PortalKeep; a point inside a farther
+            // portal's wider circle fails as well as one inside the nearest's.
+            int pi = -1;
+            double pDist = 0;
+            for (int k = 0; k < portals.Count && pi < 0; k++)
+            {
+                pDist = Math.Sqrt((portals[k].X - g.X) * (portals[k].X - g.X) + (portals[k].Y - g.Y) * (portals[k].Y - g.Y));
+                if (pDist < portals[k].R) pi = k;
+            }
+            if (pi >= 0)
                 return r.Fail($"point {i + 1} ({At(given[i])}) is {pDist:F1} yd from the portal " +
                     $"{(portals[pi].Name.Length > 0 ? portals[pi].Name : "there")}: walking there would take it");
             snapped.Add(g);
