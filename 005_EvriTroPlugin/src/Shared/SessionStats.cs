@@ -318,7 +318,7 @@ internal sealed class SessionStats
         if (s.AvailableLum is { } lum && lum >= 0)
         {
             long lumGain = _lumRise.Take(lum);
-            if (!BankTracked) aelIn += lumGain;      // else the bank's own read shows it
+            aelIn += lumGain;
         }
 
         if (s.AelDrawn is { } drawn) aelIn -= _drawnRise.Take(drawn);
