@@ -335,7 +335,7 @@ internal sealed class NavMeshView
     /// Only _pickX is tested for NaN, so this one needs no marker.
     /// </summary>
     private double _pickY = 0;
-    private float  _pickUp = float.NaN;             // the height they were taken around
+    private float  _pickZ = float.NaN;             // the height they were taken around
     private float _pickRadius;
     private float _pickUpDown;
     private int _pickBudget;
@@ -367,7 +367,7 @@ internal sealed class NavMeshView
         if (_version != _pickVersion // the build changed underneath us
             || double.IsNaN(_pickX)     // first pick
             || dx * dx + dy * dy > RepickMetres * RepickMetres             // walked off
-            || Math.Abs(pz - _pickUp) > 2                                  // or crossed a level
+            || Math.Abs(pz - _pickZ) > 2                                  // or crossed a level
             || o.Radius != _pickRadius || o.MaxTriangles != _pickBudget || o.Floor != _pickFloor || o.Walls != _pickWalls
             || o.Layer != _pickLayer || o.MaxUpDown != _pickUpDown)
             Repick(px, py, (float)pz, o);
@@ -392,7 +392,7 @@ internal sealed class NavMeshView
                 sink.Triangle(x + f[c], f[c + 1] + o.Lift, y + f[c + 2],
                               x + f[c + 3], f[c + 4] + o.Lift, y + f[c + 5],
                               x + f[c + 6], f[c + 7] + o.Lift, y + f[c + 8],
-                              (uint)o.FloorColor);
+                              o.FloorColor);
                 n++;
             }
             else
@@ -402,8 +402,8 @@ internal sealed class NavMeshView
                 float ux = x + w[c], uz = w[c + 1] + o.Lift, uy = y + w[c + 2];
                 float vx = x + w[c + 3], vz = w[c + 4] + o.Lift, vy = y + w[c + 5];
                 // A vertical quad is two triangles: its base edge up by WallHeight.
-                sink.Triangle(ux, uz, uy, vx, vz, vy, vx, vz + o.WallHeight, vy, (uint)o.WallColor);
-                sink.Triangle(ux, uz, uy, vx, vz + o.WallHeight, vy, ux, uz + o.WallHeight, uy, (uint)o.WallColor);
+                sink.Triangle(ux, uz, uy, vx, vz, vy, vx, vz + o.WallHeight, vy, o.WallColor);
+                sink.Triangle(ux, uz, uy, vx, vz + o.WallHeight, vy, ux, uz + o.WallHeight, uy, o.WallColor);
                 n += 2;
             }
         }
@@ -481,25 +481,25 @@ internal sealed class NavMeshView
         }
         if (asked > o.MaxTriangles)                 // skip the sort when everything asked for fits
             _cands.Sort((a, b) => a.Key.CompareTo(b.Key));
-        int spent2 = 0;
+        int spent = 0;
         foreach (var c in _cands)
         {
             int cost = c.Wall ? 2 : 1;
             // After the sort, the first candidate that doesn't fit ends the loop, and a cheaper
             // floor triangle behind an overflowing wall isn't tried. With budget 5, 4 spent and a
             // wall next, one slot stays empty.
-            if (spent2 + cost > o.MaxTriangles)
+            if (spent + cost > o.MaxTriangles)
             {
                 if (asked <= o.MaxTriangles) continue;
                 break;                              // sorted: nothing further on fits
             }
             _picks.Add(c);
-            spent2 += cost;
+            spent += cost;
         }
         _cands.Clear();
         _pickVersion = _version;
         // The whole request is remembered so Emit can tell when any part of it changes.
-        _pickX = px; _pickY = py; _pickUp = pz;
+        _pickX = px; _pickY = py; _pickZ = pz;
         _pickRadius = o.Radius;
         _pickUpDown = o.MaxUpDown;
         _pickBudget = o.MaxTriangles;

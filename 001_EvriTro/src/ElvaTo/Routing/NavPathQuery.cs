@@ -245,7 +245,7 @@ internal static class NavPathQuery
         r.Portals = bend ? portals!.Portals.Count : 0;
 
         var polys = new long[NavPathQuery.MaxPolys];
-        var filter = !bend ? (IDtQueryFilter)plain : (IDtQueryFilter)portals!;
+        var filter = !bend ? plain : (IDtQueryFilter)portals!;
         // The plain retry happens only when bending, since only then does the first filter differ
         // from the plain one.
         int n = NavPathQuery.Corridor(q, sr, gr, sp, gp, filter, plain, bend,
@@ -255,15 +255,15 @@ internal static class NavPathQuery
 
         // Partial when the search reports it or when the corridor stops short of the goal polygon.
         bool partial = s.IsPartial() || polys[n - 1] != gr;
-        var sp2 = new DtStraightPath[NavPathQuery.MaxStraightCorners];
-        var ss = q.FindStraightPath(sp, gp, polys.AsSpan(0, n), n, sp2, out int sc,
+        var straight = new DtStraightPath[NavPathQuery.MaxStraightCorners];
+        var ss = q.FindStraightPath(sp, gp, polys.AsSpan(0, n), n, straight, out int sc,
             NavPathQuery.MaxStraightCorners, 0);
         if (ss.Failed() || sc < 1) return r.Fail(0, "no straight path");
         // Set when the straight path had more corners than MaxStraightCorners.
         r.Truncated = ss.Has(DtStatus.DT_BUFFER_TOO_SMALL);
         // The straight path's last corner may stop short of the goal; too far
         // and the route is partial.
-        var endPos = sp2[sc - 1].pos;
+        var endPos = straight[sc - 1].pos;
         // Ground distance only: X and Z are the ground plane.
         double ed = Math.Sqrt((endPos.X - gp.X) * (endPos.X - gp.X) + (endPos.Z - gp.Z) * (endPos.Z - gp.Z));
         if (ed > NavPathQuery.GoalSlackUnits) partial = true;
@@ -273,7 +273,7 @@ internal static class NavPathQuery
         var wps = new List<(double X, double Y)>(sc + 4);
         // At least two entries, so a single-corner path still has a start and an end.
         var spXs = new double[Math.Max(sc, 2)]; var spYs = new double[spXs.Length]; var spZs = new double[spXs.Length];
-        for (int i = 0; i < sc; i++) { wps.Add((sp2[i].pos.X, sp2[i].pos.Z)); spXs[i] = sp2[i].pos.X; spYs[i] = sp2[i].pos.Z; spZs[i] = sp2[i].pos.Y; }
+        for (int i = 0; i < sc; i++) { wps.Add((straight[i].pos.X, straight[i].pos.Z)); spXs[i] = straight[i].pos.X; spYs[i] = straight[i].pos.Z; spZs[i] = straight[i].pos.Y; }
         if (sc == 1) { wps.Add(wps[0]); spXs[1] = spXs[0]; spYs[1] = spYs[0]; spZs[1] = spZs[0]; }
 
         // Height guess for a ground point: that of the horizontally nearest straight-path corner.

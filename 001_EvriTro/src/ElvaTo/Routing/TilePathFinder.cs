@@ -142,7 +142,7 @@ internal sealed class TilePathFinder {
             bool lastLeg = i + 2 == stops.Count;
             // Only the final leg, whose end is the destination, is told about the walker's own
             // portal.
-            var leg = Piece(stops[i], stops[i + 1], lastLeg && ownPortal ? stops[i + 1] : (WorldPt?)null);
+            var leg = Piece(stops[i], stops[i + 1], lastLeg && ownPortal ? stops[i + 1] : null);
             if (leg == null && NoGaps) {
                 note = "no navmesh path from " + NavCoords.Fmt(stops[i].Ns, stops[i].Ew)
                      + " to " + NavCoords.Fmt(stops[i + 1].Ns, stops[i + 1].Ew)
@@ -295,7 +295,7 @@ internal sealed class TilePathFinder {
             // Pushed on a copy so the unpushed points remain when the push would run through a
             // portal.
             var pushed = new List<(double x, double y)>(wps);
-            PushFromWalls(pushed, heights, (float)start.Y);
+            PushFromWalls(pushed, heights, start.Y);
             if (!StrictPortals || Crosses(pushed) < 0) wps = pushed;
         }
         // After the push, since it can move a waypoint.
