@@ -126,7 +126,7 @@ internal sealed class BuildingOutlines
     {
         // Stays open so that disposing the stream stays with whoever opened it.
         using var r = new BinaryReader(s, Encoding.ASCII, leaveOpen: true);
-        if (r.ReadUInt32() != MagicWord()) throw new InvalidDataException("not a vector file");
+        if (r.ReadUInt32() != Magic) throw new InvalidDataException("not a vector file");
         if (r.ReadUInt32() != 1) throw new InvalidDataException("a newer vector file version");
         uint buildings = r.ReadUInt32();
         _ = r.ReadUInt32(); // reserved
@@ -155,7 +155,7 @@ internal sealed class BuildingOutlines
         return new BuildingOutlines(polys);
     }
 
-    static uint MagicWord() => 0x43565352; // "RSVC" little endian
+    const uint Magic = 0x43565352; // "RSVC" little endian
 
     /// <summary>The index of the building whose footprint, widened by
     /// <paramref name="margin"/> (clamped to 0..<see cref="MaxMargin"/>), holds

@@ -76,7 +76,7 @@ internal static class LoopMaker
         public readonly List<WorldPt> Points = new();           // the accepted, ordered points
         public readonly List<Dropped> DroppedPoints = new();
         public readonly List<List<WorldPt>> Legs = new();
-        public EvriTro.Plugin.DalvizoAi.LegacyUi.NavRouteParser? Route; // the assembled route
+        public NavRouteParser? Route; // the assembled route
         public double Yards;                                    // whole-route walked distance
         public int Asked;                                        // the point count actually used
         public readonly List<string> Notes = new();
@@ -116,7 +116,7 @@ internal static class LoopMaker
         mesh.WallClearance = o.WallClearance;
         // Legs only avoid the bare footprint, while points keep BuildingMargin off it.
         mesh.AvoidArea = buildings == null || !o.LegsRoundBuildings ? null
-            : (Func<double, double, bool>)((x, y) => buildings.Inside(x, y) >= 0);
+            : (x, y) => buildings.Inside(x, y) >= 0;
         if (buildings == null)
             r.Notes.Add("no building outlines (NavData\\worldmap.vec): points were only kept off walls");
 

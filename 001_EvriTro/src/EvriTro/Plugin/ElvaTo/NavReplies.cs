@@ -34,7 +34,7 @@ internal static class NavReplies
     /// What the recent places say: their names, or a hint of how places get into the list when
     /// it is empty.
     /// </summary>
-    public static string Recent(System.Collections.Generic.IReadOnlyList<SavedPlace> recent)
+    public static string Recent(IReadOnlyList<SavedPlace> recent)
         => recent.Count == 0
             ? "no recent places (arrow, route and go targets land here)"
             : $"recent places ({recent.Count}): {string.Join(", ", recent.Select(p => p.Name))}"

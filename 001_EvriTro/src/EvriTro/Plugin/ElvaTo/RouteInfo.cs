@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using Core = EvriTro.Plugin.DalvizoAi.LegacyUi;
+using LegacyUi = EvriTro.Plugin.DalvizoAi.LegacyUi;
 using RouteType = EvriTro.Plugin.DalvizoAi.LegacyUi.NavRouteType;
 
 namespace EvriTro.Plugin.ElvaTo;
@@ -67,20 +67,20 @@ internal sealed class RouteInfo
     };
 
     /// <summary>A point is a teleport when it recalls or uses a portal NPC.</summary>
-    private static bool Teleports(Core.NavPointType t)
-        => t == Core.NavPointType.Recall || t == Core.NavPointType.PortalNPC;
+    private static bool Teleports(LegacyUi.NavPointType t)
+        => t == LegacyUi.NavPointType.Recall || t == LegacyUi.NavPointType.PortalNPC;
 
     private static uint LandblockOf(double ns, double ew)
     {
-        double world_x = NavCoords.WorldX(ew), world_y = NavCoords.WorldY(ns);
+        double worldX = NavCoords.WorldX(ew), worldY = NavCoords.WorldY(ns);
         // Cells are 192 world units; each index must fit 0..255 so it packs into one byte, lx high
         // and ly low. For example, world (400, 1000) gives lx 2, ly 5, packed 0x0205 and printed
         // "0205". Out of range gives the uint.MaxValue sentinel.
-        int lx = (int)Math.Floor(world_x / 192.0), ly = (int)Math.Floor(world_y / 192.0);
+        int lx = (int)Math.Floor(worldX / 192.0), ly = (int)Math.Floor(worldY / 192.0);
         return (lx < 0 || lx > 255 || ly < 0 || ly > 255) ? uint.MaxValue : (uint)((lx << 8) | ly);
     }
 
-    public static RouteInfo Describe(Core.NavRouteParser route, string name, string file,
+    public static RouteInfo Describe(LegacyUi.NavRouteParser route, string name, string file,
         Func<uint, bool>? isDungeon, bool hasPlayer, double playerNs, double playerEw, Func<int, string>? spellName)
     {
         var d = new RouteInfo
@@ -119,29 +119,28 @@ internal sealed class RouteInfo
             var p = pts[i];
             switch (p.Type)
             {
-                case Core.NavPointType.Point: case Core.NavPointType.Checkpoint: case Core.NavPointType.Jump:
+                case LegacyUi.NavPointType.Point: case LegacyUi.NavPointType.Checkpoint: case LegacyUi.NavPointType.Jump:
                     d.Waypoints++; break;
-                case Core.NavPointType.PortalNPC:
+                case LegacyUi.NavPointType.PortalNPC:
                     d.Portals++;
                     // Names are kept unique in first-seen order; empty names are skipped.
                     if (p.TargetName.Length > 0 && !d.PortalNames.Contains(p.TargetName)) d.PortalNames.Add(p.TargetName);
                     break;
-                case Core.NavPointType.Recall:
+                case LegacyUi.NavPointType.Recall:
                 {
                     d.Recalls++;
                     string? sp = spellName?.Invoke(p.SpellId);
-                    string sp2 = sp ?? "";
                     // Falls back to "spell <id>" when there is no lookup or it yields null or
                     // empty. The id is formatted with the invariant culture.
-                    string sp3 = sp2.Length > 0 ? sp2 : "spell " + p.SpellId.ToString(CultureInfo.InvariantCulture);
-                    if (!d.RecallNames.Contains(sp3)) d.RecallNames.Add(sp3);
+                    string recallName = string.IsNullOrEmpty(sp) ? "spell " + p.SpellId.ToString(CultureInfo.InvariantCulture) : sp;
+                    if (!d.RecallNames.Contains(recallName)) d.RecallNames.Add(recallName);
                     break;
                 }
-                case Core.NavPointType.Chat:
+                case LegacyUi.NavPointType.Chat:
                     d.Chats++;
                     if (p.ChatCommand.Length > 0 && !d.ChatCommands.Contains(p.ChatCommand)) d.ChatCommands.Add(p.ChatCommand);
                     break;
-                case Core.NavPointType.Pause:
+                case LegacyUi.NavPointType.Pause:
                     d.Pauses++; break;
                 default:
                     d.Others++; break;
@@ -160,7 +159,7 @@ internal sealed class RouteInfo
             if (!d.HasStart) { d.HasStart = true; d.StartNs = p.NS; d.StartEw = p.EW; }
             AddLb(p.NS, p.EW);
 
-            if (Core.NavRouteParser.IsPlainWaypoint(p.Type))
+            if (LegacyUi.NavRouteParser.IsPlainWaypoint(p.Type))
             {
                 ordinary++;
                 uint lb = LandblockOf(p.NS, p.EW);
@@ -216,7 +215,7 @@ internal sealed class RouteInfo
     }
 
     /// <summary>Walked length, skipping the teleport hops.</summary>
-    public static double Length(Core.NavRouteParser route)
+    public static double Length(LegacyUi.NavRouteParser route)
     {
         double total = 0;
         foreach (var (a, b) in WalkingStretches(route))
@@ -227,7 +226,7 @@ internal sealed class RouteInfo
     /// <summary>Every (from, to) pair of adjacent waypoints the character walks:
     /// a leg that starts at a teleport point is skipped, since its far end is
     /// somewhere else, and so is any hop longer than <see cref="TeleportGapUnits"/>.</summary>
-    private static IEnumerable<(Core.NavPoint a, Core.NavPoint b)> WalkingStretches(Core.NavRouteParser route)
+    private static IEnumerable<(LegacyUi.NavPoint a, LegacyUi.NavPoint b)> WalkingStretches(LegacyUi.NavRouteParser route)
     {
         var pts = route.Points;
         int n = pts.Count;

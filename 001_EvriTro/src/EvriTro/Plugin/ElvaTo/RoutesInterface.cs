@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
-using EvriTro.Plugin.DalvizoAi.LegacyUi;
 using EvriTro.Plugin.Shared;
 using EvriTro.PluginSdk;
 

@@ -41,22 +41,22 @@ internal static class TripPathBuilder
             var to   = trip.Point[i];
             if (from is null || to is null) continue;   // no known start or end: no walk for this step
 
-            string why2 = "";
+            string note = "";
             List<WorldPt>? pts = null;
             // A path finder that throws, or no finder at all, falls through to the straight line
             // below, so one bad step never stops the remaining steps.
-            try { pts = walk?.Invoke(from.Value, to.Value, trip.Steps[i].UsePortal, out why2); }
-            catch (System.Exception e) { why2 = "path finder failed: " + e.Message; pts = null; }
+            try { pts = walk?.Invoke(from.Value, to.Value, trip.Steps[i].UsePortal, out note); }
+            catch (Exception e) { note = "path finder failed: " + e.Message; pts = null; }
 
             if (pts is null || pts.Count < 2)
             {
                 // No navmesh path: a straight line.
                 pts = new List<WorldPt> { from.Value, to.Value };
-                notes.Add($"step {i + 1}: {(why2.Length > 0 ? why2 : "no navmesh path")}; a straight line there");
+                notes.Add($"step {i + 1}: {(note.Length > 0 ? note : "no navmesh path")}; a straight line there");
             }
             else
             {
-                if (why2.Length > 0) notes.Add($"step {i + 1}: {why2}");
+                if (note.Length > 0) notes.Add($"step {i + 1}: {note}");
                 // Stitch the navmesh path to the exact start and end points.
                 if (pts[0].FlatDistance(from.Value) > 2) pts.Insert(0, from.Value);
                 // The goal from FromMap carries no height, so the appended end takes the last
@@ -117,30 +117,30 @@ internal static class TripPathBuilder
             stack.Push((lo, worst));
             stack.Push((worst, hi));
         }
-        var outp = new List<WorldPt>();
-        for (int i = 0; i < clean.Count; i++) if (keep[i]) outp.Add(clean[i]);
-        return Split(outp, maxSpacing);
+        var kept = new List<WorldPt>();
+        for (int i = 0; i < clean.Count; i++) if (keep[i]) kept.Add(clean[i]);
+        return Split(kept, maxSpacing);
     }
 
     /// <summary>Inserts points so no two neighbours are further apart than <paramref name="maxSpacing"/>.</summary>
     private static List<WorldPt> Split(List<WorldPt> pts, double maxSpacing)
     {
         if (pts.Count < 2 || maxSpacing <= 0) return pts;
-        var outpt = new List<WorldPt>(pts.Count) { pts[0] };
+        var result = new List<WorldPt>(pts.Count) { pts[0] };
         for (int i = 1; i < pts.Count; i++)
         {
             var a = pts[i - 1]; var b = pts[i];
             // Example: a run of 150 units at a spacing of 60 gives 3 pieces, adding points at 50
             // and 100. A zero-length run adds none.
-            int pieces = (int)System.Math.Ceiling(a.FlatDistance(b) / maxSpacing);
+            int pieces = (int)Math.Ceiling(a.FlatDistance(b) / maxSpacing);
             for (int k = 1; k < pieces; k++)
             {
                 double f = (double)k / pieces;
-                outpt.Add(new WorldPt(a.X + (b.X - a.X) * f, a.Y + (b.Y - a.Y) * f, a.H + (b.H - a.H) * f));
+                result.Add(new WorldPt(a.X + (b.X - a.X) * f, a.Y + (b.Y - a.Y) * f, a.H + (b.H - a.H) * f));
             }
-            outpt.Add(b);
+            result.Add(b);
         }
-        return outpt;
+        return result;
     }
 
     /// <summary>Gives a point with no known height the height of the last point before it that has one; leading points
@@ -167,25 +167,25 @@ internal static class TripPathBuilder
     /// <summary>The walk with its last <paramref name="units"/> cut off, for a portal that is entered by walking up to it.</summary>
     public static List<WorldPt> StopShort(IReadOnlyList<WorldPt> pts, double units)
     {
-        var outp = new List<WorldPt>(pts);
+        var result = new List<WorldPt>(pts);
         double left = units;
         // A whole segment no longer than what is left is dropped. A walk shorter than the cut ends
         // as its first point alone.
-        while (outp.Count >= 2 && left > 0)
+        while (result.Count >= 2 && left > 0)
         {
-            var a = outp[^2]; var b = outp[^1];
+            var a = result[^2]; var b = result[^1];
             double d = a.FlatDistance(b);
             if (d > left)
             {
                 // Example: a last segment of 10 with 4 left gives f = 0.6, so the end moves to 6
                 // units from a. d is never zero here, since d > left > 0.
                 double f = (d - left) / d;
-                outp[^1] = new WorldPt(a.X + (b.X - a.X) * f, a.Y + (b.Y - a.Y) * f, a.H + (b.H - a.H) * f);
-                return outp;
+                result[^1] = new WorldPt(a.X + (b.X - a.X) * f, a.Y + (b.Y - a.Y) * f, a.H + (b.H - a.H) * f);
+                return result;
             }
             left -= d;
-            outp.RemoveAt(outp.Count - 1);
+            result.RemoveAt(result.Count - 1);
         }
-        return outp;
+        return result;
     }
 }

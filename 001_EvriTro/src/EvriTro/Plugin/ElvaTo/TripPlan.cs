@@ -64,7 +64,7 @@ internal sealed class PlannedTrip
         int n = Steps.Count;
         WalkFrom = new WorldPt?[n];
         Point    = new WorldPt?[n];
-        WorldPt? at = startOnMap ? start : (WorldPt?)null;          // where the character IS right now
+        WorldPt? at = startOnMap ? start : null;          // where the character IS right now
         for (int i = 0; i < n; i++)
         {
             var s = Steps[i];
@@ -72,9 +72,9 @@ internal sealed class PlannedTrip
             {
                 // Cast from where the character stands. On the first step the start is used even
                 // when it is off the map.
-                Point[i] = at ?? (i == 0 ? start : (WorldPt?)null);
+                Point[i] = at ?? (i == 0 ? start : null);
                 // NaN when the spell has no fixed landing: the next step's start is then unknown.
-                at = double.IsNaN(s.LandNs) ? (WorldPt?)null : WorldPt.FromMap(s.LandNs, s.LandEw);
+                at = double.IsNaN(s.LandNs) ? null : WorldPt.FromMap(s.LandNs, s.LandEw);
                 continue;
             }
 
@@ -82,7 +82,7 @@ internal sealed class PlannedTrip
             // ends up at its landing.
             if (s.IsHub)
             {
-                at = double.IsNaN(s.LandNs) ? (WorldPt?)null : WorldPt.FromMap(s.LandNs, s.LandEw);
+                at = double.IsNaN(s.LandNs) ? null : WorldPt.FromMap(s.LandNs, s.LandEw);
                 continue;
             }
 
@@ -94,7 +94,7 @@ internal sealed class PlannedTrip
             // The character's next position: a portal is where it TELEPORTS to;
             // anything else it walks up to and stops, over there.
             at = s.UsePortal
-               ? (double.IsNaN(s.LandNs) ? (WorldPt?)null : WorldPt.FromMap(s.LandNs, s.LandEw))
+               ? (double.IsNaN(s.LandNs) ? null : WorldPt.FromMap(s.LandNs, s.LandEw))
                : dest;
         }
     }
@@ -202,7 +202,7 @@ internal sealed class PlannedTrip
             walk = net.Walk(nearest.Arrival, exit)?.Points;
             if (walk is null) { why = $"townnet.json has no walk from {nearest.Name}'s arrival to the {net.Exits[exit].Name}"; return null; }
         }
-        else if (i == 0 && StartOnMap is false && net.Contains((StartCell >> 16) & 0xFFFFu))
+        else if (i == 0 && !StartOnMap && net.Contains((StartCell >> 16) & 0xFFFFu))
         {
             // Started inside the network: the first point is exact.
             double lx = Start.X - (((StartCell >> 24) & 0xFF) * 192d);
