@@ -45,12 +45,11 @@ internal static class DerethClock
         // into stays below 7620, so the clamp only keeps the index inside HourNames.
         var hour = Math.Clamp((int)(into / TicksInHour), 0, HoursInDay - 1);
         var day = hour is >= DawnHour and < DuskHour;
-        // These repeat DawnHour and DuskHour and must change with them.
-        const double wake = 4.0 * TicksInHour;        // 1905.0: day start
-        const double sleepy = 12.0 * TicksInHour;     // 5715.0: day end
+        const double dawn = DawnHour * TicksInHour;   // 1905.0: day start
+        const double dusk = DuskHour * TicksInHour;   // 5715.0: day end
         // Night before dawn counts to 1905. Night after dusk wraps to the next day: into 6000
         // gives 7620 - 6000 + 1905 = 3525 s.
-        var seconds = (day ? sleepy - into : into < wake ? wake - into : TicksInDay - into + wake) * SecondsPerTick;
+        var seconds = (day ? dusk - into : into < dawn ? dawn - into : TicksInDay - into + dawn) * SecondsPerTick;
         return new DerethNow(IsDay: day, Hour: hour, HourName: HourNames[hour], SecondsToChange: seconds);
     }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using EvriTro.Plugin.Shared;
 
 namespace EvriTro.Install;
 

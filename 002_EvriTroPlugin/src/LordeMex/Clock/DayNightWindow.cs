@@ -18,10 +18,10 @@ internal sealed class DayNightWindow
     bool _shownDay;
     const float Pad = 5f, RowH = 16f, Mark = 14f, Gap = 4f, Radius = 4f;
     /// <summary>
-    /// _k scales layout lengths through Px and _r scales font sizes through Fs. Both start at 1,
+    /// _uiScale scales layout lengths through Px and _textScale scales font sizes through Fs. Both start at 1,
     /// which means unscaled.
     /// </summary>
-    float _k = 1f, _r = 1f;
+    float _uiScale = 1f, _textScale = 1f;
     /// <summary>
     /// -1 can never equal a ceiled count of seconds, so the first ready read always builds the
     /// label.
@@ -34,13 +34,13 @@ internal sealed class DayNightWindow
 
     public DayNightWindow(EvriTroHost host) => _host = host;
 
-    float Px(float v) => v * _k;
-    float Fs(ImFontPtr f) => f.FontSize * _r;
+    float Px(float v) => v * _uiScale;
+    float Fs(ImFontPtr f) => f.FontSize * _textScale;
     /// <summary>
     /// Alpha runs from 0 to 1 and becomes a byte, so .6 gives 153. Anything outside that range
     /// clamps to 0 or 255.
     /// </summary>
-    static uint A(uint c, float alpha) => WithAlpha(c, (uint)Math.Clamp(MathF.Round(alpha * 255f), 0, 255));
+    static uint Alpha(uint c, float alpha) => WithAlpha(c, (uint)Math.Clamp(MathF.Round(alpha * 255f), 0, 255));
 
     /// <summary>the label, rebuilt only when the shown second or day/night changes.</summary>
     string Label(DayNightView v, double left)
@@ -89,7 +89,7 @@ internal sealed class DayNightWindow
             dl.AddCircleFilled(c, Px(Mark) * 0.4f, color);
             dl.AddCircleFilled(c + new Vector2(Px(3f), -Px(2f)), Px(Mark) * 0.36f, Background);
         }
-        dl.AddText(f, size, at + new Vector2(x, (h - size) * 0.5f), A(Text, v.Ready ? 1f : .6f), label);
+        dl.AddText(f, size, at + new Vector2(x, (h - size) * 0.5f), Alpha(Text, v.Ready ? 1f : .6f), label);
         ImGui.InvisibleButton("##daynight", new Vector2(w, h));
         SafeImGui.SetItemTooltip(Tip(v, left));
         bool keep = !ImGui.IsItemClicked(ImGuiMouseButton.Right);

@@ -223,11 +223,11 @@ internal sealed class CorpseBook
     {
         if (c.Cell != 0)
         {
-            var cIndoors = c.Indoors;
-            var iIndoors = (cell & 0xFFFF) >= 0x100;
+            var recordIndoors = c.Indoors;
+            var cellIndoors = (cell & 0xFFFF) >= 0x100;
             // Across landblocks, an indoor cell gives infinity, so such a corpse is never matched
             // or conceded by distance.
-            if ((cIndoors || iIndoors) && c.Landblock != cell >> 16) return double.PositiveInfinity; // no distance is meaningful there
+            if ((recordIndoors || cellIndoors) && c.Landblock != cell >> 16) return double.PositiveInfinity; // no distance is meaningful there
             // Example: cell x byte 127 with local x 10 gives 127*192 + 10 = 24394.
             var h = Global(c.Cell, c.X, true) - Global(cell, x, true);
             var v = Global(c.Cell, c.Y, false) - Global(cell, y, false);
@@ -253,9 +253,9 @@ internal sealed class CorpseBook
     public static bool MapCoords(uint cell, float x, float y, out double ns, out double ew)
     {
         ns = ew = 0;
-        var yBl = cell >> 16;
+        var landblock = cell >> 16;
         // A cell with a zero landblock yields no coordinates.
-        if (yBl == 0) return false;
+        if (landblock == 0) return false;
         // Example: x byte 127 with local x 96 gives (1016 + 4 - 1019.5) / 10 = 0.05 east.
         ew = ((cell >> 24 & 0xFF) * 8.0 + x / 24.0 - 1019.5) / 10.0;
         ns = ((cell >> 16 & 0xFF) * 8.0 + y / 24.0 - 1019.5) / 10.0;

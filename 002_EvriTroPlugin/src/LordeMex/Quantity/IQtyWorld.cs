@@ -1,4 +1,3 @@
-using EvriTro.Plugin.LordeMex.Items;
 using EvriTro.Plugin.LordeMex.Model;
 using EvriTro.Plugin.LordeMex.ShortcutBar;
 using EvriTro.Plugin.LordeMex.Use;

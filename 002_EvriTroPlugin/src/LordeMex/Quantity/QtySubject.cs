@@ -1,7 +1,5 @@
 namespace EvriTro.Plugin.LordeMex.Quantity;
 
-using EvriTro.Plugin.LordeMex.Model;
-
 /// <summary>What the quantity window is sizing up &#8212; its id and name, its current stack, where it is, and, for a quote,
 /// the vendor's price sheet, the vendor's id and the most that can be bought.</summary>
 internal sealed record QtySubject(QtyMode Mode, uint Id, string Name, int Stack, QtyWhere Where)

@@ -73,8 +73,8 @@ internal sealed class QuantityController
                     Math.Max(1, item.StackSize), QtyWhere.Elsewhere) { Quote = quote, VendorId = info.VendorId, MaxBuy = quote.MaxBuy() };
             }
         }
-        int n2 = w.StackOf(id);
-        return new QtySubject(n2 >= 2 ? QtyMode.Stack : QtyMode.Single, id, selName, Math.Max(1, n2), WhereIs(w, id));
+        int stack = w.StackOf(id);
+        return new QtySubject(stack >= 2 ? QtyMode.Stack : QtyMode.Single, id, selName, Math.Max(1, stack), WhereIs(w, id));
     }
 
     private static QtyWhere WhereIs(IQtyWorld w, uint id)
@@ -178,7 +178,7 @@ internal sealed class QuantityController
             QtyMode.Single => QtyReplies.NotAStack(s.Name),
             _ when s.Where == QtyWhere.Wielded => QtyReplies.Wielded(s.Name),
             _ when s.Where is not (QtyWhere.Carried or QtyWhere.Open) => QtyReplies.NotReachable(s.Name),
-            _ => (string?)null
+            _ => null
         };
         if (_pending != null) { Say(w, false, "Wait a moment: the last split, give or buy is still waiting for the server."); return; }
         if (!w.CanSplit) { Say(w, false, "This EvriTro can't split stacks for a plugin."); return; }

@@ -1,5 +1,4 @@
 using EvriTro.Plugin.LordeMex.Items;
-using EvriTro.Plugin.LordeMex.Model;
 using System.Collections.Generic;
 
 namespace EvriTro.Plugin.LordeMex.Use;
