@@ -258,14 +258,14 @@ internal sealed class InventoryReader
     private static bool Wielded(EvriTroHost host, uint id)
     {
         if (host.HasGetObjectOwnershipInfo
-            && host.TryGetObjectOwnershipInfo(id, out uint wearFlag, out uint wielder, out _))
+            && host.TryGetObjectOwnershipInfo(id, out _, out uint wielder, out _))
         {
             // When ownership info reads, its wielder alone decides, even when it is 0. The
             // wielder-info call is used only when ownership cannot be read.
             return wielder != 0;
         }
         return host.HasGetObjectWielderInfo
-            && host.TryGetObjectWielderInfo(id, out uint single, out _) && single != 0;
+            && host.TryGetObjectWielderInfo(id, out uint fallbackWielder, out _) && fallbackWielder != 0;
     }
 
     private SortItem Item(EvriTroHost host, uint id, uint type)

@@ -1,5 +1,3 @@
-using EvriTro.Plugin.Shared;
-
 namespace EvriTro.Plugin.BrivoVo.Sorting;
 
 /// <summary>
