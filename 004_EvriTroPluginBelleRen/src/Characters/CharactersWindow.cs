@@ -59,7 +59,7 @@ namespace EvriTro.Plugin.BelleRen.Characters
         /// popped = the line is the pop-out window, which paints its own background first.</summary>
         public float Draw(CharactersView view, CharactersViewMode mode, bool frameless, bool popped = false)
         {
-            _k = Math.Max(0.5f, DalvizoUi.Font(DalvizoUiFont.Body).FontSize / 10f);
+            _uiScale = Math.Max(0.5f, DalvizoUi.Font(DalvizoUiFont.Body).FontSize / 10f);
             if (mode == CharactersViewMode.Full)
                 return DrawFull(view, frameless);
             if (popped) // the pop's own background, so what is behind it cannot read through
@@ -114,9 +114,9 @@ namespace EvriTro.Plugin.BelleRen.Characters
             return wantH;
         }
 
-        private float Px(float v) => v * _k;
+        private float Px(float v) => v * _uiScale;
         /// <summary>The window's scale, from the last draw.</summary>
-        private float _k = 1f;
+        private float _uiScale = 1f;
         private string _menuName = "";
 
         /// <summary>The frameless line: each row is an invisible button (hover, right-click menu,
@@ -126,7 +126,7 @@ namespace EvriTro.Plugin.BelleRen.Characters
             var origin = ImGui.GetCursorScreenPos();
             float availW = ImGui.GetContentRegionAvail().X;
             CharacterRow[] rows = view.Rows;
-            float wantH = CharactersLook.MinimalHeight(rows.Length, _k);
+            float wantH = CharactersLook.MinimalHeight(rows.Length, _uiScale);
             if (availW < 20f)
                 return wantH;
             var dl = ImGui.GetWindowDrawList();
@@ -160,8 +160,8 @@ namespace EvriTro.Plugin.BelleRen.Characters
                     }
                     nameW = MathF.Ceiling(nameW + Px(2));
                     float dotS = Px(20f);
-                    var line = CharactersLook.Minimal(availW - 4f - dotS, nameW, distW, _k);
-                    naturalW = line.Width(_k, distW);
+                    var line = CharactersLook.Minimal(availW - 4f - dotS, nameW, distW, _uiScale);
+                    naturalW = line.Width(_uiScale, distW);
                     var headingState = _heading();
                     bool haveHeading = headingState.Item1;
                     float heading = headingState.Item2;
@@ -258,8 +258,8 @@ namespace EvriTro.Plugin.BelleRen.Characters
                 if (r.Measured && haveHeading && !float.IsNaN(r.Bearing))
                 {
                     if (frameless)                                 // a sliver of shadow, only without a frame
-                        DrawArrow(dl, c + new Vector2(1f, 1f), r.Bearing - heading, Shadow, _k * 0.8f);
-                    DrawArrow(dl, c, r.Bearing - heading, Fade(StateColor(r), dim), _k * 0.8f);
+                        DrawArrow(dl, c + new Vector2(1f, 1f), r.Bearing - heading, Shadow, _uiScale * 0.8f);
+                    DrawArrow(dl, c, r.Bearing - heading, Fade(StateColor(r), dim), _uiScale * 0.8f);
                 }
                 else if (r.Measured)
                 {
@@ -462,7 +462,7 @@ namespace EvriTro.Plugin.BelleRen.Characters
             var c = new Vector2(p.X + colW * 0.5f, top + big.FontSize * 0.5f + Px(1f));
             uint arrowColor = Fade(StateColor(r), dim);
             if (!r.IsSelf && r.Measured && haveHeading && !float.IsNaN(r.Bearing))
-                DrawArrow(dl, c, r.Bearing - heading, arrowColor, _k);
+                DrawArrow(dl, c, r.Bearing - heading, arrowColor, _uiScale);
             else if (r.IsSelf || r.Measured)
                 dl.AddCircleFilled(c, Px(2.5f), arrowColor);
             else
@@ -577,7 +577,7 @@ namespace EvriTro.Plugin.BelleRen.Characters
         private static uint Fade(uint abgr, float k)
         {
             if (k >= 1f) return abgr;
-            uint a = (uint)Math.Clamp((int)((float)(abgr >> 24 & 0xFF) * k), 0, 255);
+            uint a = (uint)Math.Clamp((int)((abgr >> 24 & 0xFF) * k), 0, 255);
             return (abgr & 0x00FFFFFFu) | (a << 24);
         }
 
