@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using EvriTro.Plugin.EvriRia;
 using EvriTro.PluginSdk;
 
 namespace EvriTro.Plugin.Shared;

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using EvriTro.Plugin.Shared;
 using EvriTro.PluginSdk;
 
 namespace EvriTro.Plugin.Shared;
@@ -44,7 +43,7 @@ internal sealed class SessionStatsTracker
     private static long? _processStartTicks;
 
     private readonly SessionStats _stats = new();
-    private readonly List<(uint WeenieId, DateTime EventUtc)> _pendingCorpses = new();
+    private readonly List<(uint ObjectId, DateTime EventUtc)> _pendingCorpses = new();
 
     private volatile SessionStatsView _view = SessionStatsView.Empty;
 
@@ -172,7 +171,7 @@ internal sealed class SessionStatsTracker
             _stats.OnKillNotice(deathMessage, DateTime.UtcNow);
     }
 
-    /// <summary>Feeds the global chat window for corpse-name resolution (game thread).</summary>
+    /// <summary>Feeds a chat-window line to the hit and luminance readers (game thread).</summary>
     public void OnChatWindowText(string text)
     {
         if (_active)
@@ -199,7 +198,7 @@ internal sealed class SessionStatsTracker
         // Walks backwards so RemoveAt never shifts an entry not yet visited. Every entry with this
         // id is removed, and this runs even when no session is live.
         for (var k = _pendingCorpses.Count - 1; k >= 0; k--)
-            if (_pendingCorpses[k].WeenieId == objectId)
+            if (_pendingCorpses[k].ObjectId == objectId)
                 _pendingCorpses.RemoveAt(k);
     }
 
