@@ -295,16 +295,13 @@ internal static class LoopMaker
                     "(no navmesh there, water, or inside a wall)");
             // Here each portal's own radius R applies, not PortalKeep; a point inside a farther
             // portal's wider circle fails as well as one inside the nearest's.
-            int pi = -1;
-            double pDist = 0;
-            for (int k = 0; k < portals.Count && pi < 0; k++)
+            foreach (var p in portals)
             {
-                pDist = Math.Sqrt((portals[k].X - g.X) * (portals[k].X - g.X) + (portals[k].Y - g.Y) * (portals[k].Y - g.Y));
-                if (pDist < portals[k].R) pi = k;
+                double pDist = g.FlatDistance(new WorldPt(p.X, p.Y, double.NaN));
+                if (pDist < p.R)
+                    return r.Fail($"point {i + 1} ({At(given[i])}) is {pDist:F1} yd from the portal " +
+                        $"{(p.Name.Length > 0 ? p.Name : "there")}: walking there would take it");
             }
-            if (pi >= 0)
-                return r.Fail($"point {i + 1} ({At(given[i])}) is {pDist:F1} yd from the portal " +
-                    $"{(portals[pi].Name.Length > 0 ? portals[pi].Name : "there")}: walking there would take it");
             snapped.Add(g);
         }
 
